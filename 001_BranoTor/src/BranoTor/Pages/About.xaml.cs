@@ -1,0 +1,22 @@
+using System;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace BranoTor
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class About : ContentPage
+	{
+		public About()
+		{
+			InitializeComponent();
+
+			lblVersion.Text = string.Format("Version: {0}.{1}", DependencyService.Get<IApp>().GetBuildNumber(), DependencyService.Get<IApp>().GetVersionNumber());
+
+            string year = DateTime.Now.Year.ToString();
+            lblCopyright.Text = string.Format("Copyright © 2011-{0}", year);
+        }
+	}
+}

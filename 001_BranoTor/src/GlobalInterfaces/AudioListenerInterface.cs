@@ -1,0 +1,9 @@
+namespace BranoTor
+{
+    public interface AudioListenerInterface
+    {
+        void startListening();
+
+        void stopListening();
+    }
+} 

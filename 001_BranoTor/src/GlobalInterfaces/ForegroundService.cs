@@ -1,0 +1,8 @@
+namespace BranoTor
+{
+    public interface ForegroundServiceInterface
+    {
+        void startService(string msg);
+        void stopService();
+    }
+}

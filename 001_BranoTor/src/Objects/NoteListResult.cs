@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+namespace BranoTor.Objects
+{
+    public class NoteListResult
+    {
+        public List<Note> Notes;
+        public NoteListResult()
+        {
+        }
+    }
+}

@@ -4,7 +4,7 @@ using BranoTor.Extensions;
 using BranoTor.Lists;
 using BranoTor.Objects;
 using BranoTor.Utilities;
-using static BranoTor.Enums;
+using BranoTor.Enums;
 using Bar = Xamarin.Forms.Application;
 using Xamarin.Forms;
 

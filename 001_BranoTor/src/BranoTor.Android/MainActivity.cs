@@ -1,12 +1,9 @@
 using Android.App;
 using Android.Content;
-using Android.Gms.Common;
+using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
-using Android.Support.Design.Widget;
 using Android.Views;
-using Android.Widget;
-using Plugin.CurrentActivity;
 using BranoTor.Utilities.EventParameters;
 using XF.Material.Droid;
 
@@ -15,6 +12,13 @@ namespace BranoTor.Droid
     [Activity(Label = "BranoTor", Icon = "@drawable/icon", Theme = "@style/MainTheme", MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize)]
     public class MainActivity : MaterialSplashActivity
     {
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            Xamarin.Forms.Forms.Init(this, savedInstanceState);
+            LoadApplication(new App());
+        }
+
         public override bool OnKeyDown(Keycode keyCode, KeyEvent e)
         {
             if (Globals.ignoringReaderEvents || keyCode != Keycode.Enter)

@@ -45,7 +45,7 @@ namespace BranoTor.Objects
 			pickBinID = ui.binID;
         }
 
-        public CreateManifestItem(ItemType t, string sDesc, string lDesc, float q, int id, int pID, string bc)
+        public CreateManifestItem(ItemType t, string sDesc, string lDesc, float q, int id, int pID, string bc = "")
         {
             type = t;
             shortDesc = sDesc;

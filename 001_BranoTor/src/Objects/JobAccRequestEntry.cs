@@ -44,7 +44,7 @@ namespace BranoTor.Objects
 		{
 		}
 
-		public JobAccRequestEntry(int mID, bool a, string pID, double q, int uID, string d, string g, string cat, int bID, Dictionary<int, double> inv, string bc)
+		public JobAccRequestEntry(int mID, bool a, string pID, double q, int uID, string d, string g, string cat, int bID, Dictionary<int, double> inv = null, string bc = "")
 		{
 			masterID = mID;
 			allocated = a;

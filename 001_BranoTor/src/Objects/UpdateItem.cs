@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 using BranoTor.Extensions;
 using BranoTor.Lists;
 using BranoTor.Utilities;
-using static BranoTor.Enums;
+using BranoTor.Enums;
 
 namespace BranoTor.Objects
 {

@@ -8,6 +8,7 @@ using System.Xml.Serialization;
 using BranoTor.Objects;
 using BranoTor.Utilities;
 using BranoTor.Lists;
+using BranoTor.Utilities.EventParameters;
 
 using BranoTor.Extensions;
 
@@ -46,7 +47,7 @@ namespace BranoTor
 			}
 			set
 			{
-                Storage.Set("CurrentJobFile", value);
+                Storage.Set<string>("CurrentJobFile", value);
 			}
 		}
 
@@ -74,6 +75,15 @@ namespace BranoTor
 
         private int mScheduleSelectedPersonnelIndex;
         public static Action AfterPermissions;
+
+        // Hardware scanner: when set, the Enter key is not taken as a scan.
+        public static bool ignoringReaderEvents;
+        public static event EventHandler<ScannedItemEventParameters> BarcodeScanEvent;
+
+        public static void RaiseBarcodeScanEvent(object sender, ScannedItemEventParameters e)
+        {
+            BarcodeScanEvent?.Invoke(sender, e);
+        }
 
         private Job mCurrentJob;
         
@@ -141,7 +151,7 @@ namespace BranoTor
 			{
 				Storage.DeleteFile(s);
 			}
-            Storage.Set("SyncedSavedJobs", false);
+            Storage.Set<bool>("SyncedSavedJobs", false);
 		}
 
 		public static async Task init()

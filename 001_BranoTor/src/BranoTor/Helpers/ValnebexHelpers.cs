@@ -30,6 +30,17 @@ namespace BranoTor.Helpers
             return checkDate >= rangeStart && checkDate <= rangeEnd;
         }
 
+        public static ImageSource DecodeBitmap(byte[] data)
+        {
+            if (data == null || data.Length == 0)
+            {
+                return null;
+            }
+
+            byte[] copy = (byte[])data.Clone();
+            return ImageSource.FromStream(() => new System.IO.MemoryStream(copy));
+        }
+
         public static ZXing.Net.Mobile.Forms.ZXingScannerPage DefaultScannerPage()
         {
             if (Device.RuntimePlatform == Device.Android)

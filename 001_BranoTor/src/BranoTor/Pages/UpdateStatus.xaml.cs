@@ -97,7 +97,7 @@ namespace BranoTor
                     type = ItemType.Fabricated;
 
             }
-            var str = new FilteredInput(StatusSet, btnStatus.GetInputText(), false, typeof(FilteredListControllers.StatusListController), type);
+            var str = new FilteredInput(StatusSet, btnStatus.GetInputText(), false, typeof(FilteredListControllers.StatusListController), new object[] { type });
             await Navigation.PushAsync(str);
         }
 

@@ -25,6 +25,11 @@ namespace BranoTor.Utilities.Notifications
             SendLocalNotification(type.Name().StructureString(), localNotifications[type], (int)type, delay);
         }
 
+        public static void SendLocalNotification(string title, string message)
+        {
+            SendLocalNotification(title, message, 0, TimeSpan.Zero);
+        }
+
         public static void SendLocalNotification(string title, string message, int id, TimeSpan delay)
         {
             if (delay == TimeSpan.Zero)

@@ -177,7 +177,7 @@ namespace BranoTor
 					await GetItemManually();
 					break;
 				case "Find Items":
-					CheckStatus nextPage = new CheckStatus(ResultsFound, false, _projectNumber: (btnProject.GetInputText()));
+					CheckStatus nextPage = new CheckStatus(ResultsFound, false, defaultProject: (btnProject.GetInputText()));
 					nextPage.Title = "Find Items";
 					await this.Navigation.PushAsync(nextPage);
 					break;
@@ -477,7 +477,7 @@ namespace BranoTor
                         break;
                     case ScannedObjectType.JOB_ACC:
                         int jobAccRow = (int)scannedItem;
-                        JobAccList jlList = await Globals.getJobAccList();
+                        JobAccessoryList jlList = await Globals.getJobAccList();
 						JobAccessoryEntry ae = jlList.jobAccs[jobAccRow];
 						var cmi = new CreateManifestItem(Enums.ItemType.AccessoryUnallocated, ae.partID, ae.description, 1, ae.masterID, 0, ae.barcode);
                         cmi.pickBinID = _isFieldManifest ? Globals.GetPreferences().materialReceiptPickLocation : Globals.GetPreferences().manifestPickLocation;
@@ -489,7 +489,7 @@ namespace BranoTor
                         AccUnitList unitList = await Globals.getAccUnitList();
                         int unitRow = (int)scannedItem;
 						AccUnitEntry unitEntry = unitList.accUnits[unitRow];
-						JobAccList list = await Globals.getJobAccList();
+						JobAccessoryList list = await Globals.getJobAccList();
 						int index = Globals.getMasterIDJobAccMap()[unitEntry.masterID];
 						JobAccessoryEntry entry = list.jobAccs[index];
 						var item = new CreateManifestItem(Enums.ItemType.AccessoryUnallocated, entry.partID, entry.description, (float)unitEntry.quantity, entry.masterID, 0, entry.barcode);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using BranoTor.Utilities;
+using Preferences = Xamarin.Essentials.Preferences;
 
 namespace BranoTor
 {

@@ -34,7 +34,7 @@ namespace BranoTor.Pages.Time {
         }
 
         async void BtnAdd_Clicked (object sender, EventArgs e) {
-            Permissions permissions = await Globals.getPermissionsList ();
+            PermissionsList permissions = await Globals.getPermissionsList ();
             if (!permissions.Admin) {
                 await Popup.ShowMessage ("Permissions To Low", "Only a foreman can add time this way. Check the settings in Vi-Serve if you are supposed to be a foreman.", "Ok");
                 return;

@@ -968,7 +968,7 @@ namespace BranoTor
             return presetsXML;
         }
 
-        public static async Task<bool> updatePresets(bool askFirst)
+        public static async Task<bool> updatePresets(bool askFirst = false)
         { 
             // Save current presets.
             string presetsXml = await updatePresetsThread(false);
@@ -3018,7 +3018,7 @@ namespace BranoTor
         }
 
         public static async Task<List<UpdateItem>> findItems(int pID, int jobID, ItemType type, int assetTypeID,
-            int assetID, int masterID, string status, int binID, bool openCallsOnly, bool inventoryOnly)
+            int assetID, int masterID, string status, int binID, bool openCallsOnly = false, bool inventoryOnly = false)
         {
             currentServerInteractionMessage = "Find Items";
             return await ValnebexExtensions.ExecuteNow(findItemsThread(pID, jobID, type, assetTypeID, assetID, masterID, status, binID, openCallsOnly, inventoryOnly));

@@ -1,0 +1,10 @@
+namespace BranoTor.Interfaces
+{
+	public interface INavigationService
+	{
+	}
+
+	public class NavigationService : INavigationService
+	{
+	}
+}

@@ -1,0 +1,165 @@
+// Stand-in for Acr.UserDialogs (headless): prints loading and toasts; prompts, pickers and progress stay open until the driver answers.
+using System;
+using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms.Headless;
+
+namespace Acr.UserDialogs
+{
+	public enum InputType { Default, Email, Name, Number, DecimalNumber, Password, NumericPassword, Phone, Url }
+
+	public class PromptResult
+	{
+		public PromptResult(bool ok, string text) { Ok = ok; Text = text; }
+		public bool Ok { get; }
+		public string Text { get; }
+		public string Value => Text;
+	}
+
+	public class DatePromptConfig
+	{
+		public string Title { get; set; }
+		public string OkText { get; set; } = "Ok";
+		public string CancelText { get; set; } = "Cancel";
+		public DateTime? SelectedDate { get; set; }
+	}
+
+	public class DatePromptResult
+	{
+		public DatePromptResult(bool ok, DateTime selectedDate) { Ok = ok; SelectedDate = selectedDate; }
+		public bool Ok { get; }
+		public DateTime SelectedDate { get; }
+		public DateTime Value => SelectedDate;
+	}
+
+	public class TimePromptConfig
+	{
+		public string Title { get; set; }
+		public string OkText { get; set; } = "Ok";
+		public string CancelText { get; set; } = "Cancel";
+		public TimeSpan? SelectedTime { get; set; }
+	}
+
+	public class TimePromptResult
+	{
+		public TimePromptResult(bool ok, TimeSpan selectedTime) { Ok = ok; SelectedTime = selectedTime; }
+		public bool Ok { get; }
+		public TimeSpan SelectedTime { get; }
+		public TimeSpan Value => SelectedTime;
+	}
+
+	public interface IProgressDialog : IDisposable
+	{
+		string Title { get; set; }
+		int PercentComplete { get; set; }
+		bool IsDeterministic { get; set; }
+		bool IsShowing { get; }
+		void Show();
+		void Hide();
+	}
+
+	public interface IUserDialogs
+	{
+		void ShowLoading(string title = null);
+		void HideLoading();
+		IDisposable Toast(string title, TimeSpan? dismissTimer = null);
+		Task<PromptResult> PromptAsync(string message, string title = null, string okText = null, string cancelText = null, string placeholder = "", InputType inputType = InputType.Default, CancellationToken? cancelToken = null);
+		Task<DatePromptResult> DatePromptAsync(DatePromptConfig config, CancellationToken? cancelToken = null);
+		Task<TimePromptResult> TimePromptAsync(TimePromptConfig config, CancellationToken? cancelToken = null);
+		IProgressDialog Progress(string title = null, Action onCancel = null, string cancelText = null, bool show = true);
+	}
+
+	public static class UserDialogs
+	{
+		public static IUserDialogs Instance { get; set; } = new HeadlessUserDialogs();
+	}
+
+	sealed class HeadlessUserDialogs : IUserDialogs
+	{
+		const TaskContinuationOptions Inline = TaskContinuationOptions.ExecuteSynchronously;
+
+		public void ShowLoading(string title = null) => Driver.Print("loading", title ?? "Loading");
+		public void HideLoading() { }
+
+		public IDisposable Toast(string title, TimeSpan? dismissTimer = null)
+		{
+			Driver.Print("toast", title);
+			return new Progress(null, null, null);
+		}
+
+		public Task<PromptResult> PromptAsync(string message, string title = null, string okText = null, string cancelText = null, string placeholder = "", InputType inputType = InputType.Default, CancellationToken? cancelToken = null)
+		{
+			okText ??= "Ok";
+			cancelText ??= "Cancel";
+			var d = new Dialog { Kind = "prompt", Title = title, Message = message, Buttons = { okText, cancelText }, Cancel = cancelText, FreeText = true };
+			return Driver.Open(d).ContinueWith(t => t.Result == cancelText ? new PromptResult(false, "") : new PromptResult(true, t.Result), Inline);
+		}
+
+		public Task<DatePromptResult> DatePromptAsync(DatePromptConfig config, CancellationToken? cancelToken = null)
+		{
+			var shown = (config.SelectedDate ?? DateTime.Today).Date;
+			var d = new Dialog { Kind = "date", Title = config.Title, Message = shown.ToString("yyyy-MM-dd"), Buttons = { config.OkText, config.CancelText }, Cancel = config.CancelText, FreeText = true };
+			d.Check = a => a == config.CancelText || a == config.OkText || DateTime.TryParseExact(a, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) ? null : "A date is answered as yyyy-MM-dd.";
+			return Driver.Open(d).ContinueWith(t =>
+				t.Result == config.CancelText ? new DatePromptResult(false, shown)
+				: new DatePromptResult(true, t.Result == config.OkText ? shown : DateTime.ParseExact(t.Result, "yyyy-MM-dd", CultureInfo.InvariantCulture)), Inline);
+		}
+
+		public Task<TimePromptResult> TimePromptAsync(TimePromptConfig config, CancellationToken? cancelToken = null)
+		{
+			var now = DateTime.Now.TimeOfDay;
+			var shown = config.SelectedTime ?? new TimeSpan(now.Hours, now.Minutes, 0);
+			var d = new Dialog { Kind = "time", Title = config.Title, Message = shown.ToString(@"hh\:mm"), Buttons = { config.OkText, config.CancelText }, Cancel = config.CancelText, FreeText = true };
+			d.Check = a => a == config.CancelText || a == config.OkText || TimeSpan.TryParseExact(a, @"hh\:mm", CultureInfo.InvariantCulture, out _) ? null : "A time is answered as HH:mm.";
+			return Driver.Open(d).ContinueWith(t =>
+				t.Result == config.CancelText ? new TimePromptResult(false, shown)
+				: new TimePromptResult(true, t.Result == config.OkText ? shown : TimeSpan.ParseExact(t.Result, @"hh\:mm", CultureInfo.InvariantCulture)), Inline);
+		}
+
+		public IProgressDialog Progress(string title = null, Action onCancel = null, string cancelText = null, bool show = true)
+		{
+			var p = new Progress(title, onCancel, onCancel == null ? null : cancelText ?? "Cancel");
+			if (show) p.Show();
+			return p;
+		}
+	}
+
+	// A "progress" dialog; answering its cancel button hides it and calls onCancel.
+	sealed class Progress : IProgressDialog
+	{
+		readonly Action onCancel;
+		readonly string cancelText;
+		Dialog dialog;
+		int percent;
+
+		public Progress(string title, Action onCancel, string cancelText) { Title = title; this.onCancel = onCancel; this.cancelText = cancelText; }
+
+		public string Title { get; set; }
+		public bool IsDeterministic { get; set; } = true;
+		public bool IsShowing => dialog != null;
+
+		public int PercentComplete
+		{
+			get => percent;
+			set { percent = Math.Clamp(value, 0, 100); if (dialog != null) dialog.Message = percent + "%"; }
+		}
+
+		public void Show()
+		{
+			if (dialog != null) return;
+			var d = dialog = new Dialog { Kind = "progress", Title = Title, Message = percent + "%", Cancel = cancelText };
+			if (cancelText != null) d.Buttons.Add(cancelText);
+			Driver.Open(d).ContinueWith(_ => { if (dialog == d) dialog = null; onCancel?.Invoke(); }, TaskContinuationOptions.ExecuteSynchronously);
+		}
+
+		public void Hide()
+		{
+			if (dialog == null) return;
+			Driver.Close(dialog);
+			dialog = null;
+		}
+
+		public void Dispose() => Hide();
+	}
+}

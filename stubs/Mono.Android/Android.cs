@@ -1,0 +1,151 @@
+// Stand-in for Xamarin.Android (Mono.Android): an activity host with only what BranoTor's Android head calls.
+using System;
+using System.Linq;
+using System.Reflection;
+using Android.OS;
+using Android.Views;
+
+namespace Android.OS
+{
+	public class Bundle
+	{
+	}
+}
+
+namespace Android.Content.PM
+{
+	[Flags]
+	public enum ConfigChanges
+	{
+		Orientation = 0x80,
+		ScreenLayout = 0x100,
+		UiMode = 0x200,
+		ScreenSize = 0x400,
+		SmallestScreenSize = 0x800
+	}
+}
+
+namespace Android.Views
+{
+	public enum Keycode
+	{
+		Back = 4,
+		Num0 = 7, Num1, Num2, Num3, Num4, Num5, Num6, Num7, Num8, Num9,
+		A = 29, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+		Tab = 61,
+		Space = 62,
+		Enter = 66
+	}
+
+	public enum KeyEventActions
+	{
+		Down = 0,
+		Up = 1
+	}
+
+	public class KeyEvent
+	{
+		public KeyEvent(KeyEventActions action, Keycode code)
+		{
+			Action = action;
+			KeyCode = code;
+		}
+
+		public KeyEventActions Action { get; }
+
+		public Keycode KeyCode { get; }
+	}
+}
+
+namespace Android.Content
+{
+	public class Context
+	{
+		public string PackageName => PackageManager.GetPackageInfo(null, 0).PackageName;
+
+		public Android.Content.PM.PackageManager PackageManager { get; } = new Android.Content.PM.PackageManager();
+	}
+}
+
+namespace Android.Runtime
+{
+	public static class ResourceIdManager
+	{
+		public static bool Updated { get; private set; }
+
+		public static void UpdateIdValues()
+		{
+			Updated = true;
+		}
+	}
+}
+
+namespace Android.Content.PM
+{
+	public class PackageInfo
+	{
+		public string PackageName { get; set; }
+		public string VersionName { get; set; }
+		public long LongVersionCode { get; set; }
+	}
+
+	/// <summary>Reads the installed package's AndroidManifest.xml (next to the program).</summary>
+	public class PackageManager
+	{
+		public PackageInfo GetPackageInfo(string packageName, int flags)
+		{
+			var manifest = System.Xml.Linq.XElement.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "AndroidManifest.xml"));
+			System.Xml.Linq.XNamespace android = "http://schemas.android.com/apk/res/android";
+			return new PackageInfo { PackageName = (string)manifest.Attribute("package"), VersionName = (string)manifest.Attribute(android + "versionName"), LongVersionCode = (long)manifest.Attribute(android + "versionCode") };
+		}
+	}
+}
+
+namespace Android.App
+{
+	public static class Application
+	{
+		public static Android.Content.Context Context { get; } = new Android.Content.Context();
+	}
+
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class ActivityAttribute : Attribute
+	{
+		public string Label { get; set; }
+		public string Icon { get; set; }
+		public string Theme { get; set; }
+		public bool MainLauncher { get; set; }
+		public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
+	}
+
+	public class Activity : Android.Content.Context
+	{
+		/// <summary>The activity the host started last.</summary>
+		public static Activity Current { get; private set; }
+
+		protected virtual void OnCreate(Bundle savedInstanceState)
+		{
+		}
+
+		public virtual bool OnKeyDown(Keycode keyCode, KeyEvent e)
+		{
+			return false;
+		}
+
+		/// <summary>Delivers a key as the device does: a down event goes to OnKeyDown.</summary>
+		public virtual bool DispatchKeyEvent(KeyEvent e)
+		{
+			return e.Action == KeyEventActions.Down && OnKeyDown(e.KeyCode, e);
+		}
+
+		/// <summary>Starts the assembly's main launcher activity, as the launcher icon does.</summary>
+		public static Activity Launch(Assembly assembly)
+		{
+			var type = assembly.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+			var activity = (Activity)Activator.CreateInstance(type);
+			Current = activity;
+			activity.OnCreate(null);
+			return activity;
+		}
+	}
+}

@@ -48,7 +48,7 @@ answer TEXT | scan CODE | key KEYCODE (e.g. Enter) | back | wait | quit";
 				}
 				catch (Exception e)
 				{
-					Console.WriteLine("! " + e.Message);
+					Console.WriteLine("! " + (Environment.GetEnvironmentVariable("BRANOTOR_TRACE") != null ? e.ToString() : e.Message));
 				}
 			}
 			return 0;

@@ -141,6 +141,7 @@ namespace Android.App
 		/// <summary>Starts the assembly's main launcher activity, as the launcher icon does.</summary>
 		public static Activity Launch(Assembly assembly)
 		{
+			Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create); // the app's data folder, as the device makes it on install
 			var type = assembly.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
 			var activity = (Activity)Activator.CreateInstance(type);
 			Current = activity;

@@ -91,14 +91,17 @@ namespace Xamarin.Forms
 	sealed class PageNavigation : INavigation
 	{
 		readonly Page page;
+		NavigationPage host;
 		public PageNavigation(Page page) { this.page = page; }
 
+		// Like Xamarin.Forms' navigation proxy, a page keeps its navigation once shown in a NavigationPage, even after it is removed.
 		NavigationPage Host
 		{
 			get
 			{
 				for (Element e = page; e != null; e = e.Parent)
-					if (e is NavigationPage n) return n;
+					if (e is NavigationPage n) return host = n;
+				if (host != null) return host;
 				throw new InvalidOperationException("PushAsync is not supported globally on Android, please use a NavigationPage.");
 			}
 		}

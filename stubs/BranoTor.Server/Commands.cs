@@ -31,7 +31,21 @@ namespace BranoTor.ServerStandIn
 				users = s.Accounts.accounts.Select(a => new UserEntry { id = a.id, user = a.user, personnelID = a.personnelID }).ToList() });
 			h["STATUS LIST"] = c => { c.SendMessage("OK"); c.SendObject(c.State.Statuses); c.Finish(); };
 			h["RETRIEVING SAVED JOBS"] = SavedJobs;
+			RegisterJobs(h);
+			RegisterItems(h);
+			RegisterTime(h);
+			RegisterSchedule(h);
+			RegisterNotes(h);
+			RegisterInventory(h);
 		}
+
+		// Each group of commands registers itself from its own file (Commands.<Group>.cs).
+		static partial void RegisterJobs(Dictionary<string, Action<Connection>> h);
+		static partial void RegisterItems(Dictionary<string, Action<Connection>> h);
+		static partial void RegisterTime(Dictionary<string, Action<Connection>> h);
+		static partial void RegisterSchedule(Dictionary<string, Action<Connection>> h);
+		static partial void RegisterNotes(Dictionary<string, Action<Connection>> h);
+		static partial void RegisterInventory(Dictionary<string, Action<Connection>> h);
 
 		/// <summary>The plain list exchange: gate "OK", the list built from the state, close.</summary>
 		static void SendList(Connection c, Func<State, object> build)

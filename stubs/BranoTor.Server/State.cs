@@ -94,7 +94,7 @@ namespace BranoTor.ServerStandIn
 	/// The server's data. Each member is one file of the data folder, in the app's own classes where the app has one.
 	/// Lock the instance while reading or changing it; call Save (or Changed for a versioned list) after a change.
 	/// </summary>
-	public class State
+	public partial class State
 	{
 		public readonly string Folder;
 		public SettingsList Settings;

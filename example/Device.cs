@@ -1,7 +1,6 @@
 // The example device: starts BranoTor.Droid.MainActivity on the Android stand-in, then reads one user action a line
 // from standard input and prints what the screen shows. Type "help" for the actions.
 using System;
-using System.Linq;
 using Android.App;
 using Android.Views;
 using Xamarin.Forms.Headless;
@@ -57,8 +56,6 @@ answer TEXT | scan CODE | key KEYCODE (e.g. Enter) | back | wait | quit";
 		static void Show()
 		{
 			Console.WriteLine(Driver.Describe());
-			foreach (var dialog in Driver.Dialogs)
-				Console.WriteLine("[open " + dialog.Kind + "] " + dialog.Title + " | " + dialog.Message + " [" + string.Join("] [", dialog.Buttons ?? new System.Collections.Generic.List<string>()) + "]");
 		}
 	}
 }

@@ -40,7 +40,7 @@ answer TEXT | scan CODE | key KEYCODE (e.g. Enter) | back | wait | quit";
 						case "scan": Driver.Run(() => { if (!ZXingScannerPage.PresentCode(rest)) Console.WriteLine("! nothing is scanning"); }); break;
 						case "key": var key = Enum.Parse<Keycode>(rest, true); Driver.Run(() => Console.WriteLine(activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, key)) ? "(key handled by the app)" : "(key passed on)")); break;
 						case "back": Driver.Back(); break;
-						case "wait": Driver.RunUntilIdle(); break;
+						case "wait": Driver.Wait(); break;
 						case "quit": return 0;
 						default: Console.WriteLine(Help); break;
 					}

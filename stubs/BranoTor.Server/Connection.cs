@@ -184,6 +184,12 @@ namespace BranoTor.ServerStandIn
 				SendMessage(text);
 		}
 
+		/// <summary>Sends raw bytes (pictures).</summary>
+		public void SendBytes(byte[] payload)
+		{
+			Send(payload);
+		}
+
 		void Send(byte[] payload)
 		{
 			byte[] frame = new byte[5 + payload.Length];

@@ -79,6 +79,9 @@ namespace BranoTor.ServerStandIn
 	{
 		[XmlAttribute]
 		public string owner;
+		/// <summary>The job's barcode (its fabricated pieces are "{barcode}/{n}").</summary>
+		[XmlAttribute]
+		public string barcode;
 		[XmlElement("job")]
 		public Job job;
 	}

@@ -106,7 +106,7 @@ namespace BranoTor.FilteredListControllers {
                 if (inputForm.canEnter)
                     inputForm.BtnSet.Text = string.IsNullOrEmpty(inputForm.Input) || visibleItems.IndexOf(inputForm.Input) > -1 ? "Set" : "Create";
             } catch(Exception e) {
-                ValnebexErrorHandling.HandleErrorAsync(e).Start();
+                ValnebexErrorHandling.HandleErrorAsync(e);
             }
         }
 

@@ -19,7 +19,7 @@ namespace BranoTor.Objects
         [XmlElement("task")] public List<TimeMaterialTask> tasks = new List<TimeMaterialTask>();
         [XmlElement("acc")] public List<JobAccRequestEntry> accessories = new List<JobAccRequestEntry>();
         [XmlElement("personnel")] public List<int> personnel = new List<int>();
-        [XmlIgnore] public bool ReadyToSend { get; set; }
+        [XmlAttribute] public bool ReadyToSend { get; set; }
 
         public TimeMaterialPackage()
         { }

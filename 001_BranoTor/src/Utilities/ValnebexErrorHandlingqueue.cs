@@ -26,7 +26,7 @@ namespace BranoTor.Utilities {
 			if (Storage.Get("ShowDebug", false) | forceShow) {
 				var doSend = await Popup.ShowMessage("Alert", ex.Message, "Send Report", "Ignore");
 				if (doSend) {
-					_ = SendSupportMessage(String.Format("Message: {0} /n /n StackTrace: {1}", ex.Message, ex.StackTrace));
+					_ = SendSupportMessage(String.Format("Message: {0} \n\n StackTrace: {1}", ex.Message, ex.StackTrace));
 				}
 			}
 
@@ -43,7 +43,7 @@ namespace BranoTor.Utilities {
 				return (message);
 			if (fromLeft)
 				return (message.Substring(0, charCount));
-			return (message.Substring(message.Length - (charCount + 1), charCount));
+			return (message.Substring(message.Length - charCount, charCount));
 		}
 
 		public static async Task SendSupportMessage(string message) {

@@ -85,7 +85,10 @@ namespace Xamarin.Forms.Headless
 		}
 
 		// Pumps the main thread here until the queue is empty and nothing is left to wait for (see the brief in the class header).
-		public static void RunUntilIdle(int maxMilliseconds = 30000)
+		// The user waits a moment: as RunUntilIdle, but also for work that no handler awaits (until nothing is posted for 1.5 s).
+		public static void Wait() => RunUntilIdle(settle: true);
+
+		public static void RunUntilIdle(int maxMilliseconds = 30000, bool settle = false)
 		{
 			var previous = SynchronizationContext.Current;
 			var ctx = context;
@@ -111,7 +114,7 @@ namespace Xamarin.Forms.Headless
 								timers.Remove(due);
 								next = () => { if (due.Callback()) lock (gate) { due.Due = DateTime.UtcNow + due.Every; timers.Add(due); } };
 							}
-							else if (ctx.Pending <= 0 || dialogs.Count > 0 || (now - lastPost).TotalMilliseconds > 1500) return;
+							else if (!settle && ctx.Pending <= 0 || dialogs.Any(d => d.Kind != "progress") || (now - lastPost).TotalMilliseconds > 1500) return;
 							else
 							{
 								var wait = timers.Count == 0 ? 50 : Math.Clamp((int)(timers.Min(t => t.Due) - now).TotalMilliseconds, 1, 50);
@@ -175,7 +178,7 @@ namespace Xamarin.Forms.Headless
 		}
 
 		public static T Find<T>(string name) where T : class
-			=> Tree(CurrentPage, false).FirstOrDefault(e => e.StyleId == name) as T;
+			=> (Tree(CurrentPage, true).FirstOrDefault(e => e.StyleId == name) ?? Tree(CurrentPage, false).FirstOrDefault(e => e.StyleId == name)) as T;
 
 		// Elements under root in order; with visibleOnly, hidden subtrees and tabs not shown are left out.
 		static IEnumerable<Element> Tree(Element root, bool visibleOnly)
@@ -279,7 +282,7 @@ namespace Xamarin.Forms.Headless
 		public static void Tap(string nameOrText)
 		{
 			var page = CurrentPage ?? throw Missing("No page is shown");
-			var named = Tree(page, false).FirstOrDefault(e => e.StyleId == nameOrText);
+			var named = Find<Element>(nameOrText);
 			Action action;
 			if (named != null)
 			{
@@ -302,7 +305,9 @@ namespace Xamarin.Forms.Headless
 
 		public static void Type(string name, string text)
 		{
-			var input = Find<InputView>(name) ?? throw Missing($"No Entry or Editor named \"{name}\"");
+			// Cells built in code have no x:Name: then the first Entry or Editor after a shown Label whose text starts with name.
+			var input = Find<InputView>(name) ?? Tree(CurrentPage, true).SkipWhile(e => !(e is Label l && (l.Text ?? "").StartsWith(name))).OfType<InputView>().FirstOrDefault()
+				?? throw Missing($"No Entry or Editor named \"{name}\"");
 			Usable(input, name);
 			if (input.IsReadOnly) throw Missing($"\"{name}\" is read-only");
 			Run(() => { input.Focus(); input.Text = text; input.Unfocus(); });

@@ -393,7 +393,7 @@ namespace BranoTor
                             if (val > 0)
                             {
                                 var lst = await Lists.ValnebexStatusLists.GetListOfType(ItemType.Asset);
-                                btnStatus.SetInputText(lst[val], "Select...");
+                                StatusSet(lst[val]);
                             }
                             else
                             {
@@ -408,7 +408,7 @@ namespace BranoTor
                             if (val > 0)
                             {
                                 var lst = await Lists.ValnebexStatusLists.GetListOfType(ItemType.Accessory);
-                                btnStatus.SetInputText(lst[val], "Select...");
+                                StatusSet(lst[val]);
                             }
                             else
                             {
@@ -423,7 +423,7 @@ namespace BranoTor
                             if (val > 0)
                             {
                                 var lst = await Lists.ValnebexStatusLists.GetListOfType(ItemType.Fabricated);
-                                btnStatus.SetInputText(lst[val], "Select...");
+                                StatusSet(lst[val]);
                             }
                             else
                             {
@@ -438,7 +438,7 @@ namespace BranoTor
                             BinEntry thisBin = list.bins[(int)e.scannedItem];
                             Globals.GetPreferences().updateItemsBinID = thisBin.id;
                             Globals.GetPreferences().Save();
-                            btnLocation.SetInputText(thisBin.id != 0 ? (await Globals.getLocationList()).bins[Globals.getBinIndexMap()[thisBin.id]].description : "", "Select...");
+                            await LocationSet(thisBin);
                             e.handled = true;
                         }
                         break;

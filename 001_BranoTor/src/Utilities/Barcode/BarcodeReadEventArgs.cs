@@ -133,6 +133,8 @@ namespace BranoTor.Utilities.Barcode
         private async System.Threading.Tasks.Task checkServer()
         {
             Pair received = await Server.checkServerForBarcodeThread(this.barcode, this.extra);
+            if (received == null)
+                return;
           ScannedObjectType receivedType =
             (ScannedObjectType)Enum.ToObject(typeof(ScannedObjectType),received.Key);
           object receivedScannedItem = received.Value;
@@ -202,6 +204,7 @@ namespace BranoTor.Utilities.Barcode
                 {
                 }
               }
+              receivedScannedItem = Globals.getAccUnitBarcodeMap()[this.barcode];
               break;
             case ScannedObjectType.ITEM:
               receivedType = ScannedObjectType.JOB_ACC;
@@ -210,7 +213,7 @@ namespace BranoTor.Utilities.Barcode
               {
                 JobAccessoryEntry jobAccEntry = (JobAccessoryEntry) receivedScannedItem;
                 jacclist.jobAccs.Add(jobAccEntry);
-                jacclist.jobAccs.Sort();
+                jacclist.jobAccs.Sort((x, y) => x.compareTo(y));
                 try
                 {
                   await Globals.setJobAccList(jacclist);
@@ -228,7 +231,7 @@ namespace BranoTor.Utilities.Barcode
               if (jaccList != null && !jaccList.jobAccs.Any(x => x.masterID == ae.masterID))
               {
                 jaccList.jobAccs.Add(ae);
-                jaccList.jobAccs.Sort();
+                jaccList.jobAccs.Sort((x, y) => x.compareTo(y));
                 try
                 {
                   await Globals.setJobAccList(jaccList);

@@ -37,7 +37,7 @@ namespace BranoTor
                 }
                 catch (Exception ex)
                 {
-                    ValnebexErrorHandling.HandleErrorAsync(ex, false).Start();
+                    ValnebexErrorHandling.HandleErrorAsync(ex, false);
                 }
 
                 frmInput.IsVisible = false;
@@ -46,7 +46,7 @@ namespace BranoTor
             }
             catch (Exception ex)
             {
-                ValnebexErrorHandling.HandleErrorAsync(ex, false).Start();
+                ValnebexErrorHandling.HandleErrorAsync(ex, false);
             }
 
             grpSet.IsVisible = canEnterNew;
@@ -99,7 +99,7 @@ namespace BranoTor
             }
             catch (Exception ex)
             {
-                ValnebexErrorHandling.HandleErrorAsync(ex, false).Start();
+                ValnebexErrorHandling.HandleErrorAsync(ex, false);
             }
 
             grpSet.IsVisible = canEnterNew;

@@ -575,7 +575,7 @@ namespace BranoTor
                         break;
                     case ScannedObjectType.MANIFEST:
                     case ScannedObjectType.JOB_FILE:
-                        List<UpdateItem> items = (List<UpdateItem>)e.scannedItem;
+                        List<UpdateItem> items = e.scannedItem is Manifest m ? m.items : (List<UpdateItem>)e.scannedItem;
                         List<JobAccRequestEntry> itemsToAdd = new List<JobAccRequestEntry>();
                         foreach (UpdateItem i in items)
                         {
@@ -824,6 +824,8 @@ namespace BranoTor
             bool endOfShift = false;
             string choice = await Popup.DisplayChoice("Is this the end of your shift?", "", new string[]{ "Yes", "No"});
             string result = choice;
+            if (choice != "Yes" && choice != "No")
+                return;
             Popup.ShowLoading("Sending time");
             TimeMaterialPackage tmp = null;
             switch (choice)
@@ -961,7 +963,7 @@ namespace BranoTor
 
             _jobMap.Clear();
             string key;
-            foreach (Pair s in jList)
+            foreach (Pair s in jList ?? new List<Pair>())
             {
                 key = string.Format("[{0}]: {1}", s.Value, s.Key);
                 keys.Add(key);

@@ -423,7 +423,7 @@ namespace BranoTor
                 {
                     //Our selection was yes - send to the settings page
                     Server.hasConnection = false;
-                    await Navigation.PushAsync(new Settings());
+                    await Navigation.PushAsync(new Settings(AfterSettings));
                     return false;
                 }
 

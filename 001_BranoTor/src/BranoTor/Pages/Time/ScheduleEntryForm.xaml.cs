@@ -239,7 +239,7 @@ namespace BranoTor
                 clone.id = -1;
                 clone.dirty = true;
                 clone.transmitted = false;
-                var item = _parent.LoadedSchedule.items.FirstOrDefault(x => x.items.Any(y => y.personnelID == pe.id));
+                var item = _parent.LoadedSchedule.items.FirstOrDefault(x => x.personnelID == pe.id);
                 item?.items.Add(clone);
             }
         }

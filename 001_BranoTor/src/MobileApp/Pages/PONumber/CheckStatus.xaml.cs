@@ -291,6 +291,7 @@ namespace BranoTor
             if (string.IsNullOrEmpty(val))
                 return;
 
+            btnType.Value = val;
             await FillStatus();
 
             if (!(btnStatus.List.Contains(btnStatus.Value)))
@@ -313,7 +314,7 @@ namespace BranoTor
 
             if (string.IsNullOrEmpty(btnType.Value))
             {
-                _status = await ValnebexStatusLists.GetListOfType(ItemType.Undefined);
+                _status = await ValnebexStatusLists.GetListOfType(ItemType.All);
             }
             else
             {

@@ -27,7 +27,7 @@ namespace BranoTor
                 }
                 catch(Exception ex)
                 {
-                    Utilities.ValnebexErrorHandling.HandleErrorAsync(ex).Start();
+                    Utilities.ValnebexErrorHandling.HandleErrorAsync(ex);
                 }
 
                 txtInput.TextChanged += TxtInput_TextChanged;
@@ -42,7 +42,7 @@ namespace BranoTor
             }
             catch(Exception ex)
             {
-                Utilities.ValnebexErrorHandling.HandleErrorAsync(ex).Start();
+                Utilities.ValnebexErrorHandling.HandleErrorAsync(ex);
             }
         }
 

@@ -1205,7 +1205,7 @@ namespace BranoTor
             {
                 while ((await session.ReceiveMessage()).Equals("FITTING ERROR"))
                 {
-                    string dialogMessage = string.Format("Fittings won't calculate. ", await session.ReceiveMessage());
+                    string dialogMessage = string.Format("Fittings won't calculate. {0}", await session.ReceiveMessage());
                     dialogMessage = dialogMessage + await session.ReceiveMessage() + "\nContinue?";
 
                     if (skipVerification)
@@ -2271,6 +2271,7 @@ namespace BranoTor
                 {
                     NotificationManager.SendLocalNotification("Manifest Failed", $"Project: {projectId} " +
                                                                                  $"Error: {m}");
+                    return;
                 }
 
                 currentServerInteractionMessage = $"Printing manifest\\u2026";

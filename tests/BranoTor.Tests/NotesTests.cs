@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using BranoTor.Objects;
+using BranoTor.ServerStandIn;
+using Xunit;
+
+namespace BranoTor.Tests
+{
+	public class NotesTests
+	{
+		// Makes the server's seeded job 1 (project P-100, customer [1]) the device's current job.
+		static void CurrentJob(ServerRun s)
+		{
+			Directory.CreateDirectory(s.Device.DataFile("jobs"));
+			File.WriteAllText(s.Device.DataFile("jobs/1001"), Xml.Write(s.Server.State.Jobs.jobs[0].job));
+			s.SetUp("admin", "admin", true, ("CurrentJobFile", "jobs/1001"));
+		}
+
+		static void Seed(ServerRun s, params (string text, int project, int job, int customer, int group, int category)[] notes)
+		{
+			s.Server.State.Notes.Notes.AddRange(notes.Select(n => new Note { Content = n.text, ProjectID = n.project, JobID = n.job, PersonnelID = -1,
+				CustomerID = n.customer, CategoryGroupID = n.group, CategoryID = n.category, EnteredBy = "BranoTor/tech", DateEntered = new DateTime(2024, 3, 4, 9, 30, 0) }));
+		}
+
+		// The note list each "show" printed, as its item lines.
+		static string[] Lists(string screen)
+		{
+			return screen.Split("> show").Skip(1).Select(p => p.Substring(p.IndexOf("ListView LstNotes", StringComparison.Ordinal)).Split("\n> ")[0].Trim()).ToArray();
+		}
+
+		[Fact]
+		public void AddNoteStartsFromTheCurrentJobAndTransmitsThePickedValues()
+		{
+			using var s = new ServerRun();
+			CurrentJob(s);
+
+			var screen = s.Run("tap Add Note", "wait", "show", "tap BtnClearProject", "show", "tap btnProject", "pick lstItems Riverside Clinic",
+				"tap btnJob", "pick lstItems Clinic supply ducts", "tap btnEmployee", "pick lstItems Tomas", "tap btnCategoryGroup", "pick lstItems Office",
+				"tap btnCategory", "pick lstItems Billing", "type txtComments Invoice the extra dampers", "tap btnSave", "wait", "show");
+
+			var shows = screen.Split("> show");
+			Assert.Contains("Button btnProject: Riverside Clinic", shows[1]);
+			Assert.Contains("Dropdown btnJob: Clinic supply ducts", shows[1]);
+			Assert.Contains("Dropdown btnCustomer: [1]: Riverside Health", shows[1]);
+			Assert.Contains("Button btnProject: Select...", shows[2]);
+			Assert.Contains("Dropdown btnJob: Select... (disabled)", shows[2]);
+			Assert.Contains("[loading] Transmitting", shows[2]);
+			Assert.Contains("Page: MainMenu", shows[3]);
+			var note = Assert.Single(s.Server.State.Notes.Notes);
+			Assert.Equal((1, "Invoice the extra dampers", 1, 1, 1, 2, 2, 3, "BranoTor/admin"), (note.ID, note.Content, note.ProjectID, note.JobID, note.CustomerID,
+				note.PersonnelID, note.CategoryGroupID, note.CategoryID, note.EnteredBy));
+			Assert.Contains("<Content>Invoice the extra dampers</Content>", File.ReadAllText(Path.Combine(s.Server.State.Folder, "notes.xml")));
+		}
+
+		[Fact]
+		public void NoteBrowserStartsOnTheCurrentJobAndTheFilterPanelChangesTheProject()
+		{
+			using var s = new ServerRun();
+			CurrentJob(s);
+			Seed(s, ("Duct hangers short", 1, 1, 1, 1, 1), ("Gym floor protected", 2, -1, 2, 2, 3));
+
+			var screen = s.Run("tap Note Browser", "wait", "show", "tap BtnFilter", "show", "tap btnProject", "pick lstItems Northside", "show");
+
+			var shows = screen.Split("> show");
+			Assert.DoesNotContain("PnlFilter", shows[1]);
+			Assert.Contains("Dropdown btnProject: [P-100]: Riverside Clinic", shows[2]);
+			Assert.Contains("Dropdown btnJob: Clinic supply ducts", shows[2]);
+			Assert.Equal(new[] { "ListView LstNotes: 1 items\n  1. Duct hangers short | BranoTor/tech | 03/04/2024 09:30:00",
+				"ListView LstNotes: 1 items\n  1. Duct hangers short | BranoTor/tech | 03/04/2024 09:30:00",
+				"ListView LstNotes: 1 items\n  1. Gym floor protected | BranoTor/tech | 03/04/2024 09:30:00" }, Lists(screen));
+		}
+
+		[Fact]
+		public void NoteListFiltersByCustomerCategoryGroupCategoryProjectAndJob()
+		{
+			using var s = new ServerRun();
+			s.SetUp("admin", "admin");
+			Seed(s, ("A", 1, 1, 1, 1, 1), ("B", 2, -1, 2, 2, 3), ("C", 1, -1, 3, 1, 2), ("D", 2, -1, 2, 1, 2));
+
+			var screen = s.Run("tap Note Browser", "wait", "show", "tap BtnFilter", "tap btnCustomer", "pick lstItems City of Brano", "show",
+				"tap btnCustomer", "pick lstItems [-1]", "tap btnCategoryGroup", "pick lstItems Field", "show", "tap btnCategory", "pick lstItems Progress", "show",
+				"tap btnCategory", "pick lstItems [-1]", "tap btnProject", "pick lstItems Riverside Clinic", "show", "tap btnJob", "pick lstItems Clinic supply ducts", "show");
+
+			var items = Lists(screen).Select(l => string.Concat(l.Split('\n').Skip(1).Select(i => i.Trim()[3]))).ToArray();
+			Assert.Equal(new[] { "ABCD", "C", "ACD", "CD", "AC", "A" }, items);
+		}
+
+		[Fact]
+		public void AddNoteWithEmptyCommentsJustCloses()
+		{
+			using var s = new ServerRun();
+			s.SetUp("admin", "admin");
+
+			var screen = s.Run("tap Add Note", "tap btnSave", "wait", "show");
+
+			Assert.Contains("Page: MainMenu", screen.Split("> show")[1]);
+			Assert.DoesNotContain("Transmitting", screen);
+			Assert.Empty(s.Server.State.Notes.Notes);
+		}
+
+		[Fact]
+		public void AnOlderServerBlocksBothNoteButtons()
+		{
+			using var s = new ServerRun();
+			s.SetUp("admin", "admin");
+			s.Server.Handlers["ANDROID BUILD"] = c => { c.SendObject(5056); c.Finish(); };
+
+			var screen = s.Run("tap Add Note", "answer Ok", "tap Note Browser", "show");
+
+			Assert.Equal(2, screen.Split("[alert] Server Update Required | Your server needs updated to enable this feature. [Ok]").Length - 1);
+			Assert.DoesNotContain("[page] AddNote", screen);
+			Assert.DoesNotContain("[page] NoteBrowser", screen);
+		}
+	}
+}

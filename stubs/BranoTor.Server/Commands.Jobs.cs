@@ -16,8 +16,10 @@ namespace BranoTor.ServerStandIn
 			{
 				c.Gate("SEND PROJECT ID");
 				int project = c.ReadObject<int>();
+				List<(int, string)> jobs;
 				lock (c.State)
-					SendPairs(c, c.State.Jobs.jobs.Where(j => j.job.ProjectID == project && project != -1).Select(j => (j.job.dbID, j.job.name)).ToList());
+					jobs = c.State.Jobs.jobs.Where(j => j.job.ProjectID == project && project != -1).Select(j => (j.job.dbID, j.job.name)).ToList();
+				SendPairs(c, jobs);
 			};
 			h["NEW PROJECT"] = NewProject;
 			h["JOB"] = TransmitJob;

@@ -41,21 +41,22 @@ namespace BranoTor.ServerStandIn
 				Job j = saved.job;
 				string project = Projects.projects.FirstOrDefault(p => p.id == j.ProjectID)?.name ?? "";
 				int n = 0;
-				UpdateItem Make(ItemType t, string sd, string d, string bc, double q, string status) => new UpdateItem { type = t, dbID = j.dbID * 1000 + ++n,
-					shortDescription = sd ?? "", description = d ?? "", barcode = bc ?? "INV" + (j.dbID * 1000 + n), quantity = q, status = status,
-					projectID = j.ProjectID, project = project, jobID = j.dbID, job = j.name ?? "" };
+				UpdateItem Make(ItemType t, string sd, string d, double q, string status)
+				{
+					int id = j.dbID * 1000 + ++n;
+					all.Add(new UpdateItem { type = t, dbID = id, shortDescription = sd ?? "", description = d ?? "", barcode = "INV" + id, quantity = q, status = status,
+						projectID = j.ProjectID, project = project, jobID = j.dbID, job = j.name ?? "" });
+					return all[^1];
+				}
 				foreach (var f in j.fittings)
 					for (int k = f.entry.ContainsKey("[Quantity]") && int.TryParse(f.entry["[Quantity]"], out int q) ? q : 1; k > 0; k--)
 					{
-						all.Add(Make(ItemType.Fabricated, f.Code, f.name, (saved.barcode ?? "JOB" + j.dbID) + "/" + (n + 1), 1, "Called-In"));
-						all[^1].fitting = f;
+						var piece = Make(ItemType.Fabricated, f.Code, f.name, 1, "Called-In");
+						(piece.barcode, piece.fitting) = ((saved.barcode ?? "JOB" + j.dbID) + "/" + n, f);
 					}
 				foreach (var a in j.accessories)
-				{
-					all.Add(Make(ItemType.Accessory, a.partID, a.description, null, a.quantity, "Requested"));
-					all[^1].accessory = Accessories.jobAccs.FirstOrDefault(x => x.masterID == a.masterID)
+					Make(ItemType.Accessory, a.partID, a.description, a.quantity, "Requested").accessory = Accessories.jobAccs.FirstOrDefault(x => x.masterID == a.masterID)
 						?? new JobAccessoryEntry(a.masterID, a.partID, a.description, a.group, a.category, a.baseUnit, 0, a.barcode ?? "");
-				}
 				foreach (var r in j.assets.Where(r => r.assetID > 0))
 					reserved[r.assetID] = j;
 			}

@@ -41,10 +41,10 @@ namespace BranoTor.Tests
 
 			var shows = screen.Split("> show");
 			Assert.Contains("ListView lstFittings: 2 items\n  1. 1 | Straight Duct | 2 | Gauge: 24\nEnd1: 20 x 8\nLength: 60\nLiner: None\n  2. 2 | Straight Duct | 2 | Gauge: 24\nEnd1: 20 x 8\n", shows[1]);
-			Assert.Contains("[alert] Delete Fitting | Are you sure? [Yes] [No]", shows[2]);
+			Assert.Contains("[alert] Delete Fitting | Are you sure? [Yes] [No]", shows[1]);
 			Assert.Contains("ListView lstFittings: 1 items", shows[2]);
 			Assert.Contains("Page: LinearFittingEntryWithPicture \"Straight Duct\"", shows[3]);
-			Assert.Contains("[page] JobTabPage: Test run [Fittings]", shows[4]);
+			Assert.Contains("[page] JobTabPage: Test run [Fittings]", shows[3]);
 			Assert.Contains("ListView lstFittings: 1 items\n  1. 1 | Straight Duct | 2 | Gauge: 24\nEnd1: 20 x 8", shows[4]);
 			Assert.Equal(2, screen.Split("[toast] Copied!").Length - 1);
 			Assert.Single(Job77(s).Split("<fitting ").Skip(1));

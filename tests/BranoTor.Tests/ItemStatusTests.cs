@@ -94,23 +94,26 @@ namespace BranoTor.Tests
 		}
 
 		[Fact]
-		public void InputChecksAndOnlyOtherPagesFindItemsBeforeAssembled()
+		public void InputChecksAndOnlyTheManifestLeavesOutPiecesBeforeAssembled()
 		{
 			using var s = new ServerRun();
 			s.SetUp("yard", "yard");
+			lock (s.Server.State)
+				s.Server.State.SetItem(ScanningTests.Item(s, ItemType.Fabricated, 1001), "Staged", 5);
 
-			var screen = s.Run("tap btnCheckStatus", "tap btnFind", "answer Ok", "tap btnType", "pick lstItems Fabricated", "tap btnFind", "wait", "show", "back",
-				"tap btnUpdateStatus", "tap btnUpdate", "answer Ok", "tap btnAddItem", "answer Manual Barcode", "answer STA00AAA", "wait", "tap btnUpdate", "answer Ok",
-				"tap btnAddItem", "answer Find Items", "tap btnType", "pick lstItems Fabricated", "tap btnFind", "wait", "show");
+			var screen = s.Run("tap btnCheckStatus", "tap btnFind", "answer Ok", "tap btnType", "pick lstItems Fabricated", "tap btnFind", "wait", "tap Straight Duct", "show",
+				"back", "tap btnUpdateStatus", "tap btnUpdate", "answer Ok", "tap btnAddItem", "answer Manual Barcode", "answer STA00AAA", "wait", "tap btnUpdate", "answer Ok",
+				"back", "tap btnCreateManifest", "tap btnAdd", "answer Find Items", "tap btnType", "pick lstItems Fabricated", "tap btnFind", "wait", "show");
 
 			Assert.Contains("[alert] Insufficient Criteria | You must fill in at least one field. [Ok]", screen);
 			Assert.Contains("[alert] Missing Entry | Status must be set [Ok]", screen);
 			Assert.Contains("[alert] Missing Entry | Location must be set [Ok]", screen);
-			var menuResults = After(screen.Substring(0, screen.IndexOf("> back", StringComparison.Ordinal)), "Page: CheckStatusList");
-			Assert.DoesNotContain("Button:", menuResults);
-			var page = After(screen, "Page: UpdateStatus");
-			Assert.Contains("ListView lstItems: 4 items", page);
-			Assert.Contains("JOB1/1 | 1 | Straight Duct \nStatus: Called-In", page);
+			var found = After(screen, "Page: CheckStatusList");
+			Assert.Contains("ListView: 4 items", found);
+			Assert.Contains("Straight Duct (JOB1/2) | Status: Called-In", found);
+			var manifest = After(screen, "Page: CreateManifest");
+			Assert.Contains("ListView lstItems: 1 items", manifest);
+			Assert.Contains("SD | 1 | Straight Duct", manifest);
 		}
 	}
 }

@@ -1998,6 +1998,7 @@ namespace BranoTor
                             message = await session.ReceiveMessage();
                             if (!"SEND JOB".Equals(message))
                                 throw new Exception(message);
+                            await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(job));
                         }
                         var followingMessage = await session.ReceiveMessage();
                         if (!"SEND DONE".Equals(followingMessage))
@@ -2121,7 +2122,7 @@ namespace BranoTor
 
                         foreach (var job in files)
                         {
-                            if (toSend.Contains(ulong.Parse(job)))
+                            if (toSend.Contains(ulong.Parse(Path.GetFileName(job))))
                             {
                                 currentServerInteractionMessage = string.Format("Sending job {0} of {1}", c++, toSend.Count);
 
@@ -2134,6 +2135,7 @@ namespace BranoTor
                                 message = await session.ReceiveMessage();
                                 if (!"SEND JOB".Equals(message))
                                     throw new Exception(message);
+                                await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(job));
                             }
                         }
 
@@ -2145,7 +2147,7 @@ namespace BranoTor
                         var receiveCount = await session.ReceiveObjectAsXML<int>();
                         await session.SendObjectAsXML("OK");
 
-                        string dir = Storage.GetDirPath(Globals.kJobsDir);
+                        string dir = Globals.kJobsDir;
 
                         for (var i = 1;; ++i)
                         {

@@ -143,8 +143,8 @@ namespace BranoTor.ServerStandIn
 			return hit.Count;
 		}
 
-		/// <summary>CREATE MANIFEST / MATERIAL RECEIPT: every line to the project and bin with the manifest's status; unallocated accessories become
-		/// allocated accessory items; a fabricated line counts q pieces of its job file. Refuses (nothing changed) on a line it can't take.</summary>
+		/// <summary>CREATE MANIFEST / MATERIAL RECEIPT: every line to the project and bin with the manifest's status; unallocated accessories are taken
+		/// from stock at their pick bin and become allocated accessory items; a fabricated line counts q pieces of its job file. Refuses (nothing changed) on a line it can't take.</summary>
 		public Manifest MakeManifest(string user, bool field, List<CreateManifestItem> lines, int projectID, int binID)
 		{
 			var p = Projects.projects.FirstOrDefault(x => x.id == projectID) ?? throw new Refusal("Unknown project " + projectID);
@@ -160,6 +160,7 @@ namespace BranoTor.ServerStandIn
 				{
 					if (l.pickBinID == 0)
 						throw new Refusal("No pick location for " + l.shortDesc);
+					Bin(l.pickBinID);
 					var acc = Accessories.jobAccs.FirstOrDefault(a => a.masterID == l.dbID) ?? throw new Refusal("Unknown accessory " + l.shortDesc);
 					int id = AllocatedBase + Items.nextID + made.Count;
 					made.Add(new UpdateItem { type = ItemType.Accessory, dbID = id, shortDescription = acc.partID, description = acc.description, barcode = "INV" + id,
@@ -178,6 +179,8 @@ namespace BranoTor.ServerStandIn
 			}
 			foreach (var i in hit)
 				SetItem(i, status, binID, p);
+			foreach (var l in lines.Where(l => l.type == ItemType.AccessoryUnallocated))
+				SetStock(l.dbID, l.pickBinID, Math.Max(0, OnHand(l.dbID, l.pickBinID) - l.quantity));
 			Items.allocated.AddRange(made);
 			Items.nextID += made.Count;
 			// The manifest keeps which items it took; BARCODE answers them as they stand.

@@ -36,7 +36,7 @@ namespace BranoTor.ServerStandIn
 		{
 			var all = new List<UpdateItem>();
 			var reserved = new Dictionary<int, Job>();
-			foreach (var saved in Jobs.jobs.Where(s => s.job != null))
+			foreach (var saved in Jobs.jobs.Where(s => s.job != null && s.job.transmitted))
 			{
 				Job j = saved.job;
 				string project = Projects.projects.FirstOrDefault(p => p.id == j.ProjectID)?.name ?? "";

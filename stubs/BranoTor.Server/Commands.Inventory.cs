@@ -133,20 +133,8 @@ namespace BranoTor.ServerStandIn
 			List<Job> jobs;
 			lock (c.State)
 				jobs = c.State.Jobs.jobs.Where(s => s.owner == c.UserName && s.job != null && !local.Contains(s.job.uid)).Select(s => s.job).ToList();
-			c.SendObject(jobs.Count);
-			if (c.ReadFrame() == null)
-				return;
-			foreach (Job job in jobs)
-			{
-				c.SendMessage("JOB");
-				if (c.ReadFrame() == null)
-					return;
-				c.SendObject(job);
-				if (c.ReadFrame() == null)
-					return;
-			}
-			c.SendMessage("DONE");
-			c.Finish(jobs.Count + " jobs sent.");
+			if (SendJobs(c, jobs))
+				c.Finish(jobs.Count + " jobs sent.");
 		}
 	}
 }

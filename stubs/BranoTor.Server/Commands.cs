@@ -137,26 +137,33 @@ namespace BranoTor.ServerStandIn
 			c.Finish();
 		}
 
-		/// <summary>The jobs this login transmitted: a count, then per job "JOB" / "SEND JOB" / the job / "OK", then "DONE".</summary>
+		/// <summary>The jobs this login transmitted.</summary>
 		static void SavedJobs(Connection c)
 		{
 			List<Job> jobs;
 			lock (c.State)
 				jobs = c.State.Jobs.jobs.Where(j => j.owner == c.UserName).Select(j => j.job).ToList();
+			if (SendJobs(c, jobs))
+				c.ReadFrame();
+		}
+
+		/// <summary>A count, then per job "JOB" / "SEND JOB" / the job / "OK", then "DONE"; false when the client left.</summary>
+		static bool SendJobs(Connection c, List<Job> jobs)
+		{
 			c.SendObject(jobs.Count);
 			if (c.ReadFrame() == null)
-				return;
+				return false;
 			foreach (Job job in jobs)
 			{
 				c.SendMessage("JOB");
 				if (c.ReadFrame() == null)
-					return;
+					return false;
 				c.SendObject(job);
 				if (c.ReadFrame() == null)
-					return;
+					return false;
 			}
 			c.SendMessage("DONE");
-			c.ReadFrame();
+			return true;
 		}
 	}
 }

@@ -1,6 +1,8 @@
 // The example device: starts BranoTor.Droid.MainActivity on the Android stand-in, then reads one user action a line
 // from standard input and prints what the screen shows. Type "help" for the actions.
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
 using Android.App;
 using Android.Views;
 using Xamarin.Forms.Headless;
@@ -18,8 +20,10 @@ answer TEXT | scan CODE | key KEYCODE (e.g. Enter) | back | wait | quit";
 			Activity activity = null;
 			Driver.Run(() => activity = Activity.Launch(typeof(BranoTor.Droid.MainActivity).Assembly));
 			Show();
+			var lines = new BlockingCollection<string>();
+			new Thread(() => { string read; while ((read = Console.ReadLine()) != null) lines.Add(read); lines.CompleteAdding(); }) { IsBackground = true }.Start();
 			string line;
-			while ((line = Console.ReadLine()) != null)
+			while ((line = NextLine(lines)) != null)
 			{
 				line = line.Trim();
 				if (line.Length == 0 || line.StartsWith("#"))
@@ -47,10 +51,36 @@ answer TEXT | scan CODE | key KEYCODE (e.g. Enter) | back | wait | quit";
 				}
 				catch (Exception e)
 				{
-					Console.WriteLine("! " + (Environment.GetEnvironmentVariable("BRANOTOR_TRACE") != null ? e.ToString() : e.Message));
+					Report(e);
 				}
 			}
 			return 0;
+		}
+
+		// The next action; until it comes, the app's main thread goes on as a phone's does. Null at the end of the input.
+		static string NextLine(BlockingCollection<string> lines)
+		{
+			while (true)
+			{
+				try
+				{
+					Driver.RunUntil(() => lines.Count > 0 || lines.IsAddingCompleted);
+				}
+				catch (Exception e)
+				{
+					Report(e);
+					continue;
+				}
+				if (lines.TryTake(out var line))
+					return line;
+				if (lines.IsCompleted)
+					return null;
+			}
+		}
+
+		static void Report(Exception e)
+		{
+			Console.WriteLine("! " + (Environment.GetEnvironmentVariable("BRANOTOR_TRACE") != null ? e.ToString() : e.Message));
 		}
 
 		static void Show()

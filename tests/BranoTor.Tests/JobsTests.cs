@@ -174,7 +174,7 @@ namespace BranoTor.Tests
 			using var s = WithJob();
 			s.Server.Stop();
 
-			var screen = s.Run("wait", "answer Continue", "tap btnJobInProcess", "tap btnTransmit1", "answer Ok", "back", "wait", "answer Continue",
+			var screen = s.Run("wait", "answer Continue", "tap btnJobInProcess", "tap btnTransmit1", "answer Ok", "back", "wait",
 				"tap btnNewJob", "tap btnProject", "type txtInput Nowhere", "tap btnSet", "answer Yes");
 
 			Assert.Contains("[alert] No Connection | Can't transmit a job without a connection. [Ok]", screen);

@@ -85,16 +85,31 @@ namespace Xamarin.Forms.Headless
 		}
 
 		// Pumps the main thread here until the queue is empty and nothing is left to wait for (see the brief in the class header).
-		// The user waits a moment: as RunUntilIdle, but also for work that no handler awaits (until nothing is posted for 1.5 s).
+		// The user waits a moment: as RunUntilIdle, but also for work that no handler awaits (until nothing is posted for 1.5 s,
+		// or, on a page whose clock keeps posting, until no handler has run for 5 s).
 		public static void Wait() => RunUntilIdle(settle: true);
 
 		public static void RunUntilIdle(int maxMilliseconds = 30000, bool settle = false)
+		{
+			var handlersDone = DateTime.UtcNow;
+			lock (gate) lastPost = handlersDone;
+			Pump((ctx, now) =>
+			{
+				if (ctx.Pending > 0) handlersDone = now;
+				return !settle && ctx.Pending <= 0 || dialogs.Any(d => d.Kind != "progress") || (now - lastPost).TotalMilliseconds > 1500
+					|| settle && (now - handlersDone).TotalMilliseconds > 5000;
+			}, maxMilliseconds);
+		}
+
+		// The main thread while the user looks at the screen, as a phone's: posted work, due timers, replies and delays run until done() is true.
+		public static void RunUntil(Func<bool> done) => Pump((ctx, now) => done(), int.MaxValue);
+
+		static void Pump(Func<MainContext, DateTime, bool> done, int maxMilliseconds)
 		{
 			var previous = SynchronizationContext.Current;
 			var ctx = context;
 			SynchronizationContext.SetSynchronizationContext(ctx);
 			var clock = Stopwatch.StartNew();
-			lock (gate) lastPost = DateTime.UtcNow;
 			try
 			{
 				while (true)
@@ -114,7 +129,7 @@ namespace Xamarin.Forms.Headless
 								timers.Remove(due);
 								next = () => { if (due.Callback()) lock (gate) { due.Due = DateTime.UtcNow + due.Every; timers.Add(due); } };
 							}
-							else if (!settle && ctx.Pending <= 0 || dialogs.Any(d => d.Kind != "progress") || (now - lastPost).TotalMilliseconds > 1500) return;
+							else if (done(ctx, now)) return;
 							else
 							{
 								var wait = timers.Count == 0 ? 50 : Math.Clamp((int)(timers.Min(t => t.Due) - now).TotalMilliseconds, 1, 50);
@@ -260,6 +275,13 @@ namespace Xamarin.Forms.Headless
 
 		static Exception Missing(string what) => new InvalidOperationException($"{what} on {CurrentPage?.Headline ?? "(no page)"}.\n{Describe()}");
 
+		// As on the phone, nothing behind an open alert, action sheet or prompt takes an action: the dialog is answered first.
+		static void NoDialogOpen()
+		{
+			var open = Dialogs.LastOrDefault(d => d.Kind != "progress");
+			if (open != null) throw new InvalidOperationException($"The {open.Kind} \"{open}\" is open: answer it first.");
+		}
+
 		static void Usable(Element e, string key)
 		{
 			if (!Tree(CurrentPage, true).Contains(e)) throw Missing($"\"{key}\" is not visible");
@@ -281,6 +303,7 @@ namespace Xamarin.Forms.Headless
 
 		public static void Tap(string nameOrText)
 		{
+			NoDialogOpen();
 			var page = CurrentPage ?? throw Missing("No page is shown");
 			var named = Find<Element>(nameOrText);
 			Action action;
@@ -305,6 +328,7 @@ namespace Xamarin.Forms.Headless
 
 		public static void Type(string name, string text)
 		{
+			NoDialogOpen();
 			// Cells built in code have no x:Name: then the first Entry or Editor after a shown Label whose text starts with name.
 			var input = Find<InputView>(name) ?? Tree(CurrentPage, true).SkipWhile(e => !(e is Label l && (l.Text ?? "").StartsWith(name))).OfType<InputView>().FirstOrDefault()
 				?? throw Missing($"No Entry or Editor named \"{name}\"");
@@ -315,6 +339,7 @@ namespace Xamarin.Forms.Headless
 
 		public static void Toggle(string nameOrText, bool on)
 		{
+			NoDialogOpen();
 			var page = CurrentPage ?? throw Missing("No page is shown");
 			if (Find<Switch>(nameOrText) is Switch sw) { Usable(sw, nameOrText); Run(() => sw.IsToggled = on); return; }
 			var cell = Tree(page, true).OfType<SwitchCell>().FirstOrDefault(c => c.Text == nameOrText) ?? throw Missing($"No Switch or SwitchCell \"{nameOrText}\"");
@@ -324,6 +349,7 @@ namespace Xamarin.Forms.Headless
 
 		public static void Pick(string listName, string itemText)
 		{
+			NoDialogOpen();
 			var list = Find<ListView>(listName) ?? throw Missing($"No ListView named \"{listName}\"");
 			Usable(list, listName);
 			int index = list.Cells.ToList().FindIndex(c => CellText(c).Contains(itemText) || (c.BindingContext?.ToString() ?? "").Contains(itemText));
@@ -334,6 +360,7 @@ namespace Xamarin.Forms.Headless
 
 		public static void Back()
 		{
+			NoDialogOpen();
 			Run(() =>
 			{
 				if (global::Android.App.Activity.Current is Platform.Android.FormsAppCompatActivity activity)

@@ -61,19 +61,6 @@ namespace BranoTor.Tests
 		}
 
 		[Fact]
-		public void TransmitSendsTheFittingsWithTheirEntries()
-		{
-			using var s = WithJob(fittings: Duct("12") + Duct("16"));
-
-			var screen = s.Run("wait", "tap btnJobInProcess", "tap btnTransmit1", "wait");
-
-			Assert.Contains("[notification] Transmission Succeeded", screen);
-			var job = s.Server.State.Jobs.jobs.Single(j => j.job.uid == 77).job;
-			Assert.Equal(new[] { "12", "16" }, job.fittings.Select(f => f.entry["E1D1"]));
-			Assert.All(job.fittings, f => Assert.Equal(("STRAIGHT", "2", "24"), (f.program, f.entry["[Quantity]"], f.entry["[Metal]"])));
-		}
-
-		[Fact]
 		public void AFittingWithAMandatoryEntryStillUnsetIsNotSent()
 		{
 			using var s = WithJob(fittings: Duct("?"));
@@ -94,7 +81,9 @@ namespace BranoTor.Tests
 			Assert.Equal(2, screen.Split("[alert] Fitting Error | Fittings won't calculate. Fitting #2 (Straight Duct): Width must be a number above 0, not \"0\".\nContinue? [Yes] [No]").Length - 1);
 			Assert.Contains("[notification] Transmission Failed", screen);
 			Assert.Contains("[notification] Transmission Succeeded", screen);
-			Assert.Equal("0", s.Server.State.Jobs.jobs.Single(j => j.job.uid == 77).job.fittings[1].entry["E1D1"]);
+			var job = s.Server.State.Jobs.jobs.Single(j => j.job.uid == 77).job;
+			Assert.Equal(new[] { "12", "0" }, job.fittings.Select(f => f.entry["E1D1"]));
+			Assert.All(job.fittings, f => Assert.Equal(("STRAIGHT", "2", "24"), (f.program, f.entry["[Quantity]"], f.entry["[Metal]"])));
 		}
 	}
 }

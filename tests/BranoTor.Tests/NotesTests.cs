@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BranoTor.Objects;
@@ -72,18 +73,23 @@ namespace BranoTor.Tests
 		}
 
 		[Fact]
-		public void NoteListFiltersByCustomerCategoryGroupCategoryProjectAndJob()
+		public void NoteBrowserSendsTheChosenCustomerCategoryGroupCategoryProjectAndJob()
 		{
 			using var s = new ServerRun();
 			s.SetUp("admin", "admin");
-			Seed(s, ("A", 1, 1, 1, 1, 1), ("B", 2, -1, 2, 2, 3), ("C", 1, -1, 3, 1, 2), ("D", 2, -1, 2, 1, 2));
+			var sent = new List<string>();
+			s.Server.Handlers["NOTE LIST"] = c =>
+			{
+				c.Gate("SEND NOTE REQUEST");
+				var r = c.ReadObject<NoteListRequest>();
+				lock (sent) sent.Add($"{r.ProjectID} {r.JobID} {r.PersonnelID} {r.CustomerID} {r.CategoryGroupID} {r.CategoryID}");
+				c.SendObject(new NoteListResult { Notes = new List<Note>() });
+			};
 
-			var screen = s.Run("tap Note Browser", "wait", "show", "tap BtnFilter", "tap btnCustomer", "pick lstItems City of Brano", "show",
-				"tap btnCustomer", "pick lstItems [-1]", "tap btnCategoryGroup", "pick lstItems Field", "show", "tap btnCategory", "pick lstItems Progress", "show",
-				"tap btnCategory", "pick lstItems [-1]", "tap btnProject", "pick lstItems Riverside Clinic", "show", "tap btnJob", "pick lstItems Clinic supply ducts", "show");
+			s.Run("tap Note Browser", "wait", "tap btnCustomer", "pick lstItems City of Brano", "tap btnCategoryGroup", "pick lstItems Field", "tap btnCategory",
+				"pick lstItems Progress", "tap btnCategoryGroup", "pick lstItems Office", "tap btnProject", "pick lstItems Riverside Clinic", "tap btnJob", "pick lstItems Clinic supply ducts");
 
-			var items = Lists(screen).Select(l => string.Concat(l.Split('\n').Skip(1).Select(i => i.Trim()[3]))).ToArray();
-			Assert.Equal(new[] { "ABCD", "C", "ACD", "CD", "AC", "A" }, items);
+			Assert.Equal(new[] { "-1 -1 -1 -1 -1 -1", "-1 -1 -1 3 -1 -1", "-1 -1 -1 3 1 -1", "-1 -1 -1 3 1 2", "-1 -1 -1 3 2 -1", "1 -1 -1 3 2 -1", "1 1 -1 3 2 -1" }, sent);
 		}
 
 		[Fact]

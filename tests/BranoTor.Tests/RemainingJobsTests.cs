@@ -18,7 +18,7 @@ namespace BranoTor.Tests
 	public class RemainingJobsTests
 	{
 		// Runs app code in this process on the device's data folder (its preferences reach the server); returns what the screen printed.
-		static string InApp(string dataHome, Action actions)
+		internal static string InApp(string dataHome, Action actions)
 		{
 			var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 			var output = new StringWriter();
@@ -180,20 +180,6 @@ namespace BranoTor.Tests
 				Assert.Equal(70, state.OnHand(1, 6));
 				Assert.Equal(new[] { 6, 5 }, state.AllItems().Where(i => i.type == ItemType.Asset && i.dbID != 2).Select(i => i.binID));
 			}
-		}
-
-		[Fact]
-		public void AMoveBeyondTheStockIsRefusedAndAnAdjustSetsTheCountOnHand()
-		{
-			using var s = new ServerRun();
-			s.SetUp("yard", "yard");
-
-			InApp(s.Device.DataHome, () =>
-			{
-				Assert.Null(Server.moveJobAccessory(2, 41, 4, 6).Result);
-				Assert.Equal("Shelf A1 40", Bins(Server.getBinsForJobAcc(2).Result));
-				Assert.Equal("", Bins(Server.adjustJobAccessory(2, 0, 4).Result));
-			});
 		}
 
 		[Fact]

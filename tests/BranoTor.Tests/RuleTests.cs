@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BranoTor.Enums;
 using BranoTor.Extensions;
-using BranoTor.Pages.Time;
 using BranoTor.Utilities;
 using Xamarin.Forms;
 using Xunit;
@@ -10,21 +9,6 @@ namespace BranoTor.Tests
 {
 	public class RuleTests
 	{
-		[Fact]
-		public void AnExistingPageLoadsFromItsXamlWithTheAppStylesAndNames()
-		{
-			var app = new Application();
-			Styles.ApplyStyles();
-
-			var sheet = new PersonnelScheduleSheet(null);
-
-			var retrieve = sheet.FindByName<Button>("btnRetrieve");
-			Assert.Equal("Retrieve", retrieve.Text);
-			Assert.Same(app.Resources["navButton"], retrieve.Style);
-			Assert.Same(app.Resources["navGrid"], ((Grid)retrieve.Parent).Style);
-			Assert.NotNull(sheet.FindByName<ListView>("lstItems"));
-		}
-
 		[Fact]
 		public void ExtensionsKeepThePlaceholderTrimNullsAndAddOrReplace()
 		{

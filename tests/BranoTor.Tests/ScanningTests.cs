@@ -116,7 +116,7 @@ namespace BranoTor.Tests
 		}
 
 		[Fact]
-		public void ACodeTheServerCannotAnswerIsReportedUnknown()
+		public void ABarcodeLookupWithARefusedLoginIsReportedUnknown()
 		{
 			using var s = new ServerRun();
 			s.SetUp("yard", "wrong");

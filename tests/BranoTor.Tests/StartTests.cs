@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Android.App;
 using Android.Views;
 using BranoTor.Droid;
 using BranoTor.Utilities.EventParameters;
+using Xamarin.Forms.Headless;
 using Xunit;
 
 namespace BranoTor.Tests
@@ -29,16 +31,21 @@ namespace BranoTor.Tests
 		[Fact]
 		public void EnterKeyRaisesTheScanEventUnlessTheReaderIsIgnored()
 		{
-			var activity = new MainActivity();
+			using var device = new DeviceRun();
 			var raised = new List<ScannedItemEventParameters>();
 			EventHandler<ScannedItemEventParameters> record = (sender, e) => raised.Add(e);
 			Globals.BarcodeScanEvent += record;
 			try
 			{
-				Assert.True(activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.Enter)));
-				Assert.False(activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.A)));
-				Globals.ignoringReaderEvents = true;
-				Assert.False(activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.Enter)));
+				RemainingJobsTests.InApp(device.DataHome, () =>
+				{
+					Activity activity = null;
+					Driver.Run(() => activity = Activity.Launch(typeof(MainActivity).Assembly));
+					Assert.True(activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.Enter)));
+					Assert.False(activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.A)));
+					Globals.ignoringReaderEvents = true;
+					Assert.False(activity.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.Enter)));
+				});
 			}
 			finally
 			{

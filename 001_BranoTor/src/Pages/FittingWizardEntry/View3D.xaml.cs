@@ -5,20 +5,20 @@ using BranoTor.Utilities;
 
 namespace BranoTor
 {
-	// The server's four drawings of a fitting: top, side, end and isometric.
-	public partial class View3D : ContentPage
-	{
-		public View3D()
-		{
-			InitializeComponent();
-		}
+    // The server's four drawings of a fitting: top, side, end and isometric.
+    public partial class View3D : ContentPage
+    {
+        public View3D()
+        {
+            InitializeComponent();
+        }
 
-		public async Task Init(Fitting f, string title, string x = "")
-		{
-			Title = title + x;
-			Popup.ShowLoading("Generating View");
-			await Server.Get3DView(f, imgTop, imgSide, imgEnd, imgIso);
-			Popup.HideLoading();
-		}
-	}
+        public async Task Init(Fitting f, string title, string x = "")
+        {
+            Title = title + x;
+            Popup.ShowLoading("Generating View");
+            await Server.Get3DView(f, imgTop, imgSide, imgEnd, imgIso);
+            Popup.HideLoading();
+        }
+    }
 }

@@ -1,26 +1,26 @@
-// The Android head's app information (IApp): the installed version from the package, the latest from the store.
 using System;
 using Android.App;
 
 [assembly: Xamarin.Forms.Dependency(typeof(BranoTor.Droid.AndroidApp))]
 namespace BranoTor.Droid
 {
-	public class AndroidApp : IApp
-	{
-		public string GetVersionNumber()
-		{
-			return Application.Context.PackageManager.GetPackageInfo(Application.Context.PackageName, 0).VersionName;
-		}
+    // The Android head's app information (IApp): the installed version from the package, the latest from the store.
+    public class AndroidApp : IApp
+    {
+        public string GetVersionNumber()
+        {
+            return Application.Context.PackageManager.GetPackageInfo(Application.Context.PackageName, 0).VersionName;
+        }
 
-		public string GetBuildNumber()
-		{
-			return Application.Context.PackageManager.GetPackageInfo(Application.Context.PackageName, 0).LongVersionCode.ToString();
-		}
+        public string GetBuildNumber()
+        {
+            return Application.Context.PackageManager.GetPackageInfo(Application.Context.PackageName, 0).LongVersionCode.ToString();
+        }
 
-		public bool CompareVersions()
-		{
-			var latest = PlayStore.LatestVersion(Application.Context.PackageName);
-			return Version.TryParse(latest, out var published) && published > Version.Parse(GetVersionNumber());
-		}
-	}
+        public bool CompareVersions()
+        {
+            var latest = PlayStore.LatestVersion(Application.Context.PackageName);
+            return Version.TryParse(latest, out var published) && published > Version.Parse(GetVersionNumber());
+        }
+    }
 }

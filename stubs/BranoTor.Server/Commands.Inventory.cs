@@ -1,4 +1,4 @@
-// Stand-in for the BranoTor back-end server: inventory (locate, move, adjust accessories and assets, move and look up items) and saved-job upload and sync (server-protocol §3.24, 3.25, 3.31-3.33, 3.36-3.40).
+// Stand-in for the BranoTor back-end server: inventory (locate, move, adjust accessories and assets, move and look up items) and saved-job upload and sync (SENDING SAVED JOBS, SYNC SAVED JOBS).
 using System;
 using System.Collections.Generic;
 using System.Linq;

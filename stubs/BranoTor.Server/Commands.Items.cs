@@ -1,4 +1,4 @@
-// Stand-in for the BranoTor back-end server: barcodes, manifests, finding items and item status (server-protocol §3.27-3.30, 3.34, 3.35).
+// Stand-in for the BranoTor back-end server: barcodes, manifests and material receipts, finding items and item status.
 using System;
 using System.Collections.Generic;
 using BranoTor.Enums;

@@ -74,7 +74,7 @@ namespace BranoTor.ServerStandIn
 			return null;
 		}
 
-		/// <summary>§3.22: the job, the fitting check, the overwrite notice, the dbID, "Job processed."; stored in State.Jobs by uid.</summary>
+		/// <summary>JOB: reads the job, reports each bad fitting (going on at CONTINUE), asks before overwriting a stored job, answers the dbID and "Job processed."; stored in State.Jobs by uid.</summary>
 		static void TransmitJob(Connection c)
 		{
 			c.Identify(true);
@@ -130,7 +130,7 @@ namespace BranoTor.ServerStandIn
 		/// <summary>Plain stand-in for the server's fitting renderer: the same blank 1×1 PNG for each view.</summary>
 		static readonly byte[] BlankPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8/5+hHgAHggJ/PchI7wAAAABJRU5ErkJggg==");
 
-		/// <summary>§3.26: "ALL3D", the fitting, then the top, side, end and iso pictures, each after the client's next frame.</summary>
+		/// <summary>FITTING PICTURE: reads "ALL3D" and the fitting, then sends the top, side, end and iso pictures, each after the client's next frame.</summary>
 		static void FittingPicture(Connection c)
 		{
 			c.Gate("SEND TYPE");

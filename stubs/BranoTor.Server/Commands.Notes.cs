@@ -1,4 +1,4 @@
-// Stand-in for the BranoTor back-end server: notes and their category pick lists (server-protocol §3.17-3.20; SendPairs is in Commands.Jobs.cs). The seed categories never change.
+// Stand-in for the BranoTor back-end server: notes and their category pick lists (SendPairs is in Commands.Jobs.cs). The seed categories never change.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -56,7 +56,7 @@ namespace BranoTor.ServerStandIn
 				t.end = DateTime.Now;
 		}
 
-		/// <summary>§3.42: the previous package is stored and its shift start answered (a new shift after the last of one); the current one becomes the login's open clock-in.</summary>
+		/// <summary>START TIME MATERIAL: stores the previous package and answers its shift start (a new shift after the last of one); the current one becomes the login's open clock-in.</summary>
 		static void StartTime(Connection c)
 		{
 			c.Gate("SEND HAVE PREVIOUS");

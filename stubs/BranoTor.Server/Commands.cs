@@ -7,7 +7,7 @@ using BranoTor.Objects;
 
 namespace BranoTor.ServerStandIn
 {
-	/// <summary>One handler per command string; each runs the whole exchange after the command frame (see notes/server-protocol.md §3).</summary>
+	/// <summary>One handler per command string; each runs the whole exchange after the command frame.</summary>
 	public static partial class Commands
 	{
 		public static void Register(BackEnd backEnd)

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace Xamarin.Forms
 {
-	public enum BindingMode { Default, TwoWay, OneWay, OneWayToSource, OneTime }
+	public enum BindingMode { TwoWay, OneWay }
 
 	public delegate void BindingPropertyChangedDelegate(BindableObject bindable, object oldValue, object newValue);
 
@@ -21,7 +21,7 @@ namespace Xamarin.Forms
 			ReturnType = returnType;
 			DeclaringType = declaringType;
 			DefaultValue = defaultValue ?? (returnType.IsValueType ? Activator.CreateInstance(returnType) : null);
-			DefaultBindingMode = mode == BindingMode.Default ? BindingMode.OneWay : mode;
+			DefaultBindingMode = mode;
 			Changed = changed;
 		}
 
@@ -57,7 +57,6 @@ namespace Xamarin.Forms
 		bool contextSet;
 
 		public event PropertyChangedEventHandler PropertyChanged;
-		public event EventHandler BindingContextChanged;
 
 		public object BindingContext
 		{
@@ -76,7 +75,6 @@ namespace Xamarin.Forms
 			context = value;
 			foreach (var b in bindings.Values.ToList()) b.Apply();
 			OnBindingContextChanged();
-			BindingContextChanged?.Invoke(this, EventArgs.Empty);
 			OnPropertyChanged(nameof(BindingContext));
 		}
 
@@ -122,15 +120,6 @@ namespace Xamarin.Forms
 			if (bindings.TryGetValue(property, out var b)) b.WriteBack(v);
 		}
 
-		public void ClearValue(BindableProperty property)
-		{
-			var old = GetValue(property);
-			values.Remove(property);
-			if (!Equals(old, property.DefaultValue)) OnPropertyChanged(property.PropertyName);
-		}
-
-		public bool IsSet(BindableProperty property) => values.ContainsKey(property);
-
 		public void SetBinding(BindableProperty targetProperty, Binding binding)
 		{
 			RemoveBinding(targetProperty);
@@ -146,24 +135,16 @@ namespace Xamarin.Forms
 
 	public static class BindableObjectExtensions
 	{
-		public static void SetBinding(this BindableObject self, BindableProperty targetProperty, string path, BindingMode mode = BindingMode.Default, string stringFormat = null)
-			=> self.SetBinding(targetProperty, new Binding(path, mode) { StringFormat = stringFormat });
+		public static void SetBinding(this BindableObject self, BindableProperty targetProperty, string path)
+			=> self.SetBinding(targetProperty, new Binding(path));
 	}
 
 	public sealed class Binding
 	{
-		public Binding() { }
-		public Binding(string path, BindingMode mode = BindingMode.Default, object source = null)
-		{
-			Path = path;
-			Mode = mode;
-			Source = source;
-		}
+		public Binding(string path) { Path = path; }
 
 		public string Path { get; set; }
-		public BindingMode Mode { get; set; }
 		public object Source { get; set; }
-		public string StringFormat { get; set; }
 	}
 
 	// One binding applied to one target property: reads the source path, converts, writes back for TwoWay; failures are skipped.
@@ -182,24 +163,22 @@ namespace Xamarin.Forms
 			this.binding = binding;
 		}
 
-		BindingMode Mode => binding.Mode == BindingMode.Default ? property.DefaultBindingMode : binding.Mode;
+		BindingMode Mode => property.DefaultBindingMode;
 		object Source => binding.Source ?? target.BindingContext;
 		string[] Parts => string.IsNullOrWhiteSpace(binding.Path) || binding.Path.Trim() == "." ? new string[0] : binding.Path.Trim().Split('.');
-		public bool KeepsOnLocalSet => Mode == BindingMode.TwoWay || Mode == BindingMode.OneWayToSource;
+		public bool KeepsOnLocalSet => Mode == BindingMode.TwoWay;
 
 		public void Apply()
 		{
 			Detach();
 			var source = Source;
 			if (source == null) return;
-			if (Mode == BindingMode.OneWayToSource) { WriteBack(target.GetValue(property)); return; }
-			if (Mode != BindingMode.OneTime && source is INotifyPropertyChanged npc)
+			if (source is INotifyPropertyChanged npc)
 			{
 				watched = npc;
 				npc.PropertyChanged += SourceChanged;
 			}
 			if (!TryRead(source, out var value)) return;
-			if (binding.StringFormat != null) value = string.Format(CultureInfo.CurrentCulture, binding.StringFormat, value);
 			if (!Conv.TryConvert(value, property.ReturnType, out value)) return;
 			applying = true;
 			try { target.SetFromBinding(property, value); }
@@ -269,42 +248,35 @@ namespace Xamarin.Forms
 			return false;
 		}
 
-		static readonly Dictionary<string, double> NamedSizes = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
-			{ ["Default"] = 14, ["Micro"] = 10, ["Small"] = 12, ["Medium"] = 16, ["Large"] = 22, ["Body"] = 14, ["Caption"] = 12, ["Title"] = 24, ["Subtitle"] = 16, ["Header"] = 14 };
-
-		// String forms as XAML writes them: enums, numbers, Color, Thickness, GridLength, Grid definitions, named statics, implicit operators.
+		// String forms as XAML writes them: enums, numbers, Thickness, Grid definitions, named statics.
 		public static bool TryParse(string s, Type t, out object result)
 		{
 			result = null;
 			s = s.Trim();
 			var inv = CultureInfo.InvariantCulture;
-			if (t == typeof(string) || t == typeof(object)) { result = s; return true; }
 			if (t.IsEnum) return Enum.TryParse(t, s, true, out result);
 			if (t == typeof(bool)) { if (!bool.TryParse(s, out var b)) return false; result = b; return true; }
-			if (t == typeof(double) && NamedSizes.TryGetValue(s, out var size)) { result = size; return true; }
-			if (t.IsPrimitive || t == typeof(decimal))
+			if (t.IsPrimitive)
 			{
 				try { result = System.Convert.ChangeType(s, t, inv); return true; } catch (Exception) { return false; }
 			}
-			if (t == typeof(Color) && s.StartsWith("#")) { result = Color.FromHex(s); return true; }
 			if (t == typeof(Thickness))
 			{
 				var n = s.Split(',').Select(x => double.Parse(x, inv)).ToArray();
-				result = n.Length == 1 ? new Thickness(n[0]) : n.Length == 2 ? new Thickness(n[0], n[1]) : new Thickness(n[0], n[1], n[2], n[3]);
+				result = n.Length == 1 ? new Thickness(n[0]) : new Thickness(n[0], n[1], n[2], n[3]);
 				return true;
 			}
-			if (t == typeof(GridLength)) { result = GridLength.Parse(s); return true; }
 			if (t == typeof(RowDefinitionCollection))
 			{
 				var rows = new RowDefinitionCollection();
-				foreach (var part in s.Split(',')) rows.Add(new RowDefinition { Height = GridLength.Parse(part) });
+				foreach (var part in s.Split(',')) rows.Add(new RowDefinition());
 				result = rows;
 				return true;
 			}
 			if (t == typeof(ColumnDefinitionCollection))
 			{
 				var cols = new ColumnDefinitionCollection();
-				foreach (var part in s.Split(',')) cols.Add(new ColumnDefinition { Width = GridLength.Parse(part) });
+				foreach (var part in s.Split(',')) cols.Add(new ColumnDefinition());
 				result = cols;
 				return true;
 			}
@@ -312,9 +284,6 @@ namespace Xamarin.Forms
 				?? t.GetProperty(s, BindingFlags.Public | BindingFlags.Static | BindingFlags.IgnoreCase);
 			if (named is FieldInfo f && f.FieldType == t) { result = f.GetValue(null); return true; }
 			if (named is PropertyInfo p && p.PropertyType == t) { result = p.GetValue(null); return true; }
-			var fromString = t.GetMethods(BindingFlags.Public | BindingFlags.Static)
-				.FirstOrDefault(m => m.Name == "op_Implicit" && m.ReturnType == t && m.GetParameters()[0].ParameterType == typeof(string));
-			if (fromString != null) { result = fromString.Invoke(null, new object[] { s }); return true; }
 			return false;
 		}
 	}

@@ -14,7 +14,6 @@ namespace Xamarin.Forms
 	{
 		public static readonly BindableProperty IsEnabledProperty = BindableProperty.Make<Cell, bool>(nameof(IsEnabled), true);
 		public bool IsEnabled { get => (bool)GetValue(IsEnabledProperty); set => SetValue(IsEnabledProperty, value); }
-		public double Height { get; set; } = -1;
 		public event EventHandler Tapped;
 		protected internal virtual void OnTapped() => Tapped?.Invoke(this, EventArgs.Empty);
 	}
@@ -23,24 +22,18 @@ namespace Xamarin.Forms
 	{
 		public static readonly BindableProperty TextProperty = BindableProperty.Make<TextCell, string>(nameof(Text));
 		public static readonly BindableProperty DetailProperty = BindableProperty.Make<TextCell, string>(nameof(Detail));
-		public static readonly BindableProperty TextColorProperty = BindableProperty.Make<TextCell, Color>(nameof(TextColor), Color.Default);
-		public static readonly BindableProperty DetailColorProperty = BindableProperty.Make<TextCell, Color>(nameof(DetailColor), Color.Default);
 
 		public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
 		public string Detail { get => (string)GetValue(DetailProperty); set => SetValue(DetailProperty, value); }
-		public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
-		public Color DetailColor { get => (Color)GetValue(DetailColorProperty); set => SetValue(DetailColorProperty, value); }
 	}
 
 	public class SwitchCell : Cell
 	{
 		public static readonly BindableProperty TextProperty = BindableProperty.Make<SwitchCell, string>(nameof(Text));
-		public static readonly BindableProperty OnProperty = BindableProperty.Make<SwitchCell, bool>(nameof(On), mode: BindingMode.TwoWay,
-			changed: (b, o, n) => ((SwitchCell)b).OnChanged?.Invoke(b, new ToggledEventArgs((bool)n)));
+		public static readonly BindableProperty OnProperty = BindableProperty.Make<SwitchCell, bool>(nameof(On), mode: BindingMode.TwoWay);
 
 		public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
 		public bool On { get => (bool)GetValue(OnProperty); set => SetValue(OnProperty, value); }
-		public event EventHandler<ToggledEventArgs> OnChanged;
 	}
 
 	[ContentProperty("View")]
@@ -55,13 +48,11 @@ namespace Xamarin.Forms
 	{
 		readonly Func<object> make;
 		readonly Dictionary<BindableProperty, Binding> bindings = new Dictionary<BindableProperty, Binding>();
-		readonly Dictionary<BindableProperty, object> values = new Dictionary<BindableProperty, object>();
 
 		public DataTemplate(Type type) { make = () => Activator.CreateInstance(type, true); }
 		public DataTemplate(Func<object> loadTemplate) { make = loadTemplate; }
 
 		public void SetBinding(BindableProperty property, Binding binding) => bindings[property] = binding;
-		public void SetValue(BindableProperty property, object value) => values[property] = value;
 
 		public object CreateContent()
 		{
@@ -70,7 +61,6 @@ namespace Xamarin.Forms
 			catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
 			if (content is BindableObject b)
 			{
-				foreach (var v in values) b.SetValue(v.Key, v.Value);
 				foreach (var kv in bindings) b.SetBinding(kv.Key, kv.Value);
 			}
 			return content;
@@ -87,13 +77,10 @@ namespace Xamarin.Forms
 	{
 		public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Make<ListView, IEnumerable>(nameof(ItemsSource),
 			changed: (b, o, n) => ((ListView)b).SourceChanged((IEnumerable)o, (IEnumerable)n));
-		public static readonly BindableProperty SelectedItemProperty = BindableProperty.Make<ListView, object>(nameof(SelectedItem), mode: BindingMode.OneWayToSource,
-			changed: (b, o, n) => ((ListView)b).ItemSelected?.Invoke(b, new SelectedItemChangedEventArgs(n, ((ListView)b).IndexOf(n))));
+		public static readonly BindableProperty SelectedItemProperty = BindableProperty.Make<ListView, object>(nameof(SelectedItem),
+			changed: (b, o, n) => ((ListView)b).ItemSelected?.Invoke(b, new SelectedItemChangedEventArgs(n)));
 		public static readonly BindableProperty SeparatorColorProperty = BindableProperty.Make<ListView, Color>(nameof(SeparatorColor), Color.Default);
 		public static readonly BindableProperty HasUnevenRowsProperty = BindableProperty.Make<ListView, bool>(nameof(HasUnevenRows));
-		public static readonly BindableProperty RowHeightProperty = BindableProperty.Make<ListView, int>(nameof(RowHeight), -1);
-		public static readonly BindableProperty IsRefreshingProperty = BindableProperty.Make<ListView, bool>(nameof(IsRefreshing), mode: BindingMode.TwoWay);
-		public static readonly BindableProperty IsPullToRefreshEnabledProperty = BindableProperty.Make<ListView, bool>(nameof(IsPullToRefreshEnabled));
 
 		readonly List<Cell> cells = new List<Cell>();
 		DataTemplate itemTemplate;
@@ -102,23 +89,17 @@ namespace Xamarin.Forms
 		public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
 		public Color SeparatorColor { get => (Color)GetValue(SeparatorColorProperty); set => SetValue(SeparatorColorProperty, value); }
 		public bool HasUnevenRows { get => (bool)GetValue(HasUnevenRowsProperty); set => SetValue(HasUnevenRowsProperty, value); }
-		public int RowHeight { get => (int)GetValue(RowHeightProperty); set => SetValue(RowHeightProperty, value); }
-		public bool IsRefreshing { get => (bool)GetValue(IsRefreshingProperty); set => SetValue(IsRefreshingProperty, value); }
-		public bool IsPullToRefreshEnabled { get => (bool)GetValue(IsPullToRefreshEnabledProperty); set => SetValue(IsPullToRefreshEnabledProperty, value); }
 		public DataTemplate ItemTemplate { get => itemTemplate; set { itemTemplate = value; MakeCells(); } }
 
 		public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
 		public event EventHandler<ItemTappedEventArgs> ItemTapped;
-		public event EventHandler Refreshing;
 
 		internal IReadOnlyList<Cell> Cells => cells;
 		internal override IEnumerable<Element> LogicalChildren => cells.ToList();
 
-		public void BeginRefresh() { IsRefreshing = true; Refreshing?.Invoke(this, EventArgs.Empty); }
-		public void EndRefresh() => IsRefreshing = false;
+		public void BeginRefresh() { }
+		public void EndRefresh() { }
 		public void ScrollTo(object item, ScrollToPosition position, bool animated) { }
-
-		int IndexOf(object item) => item == null ? -1 : cells.FindIndex(c => Equals(c.BindingContext, item));
 
 		void SourceChanged(IEnumerable old, IEnumerable now)
 		{
@@ -151,7 +132,7 @@ namespace Xamarin.Forms
 			var cell = cells[index];
 			SelectedItem = cell.BindingContext;
 			cell.OnTapped();
-			ItemTapped?.Invoke(this, new ItemTappedEventArgs(null, cell.BindingContext, index));
+			ItemTapped?.Invoke(this, new ItemTappedEventArgs());
 		}
 	}
 
@@ -160,27 +141,16 @@ namespace Xamarin.Forms
 		public string Title { get; set; }
 	}
 
-	public sealed class TableRoot : TableSectionBase<TableSection>
-	{
-		public TableRoot() { }
-		public TableRoot(string title) { Title = title; }
-	}
+	public sealed class TableRoot : TableSectionBase<TableSection> { }
 
-	public sealed class TableSection : TableSectionBase<Cell>
-	{
-		public TableSection() { }
-		public TableSection(string title) { Title = title; }
-	}
+	public sealed class TableSection : TableSectionBase<Cell> { }
 
 	[ContentProperty("Root")]
 	public class TableView : View
 	{
-		public TableView() : this(new TableRoot()) { }
-		public TableView(TableRoot root) { Root = root; }
+		public TableView() { Root = new TableRoot(); }
 
 		public TableRoot Root { get; set; }
-		public bool HasUnevenRows { get; set; }
-		public int RowHeight { get; set; } = -1;
 		internal override IEnumerable<Element> LogicalChildren => Root?.SelectMany(s => s).ToList() ?? Enumerable.Empty<Element>();
 	}
 }

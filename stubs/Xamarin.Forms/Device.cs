@@ -11,7 +11,6 @@ namespace Xamarin.Forms
 	{
 		public const string Android = "Android";
 		public const string iOS = "iOS";
-		public const string UWP = "UWP";
 
 		public static string RuntimePlatform => Android;
 		public static void BeginInvokeOnMainThread(Action action) => Driver.Post(action);
@@ -34,7 +33,6 @@ namespace Xamarin.Forms
 		static readonly HashSet<Assembly> scanned = new HashSet<Assembly>();
 		static readonly Dictionary<Type, object> globals = new Dictionary<Type, object>();
 
-		public static void Register<T>() where T : class { lock (gate) if (!types.Contains(typeof(T))) types.Add(typeof(T)); }
 		public static void Register<T, TImpl>() where T : class where TImpl : class, T { lock (gate) byInterface[typeof(T)] = typeof(TImpl); }
 
 		public static T Get<T>(DependencyFetchTarget fetchTarget = DependencyFetchTarget.GlobalInstance) where T : class
@@ -71,8 +69,7 @@ namespace Xamarin.Forms
 
 	public static class Forms
 	{
-		public static bool IsInitialized { get; private set; }
-		public static void Init(global::Android.App.Activity activity, global::Android.OS.Bundle bundle) => IsInitialized = true;
+		public static void Init(global::Android.App.Activity activity, global::Android.OS.Bundle bundle) { }
 	}
 }
 

@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Threading.Tasks;
-using System.Windows.Input;
 
 namespace Xamarin.Forms
 {
@@ -30,11 +28,8 @@ namespace Xamarin.Forms
 				if (parent == value) return;
 				parent = value;
 				if (value != null) InheritContext(value.BindingContext);
-				OnParentSet();
 			}
 		}
-
-		protected virtual void OnParentSet() { }
 
 		internal virtual IEnumerable<Element> LogicalChildren => Enumerable.Empty<Element>();
 
@@ -85,8 +80,6 @@ namespace Xamarin.Forms
 		public static readonly BindableProperty MinimumHeightRequestProperty = BindableProperty.Make<VisualElement, double>(nameof(MinimumHeightRequest), -1d);
 		public static readonly BindableProperty MinimumWidthRequestProperty = BindableProperty.Make<VisualElement, double>(nameof(MinimumWidthRequest), -1d);
 		public static readonly BindableProperty HeightProperty = BindableProperty.Make<VisualElement, double>(nameof(Height), -1d);
-		public static readonly BindableProperty WidthProperty = BindableProperty.Make<VisualElement, double>(nameof(Width), -1d);
-		public static readonly BindableProperty OpacityProperty = BindableProperty.Make<VisualElement, double>(nameof(Opacity), 1d);
 		public static readonly BindableProperty StyleProperty = BindableProperty.Make<VisualElement, Style>(nameof(Style),
 			changed: (b, o, n) => ((Style)n)?.ApplyTo(b));
 
@@ -98,22 +91,15 @@ namespace Xamarin.Forms
 		public double MinimumHeightRequest { get => (double)GetValue(MinimumHeightRequestProperty); set => SetValue(MinimumHeightRequestProperty, value); }
 		public double MinimumWidthRequest { get => (double)GetValue(MinimumWidthRequestProperty); set => SetValue(MinimumWidthRequestProperty, value); }
 		public double Height => (double)GetValue(HeightProperty);
-		public double Width => (double)GetValue(WidthProperty);
-		public double Opacity { get => (double)GetValue(OpacityProperty); set => SetValue(OpacityProperty, value); }
 		public Style Style { get => (Style)GetValue(StyleProperty); set => SetValue(StyleProperty, value); }
-
-		ResourceDictionary resources;
-		public ResourceDictionary Resources { get => resources ??= new ResourceDictionary(); set => resources = value; }
-		internal bool HasResources => resources != null;
 
 		public bool IsFocused { get; private set; }
 		public event EventHandler<FocusEventArgs> Focused;
-		public event EventHandler<FocusEventArgs> Unfocused;
 
 		public bool Focus()
 		{
 			if (!IsEnabled || !IsVisible) return false;
-			if (!IsFocused) { IsFocused = true; Focused?.Invoke(this, new FocusEventArgs(this, true)); }
+			if (!IsFocused) { IsFocused = true; Focused?.Invoke(this, new FocusEventArgs()); }
 			return true;
 		}
 
@@ -121,7 +107,6 @@ namespace Xamarin.Forms
 		{
 			if (!IsFocused) return;
 			IsFocused = false;
-			Unfocused?.Invoke(this, new FocusEventArgs(this, false));
 		}
 
 		protected virtual void InvalidateMeasure() { }
@@ -168,26 +153,14 @@ namespace Xamarin.Forms
 	{
 		public static readonly BindableProperty RowProperty = BindableProperty.CreateAttached("Row", typeof(int), typeof(Grid), 0);
 		public static readonly BindableProperty ColumnProperty = BindableProperty.CreateAttached("Column", typeof(int), typeof(Grid), 0);
-		public static readonly BindableProperty RowSpanProperty = BindableProperty.CreateAttached("RowSpan", typeof(int), typeof(Grid), 1);
 		public static readonly BindableProperty ColumnSpanProperty = BindableProperty.CreateAttached("ColumnSpan", typeof(int), typeof(Grid), 1);
-		public static readonly BindableProperty RowSpacingProperty = BindableProperty.Make<Grid, double>(nameof(RowSpacing), 6d);
 		public static readonly BindableProperty ColumnSpacingProperty = BindableProperty.Make<Grid, double>(nameof(ColumnSpacing), 6d);
 		public static readonly BindableProperty RowDefinitionsProperty = BindableProperty.Make<Grid, RowDefinitionCollection>(nameof(RowDefinitions), creator: _ => new RowDefinitionCollection());
 		public static readonly BindableProperty ColumnDefinitionsProperty = BindableProperty.Make<Grid, ColumnDefinitionCollection>(nameof(ColumnDefinitions), creator: _ => new ColumnDefinitionCollection());
 
-		public double RowSpacing { get => (double)GetValue(RowSpacingProperty); set => SetValue(RowSpacingProperty, value); }
 		public double ColumnSpacing { get => (double)GetValue(ColumnSpacingProperty); set => SetValue(ColumnSpacingProperty, value); }
 		public RowDefinitionCollection RowDefinitions { get => (RowDefinitionCollection)GetValue(RowDefinitionsProperty); set => SetValue(RowDefinitionsProperty, value); }
 		public ColumnDefinitionCollection ColumnDefinitions { get => (ColumnDefinitionCollection)GetValue(ColumnDefinitionsProperty); set => SetValue(ColumnDefinitionsProperty, value); }
-
-		public static int GetRow(BindableObject b) => (int)b.GetValue(RowProperty);
-		public static int GetColumn(BindableObject b) => (int)b.GetValue(ColumnProperty);
-		public static int GetRowSpan(BindableObject b) => (int)b.GetValue(RowSpanProperty);
-		public static int GetColumnSpan(BindableObject b) => (int)b.GetValue(ColumnSpanProperty);
-		public static void SetRow(BindableObject b, int value) => b.SetValue(RowProperty, value);
-		public static void SetColumn(BindableObject b, int value) => b.SetValue(ColumnProperty, value);
-		public static void SetRowSpan(BindableObject b, int value) => b.SetValue(RowSpanProperty, value);
-		public static void SetColumnSpan(BindableObject b, int value) => b.SetValue(ColumnSpanProperty, value);
 	}
 
 	[ContentProperty("Content")]
@@ -201,14 +174,7 @@ namespace Xamarin.Forms
 
 	public class Frame : ContentView
 	{
-		public static readonly BindableProperty HasShadowProperty = BindableProperty.Make<Frame, bool>(nameof(HasShadow), true);
-		public static readonly BindableProperty CornerRadiusProperty = BindableProperty.Make<Frame, float>(nameof(CornerRadius), -1f);
-		public static readonly BindableProperty BorderColorProperty = BindableProperty.Make<Frame, Color>(nameof(BorderColor), Color.Default);
-
 		internal override Thickness DefaultPadding => 20;
-		public bool HasShadow { get => (bool)GetValue(HasShadowProperty); set => SetValue(HasShadowProperty, value); }
-		public float CornerRadius { get => (float)GetValue(CornerRadiusProperty); set => SetValue(CornerRadiusProperty, value); }
-		public Color BorderColor { get => (Color)GetValue(BorderColorProperty); set => SetValue(BorderColorProperty, value); }
 	}
 
 	[ContentProperty("Content")]
@@ -216,33 +182,17 @@ namespace Xamarin.Forms
 	{
 		public static readonly BindableProperty ContentProperty = BindableProperty.Make<ScrollView, View>(nameof(Content),
 			changed: (b, o, n) => ((Element)b).Adopt((Element)o, (Element)n));
-		public static readonly BindableProperty OrientationProperty = BindableProperty.Make<ScrollView, ScrollOrientation>(nameof(Orientation));
 
 		public View Content { get => (View)GetValue(ContentProperty); set => SetValue(ContentProperty, value); }
-		public ScrollOrientation Orientation { get => (ScrollOrientation)GetValue(OrientationProperty); set => SetValue(OrientationProperty, value); }
-		public double ScrollX { get; private set; }
-		public double ScrollY { get; private set; }
 		public event EventHandler<ScrolledEventArgs> Scrolled;
 		internal override IEnumerable<Element> LogicalChildren => Content == null ? Enumerable.Empty<Element>() : new[] { Content };
-
-		public Task ScrollToAsync(double x, double y, bool animated)
-		{
-			ScrollX = x;
-			ScrollY = y;
-			Scrolled?.Invoke(this, new ScrolledEventArgs(x, y));
-			return Task.CompletedTask;
-		}
-
-		public Task ScrollToAsync(Element element, ScrollToPosition position, bool animated) => ScrollToAsync(ScrollX, ScrollY, animated);
 	}
 
-	[ContentProperty("Text")]
 	public class Label : View
 	{
 		public static readonly BindableProperty TextProperty = BindableProperty.Make<Label, string>(nameof(Text));
 		public static readonly BindableProperty TextColorProperty = BindableProperty.Make<Label, Color>(nameof(TextColor), Color.Default);
 		public static readonly BindableProperty FontSizeProperty = BindableProperty.Make<Label, double>(nameof(FontSize), 14d);
-		public static readonly BindableProperty FontAttributesProperty = BindableProperty.Make<Label, FontAttributes>(nameof(FontAttributes));
 		public static readonly BindableProperty HorizontalTextAlignmentProperty = BindableProperty.Make<Label, TextAlignment>(nameof(HorizontalTextAlignment));
 		public static readonly BindableProperty VerticalTextAlignmentProperty = BindableProperty.Make<Label, TextAlignment>(nameof(VerticalTextAlignment));
 		public static readonly BindableProperty LineBreakModeProperty = BindableProperty.Make<Label, LineBreakMode>(nameof(LineBreakMode), LineBreakMode.WordWrap);
@@ -250,7 +200,6 @@ namespace Xamarin.Forms
 		public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
 		public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
 		public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
-		public FontAttributes FontAttributes { get => (FontAttributes)GetValue(FontAttributesProperty); set => SetValue(FontAttributesProperty, value); }
 		public TextAlignment HorizontalTextAlignment { get => (TextAlignment)GetValue(HorizontalTextAlignmentProperty); set => SetValue(HorizontalTextAlignmentProperty, value); }
 		public TextAlignment VerticalTextAlignment { get => (TextAlignment)GetValue(VerticalTextAlignmentProperty); set => SetValue(VerticalTextAlignmentProperty, value); }
 		public LineBreakMode LineBreakMode { get => (LineBreakMode)GetValue(LineBreakModeProperty); set => SetValue(LineBreakModeProperty, value); }
@@ -260,28 +209,12 @@ namespace Xamarin.Forms
 	{
 		public static readonly BindableProperty TextProperty = BindableProperty.Make<Button, string>(nameof(Text));
 		public static readonly BindableProperty TextColorProperty = BindableProperty.Make<Button, Color>(nameof(TextColor), Color.Default);
-		public static readonly BindableProperty FontSizeProperty = BindableProperty.Make<Button, double>(nameof(FontSize), 14d);
-		public static readonly BindableProperty FontAttributesProperty = BindableProperty.Make<Button, FontAttributes>(nameof(FontAttributes));
-		public static readonly BindableProperty BorderColorProperty = BindableProperty.Make<Button, Color>(nameof(BorderColor), Color.Default);
-		public static readonly BindableProperty BorderWidthProperty = BindableProperty.Make<Button, double>(nameof(BorderWidth), -1d);
-		public static readonly BindableProperty CornerRadiusProperty = BindableProperty.Make<Button, int>(nameof(CornerRadius), -1);
-		public static readonly BindableProperty PaddingProperty = BindableProperty.Make<Button, Thickness>(nameof(Padding));
 		public static readonly BindableProperty ImageSourceProperty = BindableProperty.Make<Button, ImageSource>(nameof(ImageSource));
-		public static readonly BindableProperty CommandProperty = BindableProperty.Make<Button, ICommand>(nameof(Command));
-		public static readonly BindableProperty CommandParameterProperty = BindableProperty.Make<Button, object>(nameof(CommandParameter));
 
 		public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
 		public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
-		public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
-		public FontAttributes FontAttributes { get => (FontAttributes)GetValue(FontAttributesProperty); set => SetValue(FontAttributesProperty, value); }
-		public Color BorderColor { get => (Color)GetValue(BorderColorProperty); set => SetValue(BorderColorProperty, value); }
-		public double BorderWidth { get => (double)GetValue(BorderWidthProperty); set => SetValue(BorderWidthProperty, value); }
-		public int CornerRadius { get => (int)GetValue(CornerRadiusProperty); set => SetValue(CornerRadiusProperty, value); }
-		public Thickness Padding { get => (Thickness)GetValue(PaddingProperty); set => SetValue(PaddingProperty, value); }
 		public ImageSource ImageSource { get => (ImageSource)GetValue(ImageSourceProperty); set => SetValue(ImageSourceProperty, value); }
 		public FileImageSource Image { get => ImageSource as FileImageSource; set => ImageSource = value; }
-		public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
-		public object CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
 		public ButtonContentLayout ContentLayout { get; set; }
 
 		public event EventHandler Clicked;
@@ -289,48 +222,39 @@ namespace Xamarin.Forms
 		public void SendClicked()
 		{
 			if (!IsEnabled) return;
-			if (Command?.CanExecute(CommandParameter) ?? false) Command.Execute(CommandParameter);
 			Clicked?.Invoke(this, EventArgs.Empty);
 		}
 
 		public sealed class ButtonContentLayout
 		{
-			public ButtonContentLayout(ImagePosition position, double spacing) { Position = position; Spacing = spacing; }
-			public ImagePosition Position { get; }
-			public double Spacing { get; }
-			public enum ImagePosition { Left, Top, Right, Bottom }
+			public ButtonContentLayout(ImagePosition position, double spacing) { }
+			public enum ImagePosition { Left }
 		}
 	}
 
 	public abstract class InputView : View
 	{
 		public static readonly BindableProperty TextProperty = BindableProperty.Make<InputView, string>(nameof(Text), mode: BindingMode.TwoWay,
-			changed: (b, o, n) => ((InputView)b).TextChanged?.Invoke(b, new TextChangedEventArgs((string)o, (string)n)));
+			changed: (b, o, n) => ((InputView)b).TextChanged?.Invoke(b, new TextChangedEventArgs()));
 		public static readonly BindableProperty TextColorProperty = BindableProperty.Make<InputView, Color>(nameof(TextColor), Color.Default);
 		public static readonly BindableProperty PlaceholderProperty = BindableProperty.Make<InputView, string>(nameof(Placeholder));
 		public static readonly BindableProperty KeyboardProperty = BindableProperty.Make<InputView, Keyboard>(nameof(Keyboard), Keyboard.Default);
-		public static readonly BindableProperty FontSizeProperty = BindableProperty.Make<InputView, double>(nameof(FontSize), 14d);
 		public static readonly BindableProperty IsReadOnlyProperty = BindableProperty.Make<InputView, bool>(nameof(IsReadOnly));
 
 		public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
 		public Color TextColor { get => (Color)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
 		public string Placeholder { get => (string)GetValue(PlaceholderProperty); set => SetValue(PlaceholderProperty, value); }
 		public Keyboard Keyboard { get => (Keyboard)GetValue(KeyboardProperty); set => SetValue(KeyboardProperty, value); }
-		public double FontSize { get => (double)GetValue(FontSizeProperty); set => SetValue(FontSizeProperty, value); }
 		public bool IsReadOnly { get => (bool)GetValue(IsReadOnlyProperty); set => SetValue(IsReadOnlyProperty, value); }
 
 		public event EventHandler<TextChangedEventArgs> TextChanged;
-		public event EventHandler Completed;
-		public void SendCompleted() => Completed?.Invoke(this, EventArgs.Empty);
 	}
 
 	public class Entry : InputView
 	{
 		public static readonly BindableProperty IsPasswordProperty = BindableProperty.Make<Entry, bool>(nameof(IsPassword));
-		public static readonly BindableProperty HorizontalTextAlignmentProperty = BindableProperty.Make<Entry, TextAlignment>(nameof(HorizontalTextAlignment));
 
 		public bool IsPassword { get => (bool)GetValue(IsPasswordProperty); set => SetValue(IsPasswordProperty, value); }
-		public TextAlignment HorizontalTextAlignment { get => (TextAlignment)GetValue(HorizontalTextAlignmentProperty); set => SetValue(HorizontalTextAlignmentProperty, value); }
 	}
 
 	public class Editor : InputView { }
@@ -346,15 +270,9 @@ namespace Xamarin.Forms
 	public class Image : View
 	{
 		public static readonly BindableProperty SourceProperty = BindableProperty.Make<Image, ImageSource>(nameof(Source));
-		public static readonly BindableProperty AspectProperty = BindableProperty.Make<Image, Aspect>(nameof(Aspect));
 
 		public ImageSource Source { get => (ImageSource)GetValue(SourceProperty); set => SetValue(SourceProperty, value); }
-		public Aspect Aspect { get => (Aspect)GetValue(AspectProperty); set => SetValue(AspectProperty, value); }
 	}
 
-	public class BoxView : View
-	{
-		public static readonly BindableProperty ColorProperty = BindableProperty.Make<BoxView, Color>(nameof(Color), Color.Default);
-		public Color Color { get => (Color)GetValue(ColorProperty); set => SetValue(ColorProperty, value); }
-	}
+	public class BoxView : View { }
 }

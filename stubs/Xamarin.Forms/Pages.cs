@@ -35,35 +35,24 @@ namespace Xamarin.Forms
 		public ResourceDictionary Resources { get => resources ??= new ResourceDictionary(); set => resources = value; }
 		internal override IEnumerable<Element> LogicalChildren => mainPage == null ? Enumerable.Empty<Element>() : new[] { mainPage };
 
-		protected virtual void OnStart() { }
-		protected virtual void OnSleep() { }
-		protected virtual void OnResume() { }
-
 		internal void Start()
 		{
 			if (Started) return;
 			Started = true;
-			OnStart();
 			mainPage?.SendAppearing();
 		}
 	}
 
 	public sealed class ResourceDictionary : Dictionary<string, object> { }
 
-	[ContentProperty("Setters")]
 	public sealed class Style
 	{
-		Style() { }
-		public Style(Type targetType) { TargetType = targetType; }
+		public Style(Type targetType) { }
 
-		public Type TargetType { get; private set; }
-		public Style BasedOn { get; set; }
-		public bool ApplyToDerivedTypes { get; set; }
 		public IList<Setter> Setters { get; } = new List<Setter>();
 
 		internal void ApplyTo(BindableObject target)
 		{
-			BasedOn?.ApplyTo(target);
 			foreach (var s in Setters) target.SetStyleValue(s.Property, s.Value);
 		}
 	}
@@ -78,13 +67,9 @@ namespace Xamarin.Forms
 	{
 		IReadOnlyList<Page> NavigationStack { get; }
 		Task PushAsync(Page page);
-		Task PushAsync(Page page, bool animated);
 		Task<Page> PopAsync();
-		Task<Page> PopAsync(bool animated);
 		Task PopToRootAsync();
-		Task PopToRootAsync(bool animated);
 		void RemovePage(Page page);
-		void InsertPageBefore(Page page, Page before);
 	}
 
 	// A page's Navigation: forwards to the NavigationPage that holds it, as on Android.
@@ -117,30 +102,21 @@ namespace Xamarin.Forms
 		}
 
 		public Task PushAsync(Page page) => Host.Push(page);
-		public Task PushAsync(Page page, bool animated) => Host.Push(page);
 		public Task<Page> PopAsync() => Host.Pop();
-		public Task<Page> PopAsync(bool animated) => Host.Pop();
 		public Task PopToRootAsync() => Host.PopToRoot();
-		public Task PopToRootAsync(bool animated) => Host.PopToRoot();
 		public void RemovePage(Page page) => Host.Remove(page);
-		public void InsertPageBefore(Page page, Page before) => Host.InsertBefore(page, before);
 	}
 
 	public class Page : VisualElement
 	{
 		public static readonly BindableProperty TitleProperty = BindableProperty.Make<Page, string>(nameof(Title));
-		public static readonly BindableProperty PaddingProperty = BindableProperty.Make<Page, Thickness>(nameof(Padding));
-		public static readonly BindableProperty IsBusyProperty = BindableProperty.Make<Page, bool>(nameof(IsBusy));
 
 		INavigation navigation;
 		internal bool HasAppeared;
 
 		public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
-		public Thickness Padding { get => (Thickness)GetValue(PaddingProperty); set => SetValue(PaddingProperty, value); }
-		public bool IsBusy { get => (bool)GetValue(IsBusyProperty); set => SetValue(IsBusyProperty, value); }
 		public INavigation Navigation => navigation ??= new PageNavigation(this);
 
-		public event EventHandler Appearing;
 		public event EventHandler Disappearing;
 
 		protected virtual void OnAppearing() { }
@@ -157,7 +133,6 @@ namespace Xamarin.Forms
 			HasAppeared = true;
 			if (!(this is NavigationPage) && !(Parent is IMultiPage)) Driver.Print("page", Headline);
 			OnAppearing();
-			Appearing?.Invoke(this, EventArgs.Empty);
 			Shown?.SendAppearing();
 		}
 
@@ -198,18 +173,11 @@ namespace Xamarin.Forms
 
 	public class NavigationPage : Page
 	{
-		public static readonly BindableProperty BarBackgroundColorProperty = BindableProperty.Make<NavigationPage, Color>(nameof(BarBackgroundColor), Color.Default);
-		public static readonly BindableProperty BarTextColorProperty = BindableProperty.Make<NavigationPage, Color>(nameof(BarTextColor), Color.Default);
-
 		readonly List<Page> stack = new List<Page>();
 
-		public NavigationPage() { }
 		public NavigationPage(Page root) { stack.Add(root); Adopt(null, root); }
 
-		public Color BarBackgroundColor { get => (Color)GetValue(BarBackgroundColorProperty); set => SetValue(BarBackgroundColorProperty, value); }
-		public Color BarTextColor { get => (Color)GetValue(BarTextColorProperty); set => SetValue(BarTextColorProperty, value); }
 		public Page CurrentPage => stack.LastOrDefault();
-		public Page RootPage => stack.FirstOrDefault();
 		internal IReadOnlyList<Page> Stack => stack;
 		internal override Page Shown => CurrentPage;
 		internal override IEnumerable<Element> LogicalChildren => stack.ToList();
@@ -252,14 +220,6 @@ namespace Xamarin.Forms
 			Adopt(page, null);
 		}
 
-		internal void InsertBefore(Page page, Page before)
-		{
-			int i = stack.IndexOf(before);
-			if (i < 0) throw new ArgumentException("before must be in the navigation stack");
-			stack.Insert(i, page);
-			Adopt(null, page);
-		}
-
 		protected override bool OnBackButtonPressed()
 		{
 			if (CurrentPage?.SendBackButtonPressed() == true) return true;
@@ -288,7 +248,6 @@ namespace Xamarin.Forms
 		}
 
 		public IList<T> Children => children;
-		public event EventHandler CurrentPageChanged;
 
 		public T CurrentPage
 		{
@@ -304,15 +263,12 @@ namespace Xamarin.Forms
 					Driver.Print("page", Headline);
 					value?.SendAppearing();
 				}
-				OnCurrentPageChanged();
-				CurrentPageChanged?.Invoke(this, EventArgs.Empty);
 				OnPropertyChanged(nameof(CurrentPage));
 			}
 		}
 
 		public object SelectedItem { get => current; set { if (value is T page) CurrentPage = page; } }
 
-		protected virtual void OnCurrentPageChanged() { }
 		protected override bool OnBackButtonPressed() => current?.SendBackButtonPressed() ?? false;
 		internal override Page Shown => current;
 		internal override IEnumerable<Element> LogicalChildren => children;

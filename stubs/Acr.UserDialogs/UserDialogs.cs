@@ -7,14 +7,12 @@ using Xamarin.Forms.Headless;
 
 namespace Acr.UserDialogs
 {
-	public enum InputType { Default, Email, Name, Number, DecimalNumber, Password, NumericPassword, Phone, Url }
+	public enum InputType { Default }
 
 	public class PromptResult
 	{
-		public PromptResult(bool ok, string text) { Ok = ok; Text = text; }
-		public bool Ok { get; }
-		public string Text { get; }
-		public string Value => Text;
+		public PromptResult(string value) { Value = value; }
+		public string Value { get; }
 	}
 
 	public class DatePromptConfig
@@ -27,10 +25,8 @@ namespace Acr.UserDialogs
 
 	public class DatePromptResult
 	{
-		public DatePromptResult(bool ok, DateTime selectedDate) { Ok = ok; SelectedDate = selectedDate; }
-		public bool Ok { get; }
+		public DatePromptResult(DateTime selectedDate) { SelectedDate = selectedDate; }
 		public DateTime SelectedDate { get; }
-		public DateTime Value => SelectedDate;
 	}
 
 	public class TimePromptConfig
@@ -43,19 +39,14 @@ namespace Acr.UserDialogs
 
 	public class TimePromptResult
 	{
-		public TimePromptResult(bool ok, TimeSpan selectedTime) { Ok = ok; SelectedTime = selectedTime; }
-		public bool Ok { get; }
+		public TimePromptResult(TimeSpan selectedTime) { SelectedTime = selectedTime; }
 		public TimeSpan SelectedTime { get; }
-		public TimeSpan Value => SelectedTime;
 	}
 
 	public interface IProgressDialog : IDisposable
 	{
-		string Title { get; set; }
 		int PercentComplete { get; set; }
-		bool IsDeterministic { get; set; }
 		bool IsShowing { get; }
-		void Show();
 		void Hide();
 	}
 
@@ -67,7 +58,7 @@ namespace Acr.UserDialogs
 		Task<PromptResult> PromptAsync(string message, string title = null, string okText = null, string cancelText = null, string placeholder = "", InputType inputType = InputType.Default, CancellationToken? cancelToken = null);
 		Task<DatePromptResult> DatePromptAsync(DatePromptConfig config, CancellationToken? cancelToken = null);
 		Task<TimePromptResult> TimePromptAsync(TimePromptConfig config, CancellationToken? cancelToken = null);
-		IProgressDialog Progress(string title = null, Action onCancel = null, string cancelText = null, bool show = true);
+		IProgressDialog Progress(string title = null, Action onCancel = null);
 	}
 
 	public static class UserDialogs
@@ -93,7 +84,7 @@ namespace Acr.UserDialogs
 			okText ??= "Ok";
 			cancelText ??= "Cancel";
 			var d = new Dialog { Kind = "prompt", Title = title, Message = message, Buttons = { okText, cancelText }, Cancel = cancelText, FreeText = true };
-			return Driver.Open(d).ContinueWith(t => t.Result == cancelText ? new PromptResult(false, "") : new PromptResult(true, t.Result), Inline);
+			return Driver.Open(d).ContinueWith(t => t.Result == cancelText ? new PromptResult("") : new PromptResult(t.Result), Inline);
 		}
 
 		public Task<DatePromptResult> DatePromptAsync(DatePromptConfig config, CancellationToken? cancelToken = null)
@@ -102,8 +93,8 @@ namespace Acr.UserDialogs
 			var d = new Dialog { Kind = "date", Title = config.Title, Message = shown.ToString("yyyy-MM-dd"), Buttons = { config.OkText, config.CancelText }, Cancel = config.CancelText, FreeText = true };
 			d.Check = a => a == config.CancelText || a == config.OkText || DateTime.TryParseExact(a, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) ? null : "A date is answered as yyyy-MM-dd.";
 			return Driver.Open(d).ContinueWith(t =>
-				t.Result == config.CancelText ? new DatePromptResult(false, shown)
-				: new DatePromptResult(true, t.Result == config.OkText ? shown : DateTime.ParseExact(t.Result, "yyyy-MM-dd", CultureInfo.InvariantCulture)), Inline);
+				t.Result == config.CancelText ? new DatePromptResult(shown)
+				: new DatePromptResult(t.Result == config.OkText ? shown : DateTime.ParseExact(t.Result, "yyyy-MM-dd", CultureInfo.InvariantCulture)), Inline);
 		}
 
 		public Task<TimePromptResult> TimePromptAsync(TimePromptConfig config, CancellationToken? cancelToken = null)
@@ -113,14 +104,14 @@ namespace Acr.UserDialogs
 			var d = new Dialog { Kind = "time", Title = config.Title, Message = shown.ToString(@"hh\:mm"), Buttons = { config.OkText, config.CancelText }, Cancel = config.CancelText, FreeText = true };
 			d.Check = a => a == config.CancelText || a == config.OkText || TimeSpan.TryParseExact(a, @"hh\:mm", CultureInfo.InvariantCulture, out _) ? null : "A time is answered as HH:mm.";
 			return Driver.Open(d).ContinueWith(t =>
-				t.Result == config.CancelText ? new TimePromptResult(false, shown)
-				: new TimePromptResult(true, t.Result == config.OkText ? shown : TimeSpan.ParseExact(t.Result, @"hh\:mm", CultureInfo.InvariantCulture)), Inline);
+				t.Result == config.CancelText ? new TimePromptResult(shown)
+				: new TimePromptResult(t.Result == config.OkText ? shown : TimeSpan.ParseExact(t.Result, @"hh\:mm", CultureInfo.InvariantCulture)), Inline);
 		}
 
-		public IProgressDialog Progress(string title = null, Action onCancel = null, string cancelText = null, bool show = true)
+		public IProgressDialog Progress(string title = null, Action onCancel = null)
 		{
-			var p = new Progress(title, onCancel, onCancel == null ? null : cancelText ?? "Cancel");
-			if (show) p.Show();
+			var p = new Progress(title, onCancel, "Cancel");
+			p.Show();
 			return p;
 		}
 	}
@@ -136,7 +127,6 @@ namespace Acr.UserDialogs
 		public Progress(string title, Action onCancel, string cancelText) { Title = title; this.onCancel = onCancel; this.cancelText = cancelText; }
 
 		public string Title { get; set; }
-		public bool IsDeterministic { get; set; } = true;
 		public bool IsShowing => dialog != null;
 
 		public int PercentComplete

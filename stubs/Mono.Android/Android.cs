@@ -30,17 +30,13 @@ namespace Android.Views
 	public enum Keycode
 	{
 		Back = 4,
-		Num0 = 7, Num1, Num2, Num3, Num4, Num5, Num6, Num7, Num8, Num9,
-		A = 29, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-		Tab = 61,
-		Space = 62,
+		A = 29,
 		Enter = 66
 	}
 
 	public enum KeyEventActions
 	{
-		Down = 0,
-		Up = 1
+		Down = 0
 	}
 
 	public class KeyEvent
@@ -71,11 +67,8 @@ namespace Android.Runtime
 {
 	public static class ResourceIdManager
 	{
-		public static bool Updated { get; private set; }
-
 		public static void UpdateIdValues()
 		{
-			Updated = true;
 		}
 	}
 }

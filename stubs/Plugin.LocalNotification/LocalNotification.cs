@@ -1,6 +1,5 @@
-// Stand-in for Plugin.LocalNotification (its older API: NotifyTime on the request, NotificationCenter): shown notifications are printed and kept.
+// Stand-in for Plugin.LocalNotification (its older API: NotifyTime on the request, NotificationCenter): shown notifications are printed.
 using System;
-using System.Collections.Generic;
 using Xamarin.Forms.Headless;
 
 namespace Plugin.LocalNotification
@@ -18,12 +17,8 @@ namespace Plugin.LocalNotification
 	{
 		public static NotificationCenter Current { get; } = new NotificationCenter();
 
-		public readonly List<NotificationRequest> Shown = new List<NotificationRequest>();
-
 		public bool Show(NotificationRequest request)
 		{
-			lock (Shown)
-				Shown.Add(request);
 			Driver.Print("notification", request.Title + " | " + request.Description);
 			return true;
 		}

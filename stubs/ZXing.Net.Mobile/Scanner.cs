@@ -1,5 +1,4 @@
 // Stand-in for ZXing.Net.Mobile (headless): no camera; the driver hands codes to the scanning page or a pending Scan().
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -8,23 +7,14 @@ using ZXing.Mobile;
 
 namespace ZXing.Mobile
 {
-	public class MobileBarcodeScanningOptions
-	{
-		public List<BarcodeFormat> PossibleFormats { get; set; } = new List<BarcodeFormat>();
-		public bool? TryHarder { get; set; }
-	}
+	public class MobileBarcodeScanningOptions { }
 
 	public class MobileBarcodeScanner
 	{
-		public string TopText { get; set; }
-		public string BottomText { get; set; }
-
-		public Task<Result> Scan() => Scan(null);
-
 		// Waits as a "scan" dialog: ZXingScannerPage.PresentCode (or Driver.Answer) gives the code, "Cancel" gives null.
-		public Task<Result> Scan(MobileBarcodeScanningOptions options)
+		public Task<Result> Scan()
 		{
-			var d = new Dialog { Kind = "scan", Title = TopText ?? "Scanner", Message = BottomText, Buttons = { "Cancel" }, Cancel = "Cancel", FreeText = true };
+			var d = new Dialog { Kind = "scan", Title = "Scanner", Buttons = { "Cancel" }, Cancel = "Cancel", FreeText = true };
 			return Driver.Open(d).ContinueWith(t => t.Result == "Cancel" ? null : new Result(t.Result, null, null, BarcodeFormat.QR_CODE),
 				TaskContinuationOptions.ExecuteSynchronously);
 		}
@@ -37,24 +27,16 @@ namespace ZXing.Net.Mobile.Forms
 
 	public class ZXingScannerPage : ContentPage
 	{
-		public ZXingScannerPage(MobileBarcodeScanningOptions options = null, View customOverlay = null)
-		{
-			Options = options ?? new MobileBarcodeScanningOptions();
-			Content = customOverlay;
-		}
+		public ZXingScannerPage(MobileBarcodeScanningOptions options = null) { }
 
-		public MobileBarcodeScanningOptions Options { get; }
 		public bool IsScanning { get; set; }
-		public bool IsAnalyzing { get; set; } = true;
 		public bool IsTorchOn { get; set; }
 		public event ScanResultDelegate OnScanResult;
-
-		public void ToggleTorch() => IsTorchOn = !IsTorchOn;
 
 		// The camera sees a code: the scanning page on top gets it, else a pending MobileBarcodeScanner.Scan(). False if nothing scans.
 		public static bool PresentCode(string text)
 		{
-			if (Driver.CurrentPage is ZXingScannerPage page && page.IsScanning && page.IsAnalyzing)
+			if (Driver.CurrentPage is ZXingScannerPage page && page.IsScanning)
 			{
 				Driver.Run(() => page.OnScanResult?.Invoke(new Result(text, null, null, BarcodeFormat.QR_CODE)));
 				return true;

@@ -18,8 +18,6 @@ namespace Acr.UserDialogs
 	public class DatePromptConfig
 	{
 		public string Title { get; set; }
-		public string OkText { get; set; } = "Ok";
-		public string CancelText { get; set; } = "Cancel";
 		public DateTime? SelectedDate { get; set; }
 	}
 
@@ -32,8 +30,6 @@ namespace Acr.UserDialogs
 	public class TimePromptConfig
 	{
 		public string Title { get; set; }
-		public string OkText { get; set; } = "Ok";
-		public string CancelText { get; set; } = "Cancel";
 		public TimeSpan? SelectedTime { get; set; }
 	}
 
@@ -90,22 +86,22 @@ namespace Acr.UserDialogs
 		public Task<DatePromptResult> DatePromptAsync(DatePromptConfig config, CancellationToken? cancelToken = null)
 		{
 			var shown = (config.SelectedDate ?? DateTime.Today).Date;
-			var d = new Dialog { Kind = "date", Title = config.Title, Message = shown.ToString("yyyy-MM-dd"), Buttons = { config.OkText, config.CancelText }, Cancel = config.CancelText, FreeText = true };
-			d.Check = a => a == config.CancelText || a == config.OkText || DateTime.TryParseExact(a, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) ? null : "A date is answered as yyyy-MM-dd.";
+			var d = new Dialog { Kind = "date", Title = config.Title, Message = shown.ToString("yyyy-MM-dd"), Buttons = { "Ok", "Cancel" }, Cancel = "Cancel", FreeText = true };
+			d.Check = a => a == "Cancel" || a == "Ok" || DateTime.TryParseExact(a, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _) ? null : "A date is answered as yyyy-MM-dd.";
 			return Driver.Open(d).ContinueWith(t =>
-				t.Result == config.CancelText ? new DatePromptResult(shown)
-				: new DatePromptResult(t.Result == config.OkText ? shown : DateTime.ParseExact(t.Result, "yyyy-MM-dd", CultureInfo.InvariantCulture)), Inline);
+				t.Result == "Cancel" ? new DatePromptResult(shown)
+				: new DatePromptResult(t.Result == "Ok" ? shown : DateTime.ParseExact(t.Result, "yyyy-MM-dd", CultureInfo.InvariantCulture)), Inline);
 		}
 
 		public Task<TimePromptResult> TimePromptAsync(TimePromptConfig config, CancellationToken? cancelToken = null)
 		{
 			var now = DateTime.Now.TimeOfDay;
 			var shown = config.SelectedTime ?? new TimeSpan(now.Hours, now.Minutes, 0);
-			var d = new Dialog { Kind = "time", Title = config.Title, Message = shown.ToString(@"hh\:mm"), Buttons = { config.OkText, config.CancelText }, Cancel = config.CancelText, FreeText = true };
-			d.Check = a => a == config.CancelText || a == config.OkText || TimeSpan.TryParseExact(a, @"hh\:mm", CultureInfo.InvariantCulture, out _) ? null : "A time is answered as HH:mm.";
+			var d = new Dialog { Kind = "time", Title = config.Title, Message = shown.ToString(@"hh\:mm"), Buttons = { "Ok", "Cancel" }, Cancel = "Cancel", FreeText = true };
+			d.Check = a => a == "Cancel" || a == "Ok" || TimeSpan.TryParseExact(a, @"hh\:mm", CultureInfo.InvariantCulture, out _) ? null : "A time is answered as HH:mm.";
 			return Driver.Open(d).ContinueWith(t =>
-				t.Result == config.CancelText ? new TimePromptResult(shown)
-				: new TimePromptResult(t.Result == config.OkText ? shown : TimeSpan.ParseExact(t.Result, @"hh\:mm", CultureInfo.InvariantCulture)), Inline);
+				t.Result == "Cancel" ? new TimePromptResult(shown)
+				: new TimePromptResult(t.Result == "Ok" ? shown : TimeSpan.ParseExact(t.Result, @"hh\:mm", CultureInfo.InvariantCulture)), Inline);
 		}
 
 		public IProgressDialog Progress(string title = null, Action onCancel = null)

@@ -100,14 +100,18 @@ namespace BranoTor.Tests
 			s.SetUp("yard", "yard");
 			lock (s.Server.State)
 				s.Server.State.SetItem(ScanningTests.Item(s, ItemType.Fabricated, 1001), "Staged", 5);
+			s.Server.Handlers["UPDATE ITEMS"] = c => c.SendMessage("Database locked");
 
 			var screen = s.Run("tap btnCheckStatus", "tap btnFind", "answer Ok", "tap btnType", "pick lstItems Fabricated", "tap btnFind", "wait", "tap Straight Duct", "show",
 				"back", "tap btnUpdateStatus", "tap btnUpdate", "answer Ok", "tap btnAddItem", "answer Manual Barcode", "answer STA00AAA", "wait", "tap btnUpdate", "answer Ok",
+				"tap btnLocation", "pick lstItems Truck 1", "tap btnUpdate", "answer Ok", "tap btnAddItem", "answer Manual Barcode", "answer AST003", "wait", "tap btnStatus", "pick lstItems At Job Site", "tap btnUpdate", "wait", "answer Back",
 				"back", "tap btnCreateManifest", "tap btnAdd", "answer Find Items", "tap btnType", "pick lstItems Fabricated", "tap btnFind", "wait", "show");
 
 			Assert.Contains("[alert] Insufficient Criteria | You must fill in at least one field. [Ok]", screen);
 			Assert.Contains("[alert] Missing Entry | Status must be set [Ok]", screen);
 			Assert.Contains("[alert] Missing Entry | Location must be set [Ok]", screen);
+			Assert.Contains("[alert] Missing Entry | Items must be added [Ok]", screen);
+			Assert.Contains("[alert] Failed | Failed to updated status on the server. [Back] [Menu]", screen);
 			var found = After(screen, "Page: CheckStatusList");
 			Assert.Contains("ListView: 4 items", found);
 			Assert.Contains("Straight Duct (JOB1/2) | Status: Called-In", found);

@@ -1,18 +1,19 @@
 using System;
 using System.IO;
 using System.Linq;
+using BranoTor.Objects;
 using Xunit;
 
 namespace BranoTor.Tests
 {
 	public class JobsTests
 	{
-		// A device logged in as user whose current job is job 77 "Test run" on project P-100, not yet transmitted, holding the given fittings.
-		internal static ServerRun WithJob(string user = "tech", string fittings = "")
+		// A device logged in as user whose current job is job 77 "Test run" on project P-100 (saved under id), not yet transmitted, holding the given fittings.
+		internal static ServerRun WithJob(string user = "tech", string fittings = "", string id = "P-100")
 		{
 			var s = new ServerRun();
 			Directory.CreateDirectory(s.Device.DataFile("jobs"));
-			File.WriteAllText(s.Device.DataFile("jobs/77"), "<job transmitted=\"false\"><dbID>0</dbID><Name>Test run</Name><ID>P-100</ID><ProjectID>1</ProjectID><PressureClass>Low</PressureClass>"
+			File.WriteAllText(s.Device.DataFile("jobs/77"), $"<job transmitted=\"false\"><dbID>0</dbID><Name>Test run</Name><ID>{id}</ID><ProjectID>1</ProjectID><PressureClass>Low</PressureClass>"
 				+ $"<Creator>{user}</Creator><Customer /><StartDate>2024-05-01T00:00:00</StartDate><DeliveryDate>2024-05-20T00:00:00</DeliveryDate><Comments /><uid>77</uid>{fittings}</job>");
 			s.SetUp(user, user, true, ("CurrentJobFile", "jobs/77"));
 			return s;
@@ -26,6 +27,8 @@ namespace BranoTor.Tests
 			using var s = new ServerRun();
 			s.SetUp("tech", "tech");
 			s.Server.State.Presets.defaultPressure = "";
+			Directory.CreateDirectory(s.Device.DataFile("jobs"));
+			File.WriteAllText(s.Device.DataFile("jobs/2002"), "<job><Name>Clinic supply ducts</Name><ID>P-200</ID><PressureClass>Low</PressureClass><StartDate>2030-01-01T00:00:00</StartDate><Comments>Gym ducts</Comments><uid>2002</uid></job>");
 
 			var screen = s.Run("wait", "tap btnNewJob", "tap btnSave", "answer Ok", "tap btnProject", "type txtInput River", "pick lstItems Riverside", "tap btnSave", "answer Ok",
 				"type txtJob Level 2 ducts", "tap btnSave", "answer Ok", "tap btnTemplates", "pick lstItems Riverside", "pick lstItems Clinic supply ducts", "answer Copy", "answer Ok",
@@ -38,7 +41,7 @@ namespace BranoTor.Tests
 			Assert.Contains("[alert] Copy Job? | Copy everything possible from job? [Copy] [Cancel]", screen);
 			Assert.Contains("[alert] Finished Copying | This new job will not be created until you save it [Ok]", screen);
 			Assert.Contains("[page] JobTabPage: Level 2 ducts [Fittings]", screen);
-			var file = Directory.GetFiles(s.Device.DataFile("jobs")).Single(f => !f.EndsWith("1001"));
+			var file = Directory.GetFiles(s.Device.DataFile("jobs")).Single(f => !f.EndsWith("1001") && !f.EndsWith("2002"));
 			Assert.Contains($"<pref key=\"CurrentJobFile\" value=\"jobs/{Path.GetFileName(file)}\" />", File.ReadAllText(s.Device.DataFile("preferences.xml")));
 			var job = File.ReadAllText(file);
 			foreach (var part in new[] { "transmitted=\"false\"", "<Name>Level 2 ducts</Name>", "<ID>P-100</ID>", "<ProjectID>1</ProjectID>", "<PressureClass>High</PressureClass>",
@@ -87,11 +90,12 @@ namespace BranoTor.Tests
 		[Fact]
 		public void PropertiesAreSavedWhenLeavingTheJobSheet()
 		{
-			using var s = WithJob();
+			using var s = WithJob(id: "Riverside Clinic");
 
-			s.Run("wait", "tap btnJobInProcess", "tap Properties", "tap btnPressureClass", "pick lstItems Medium", "type txtCustomer Acme Mechanical",
+			var screen = s.Run("wait", "tap btnJobInProcess", "tap Properties", "show", "tap btnPressureClass", "pick lstItems Medium", "type txtCustomer Acme Mechanical",
 				"tap btnStartDate", "answer 2024-07-01", "tap btnRequestDate", "answer 2024-07-15", "type txtComments Roof level", "back", "wait");
 
+			Assert.Contains("Button btnProject: Riverside Clinic (disabled)", screen);
 			var job = Job77(s);
 			foreach (var part in new[] { "<PressureClass>Medium</PressureClass>", "<Customer>Acme Mechanical</Customer>", "<StartDate>2024-07-01T00:00:00</StartDate>",
 				"<DeliveryDate>2024-07-15T00:00:00</DeliveryDate>", "<Comments>Roof level</Comments>" })
@@ -102,34 +106,39 @@ namespace BranoTor.Tests
 		public void AccessoriesAreFoundMergedByPartAndUnitEditedWithABinAndDeleted()
 		{
 			using var s = WithJob();
+			s.Server.State.Locations.bins.Insert(0, new BinEntry(7, 6, "Aisle B", "Truck 1 / Aisle B", true, "BIN007", 0));
 
 			var screen = s.Run("wait", "tap btnJobInProcess", "tap Accessories", "tap btnAddAcc", "answer Find Item", "tap btnGroup", "pick lstItems Hardware", "tap btnCategory",
 				"pick lstItems Fasteners", "tap btnPart", "pick lstItems BOLT-38", "tap btnUnit", "pick lstItems Box of 50", "type txtRequestedAmount 2", "tap btnSaveAndNext", "show",
 				"tap btnPart", "pick lstItems BOLT-38", "tap btnUnit", "pick lstItems Box of 50", "type txtRequestedAmount 1", "tap btnSubmit",
 				"tap btnAddAcc", "answer Find Item", "tap btnDescription", "pick lstItems Foil tape", "type txtRequestedAmount 3", "tap btnSubmit", "show",
 				"pick lstAccs BOLT-38", "answer Edit Item", "tap btnLocation", "pick lstItems Warehouse", "pick lstItems Aisle B", "type txtRequestedAmount 4", "tap btnSubmit",
+				"tap btnAddAcc", "answer Find Item", "tap btnPart", "pick lstItems BOLT-38", "type txtRequestedAmount 5", "tap btnSubmit", "pick lstAccs BOLT-38 | 5", "answer Delete Item",
 				"pick lstAccs TAPE-FOIL", "answer Delete Item", "show");
 
 			var shows = screen.Split("> show");
 			Assert.Contains("Button btnGroup: Hardware\nLabel: Category\nButton btnCategory: Fasteners\nLabel lblPartId: Part ID *\nButton btnPart: Select...", shows[1]);
 			Assert.Contains("ListView lstAccs: 2 items\n  1. BOLT-38 | 150 | Hex bolt 3/8 in\n  2. TAPE-FOIL | 3 | Foil tape 2 in\n", shows[2]);
 			Assert.Contains("ListView lstAccs: 1 items\n  1. BOLT-38 | 200 | Hex bolt 3/8 in\n", shows[3]);
-			Assert.Contains("<acc dbID=\"1\" allocated=\"false\" partID=\"BOLT-38\" quantity=\"200\" unit=\"1\" description=\"Hex bolt 3/8 in\" group=\"Hardware\" category=\"Fasteners\" baseunit=\"ea\" bin=\"3\" />", Job77(s));
+			Assert.Contains("<acc dbID=\"1\" allocated=\"false\" partID=\"BOLT-38\" quantity=\"200\" unit=\"1\" description=\"Hex bolt 3/8 in\" group=\"Hardware\" category=\"Fasteners\" baseunit=\"ea\" bin=\"3\" Inventory=\"\" />", Job77(s));
 		}
 
 		[Fact]
 		public void AssetsAreFoundOrTypedByBarcodeAdjustedAndDeleted()
 		{
 			using var s = WithJob();
+			s.Server.State.Assets.assetTypes.InsertRange(0, new[] { new AssetTypeEntry(7, "Air Scrubber", "ATY007"), new AssetTypeEntry(8, "Air Scrubber", "ATY008") });
 
 			var screen = s.Run("wait", "tap btnJobInProcess", "tap Assets", "tap btnAddAsset", "answer Find Item", "tap btnAsset", "pick lstItems Generator", "type txtQty 2", "tap btnSubmit",
 				"tap btnAddAsset", "answer Type Barcode", "answer AST001", "show", "type txtQty 1", "tap btnSubmit", "pick lstAssets Generator", "answer Adjust Quantity", "answer 3", "show",
-				"pick lstAssets Scissor", "answer Delete Item", "show");
+				"pick lstAssets Scissor", "answer Delete Item", "show",
+				"tap btnAddAsset", "answer Type Barcode", "answer AST001", "show");
 
 			var shows = screen.Split("> show");
 			Assert.Contains("Button btnAsset: Scissor Lift 19 ft #1", shows[1]);
 			Assert.Contains("ListView lstAssets: 2 items\n  1. 2 | 3 | Generator\n  2. 1 | 1 | Scissor Lift 19 ft #1\n", shows[2]);
 			Assert.Contains("ListView lstAssets: 1 items\n  1. 2 | 3 | Generator\n", shows[3]);
+			Assert.Contains("ListView lstAssets: 1 items\n  1. 2 | 3 | Generator\nButton btnTransmit3: Transmit\nButton btnAddAsset: Add Asset\n", shows[4]);
 			var job = Job77(s);
 			Assert.Contains("<asset dbID=\"2\" dbAssetID=\"0\" name=\"Generator\" quantity=\"3\" barcode=\"ATY002\" />", job);
 			Assert.DoesNotContain("AST001", job);
@@ -151,6 +160,14 @@ namespace BranoTor.Tests
 			Assert.Equal(("admin", "JOB2", 2, true, "P-100"), (saved.owner, saved.barcode, saved.job.dbID, saved.job.transmitted, saved.job.id));
 			Assert.Contains("transmitted=\"true\"", Job77(s));
 			Assert.Contains("<dbID>2</dbID>", Job77(s));
+
+			RemainingJobsTests.InApp(s.Device.DataHome, () =>
+			{
+				var current = Globals.getCurrentJob().Result;
+				var other = new Job(false, true) { name = "Roof run", id = "P-100", ProjectID = 1 };
+				Server.transmitNewJobThread(other, false).Wait();
+				Assert.Equal((2, 3), (current.dbID, other.dbID));
+			});
 		}
 
 		[Fact]
@@ -160,12 +177,15 @@ namespace BranoTor.Tests
 
 			var screen = s.Run("wait", "tap btnJobInProcess", "tap Accessories", "tap btnAddAcc", "answer Find Item", "tap btnSubmit", "answer Ok", "tap btnPart", "pick lstItems New One-Time Item",
 				"tap btnDescription", "type txtInput Custom bracket", "tap btnSet", "type txtRequestedAmount 5", "tap btnSubmit", "pick lstAccs New One-Time Item", "answer Edit Item",
-				"tap btnSubmit", "answer Ok", "back", "tap Assets", "tap btnAddAsset", "answer Find Item", "tap btnAsset", "pick lstItems Generator", "type txtQty 0", "tap btnSubmit");
+				"tap btnSubmit", "answer Ok", "back", "tap btnAddAcc", "answer Find Item", "tap btnPart", "pick lstItems New One-Time Item", "tap btnDescription", "type txtInput Wall sleeve",
+				"tap btnSet", "type txtRequestedAmount 2", "tap btnSubmit", "pick lstAccs Wall sleeve", "answer Edit Item", "tap btnLocation", "pick lstItems Truck 1", "type txtRequestedAmount 7",
+				"tap btnSubmit", "tap Assets", "tap btnAddAsset", "answer Find Item", "tap btnAsset", "pick lstItems Generator", "type txtQty 0", "tap btnSubmit");
 
 			Assert.Contains("[alert] Invalid Entry | Quantity required [Ok]", screen);
 			Assert.Contains("[alert] Invalid Entry | Location required [Ok]", screen);
 			Assert.Contains("[alert] Quantity Incorrect | Please enter a number greater than 0 and try again [Ok]", screen);
 			Assert.Contains("partID=\"New One-Time Item\" quantity=\"5\" unit=\"0\" description=\"Custom bracket\"", Job77(s));
+			Assert.Contains("partID=\"New One-Time Item\" quantity=\"7\" unit=\"0\" description=\"Wall sleeve\"", Job77(s));
 		}
 
 		[Fact]

@@ -10,11 +10,11 @@ namespace BranoTor.Tests
 {
 	public class NotesTests
 	{
-		// Makes the server's seeded job 1 (project P-100, customer [1]) the device's current job.
+		// Makes the server's seeded job 1 (project P-100) the device's current job, its customer [1] typed by name on the job sheet.
 		static void CurrentJob(ServerRun s)
 		{
 			Directory.CreateDirectory(s.Device.DataFile("jobs"));
-			File.WriteAllText(s.Device.DataFile("jobs/1001"), Xml.Write(s.Server.State.Jobs.jobs[0].job));
+			File.WriteAllText(s.Device.DataFile("jobs/1001"), Xml.Write(s.Server.State.Jobs.jobs[0].job).Replace("[1]: Riverside Health", "Riverside Health"));
 			s.SetUp("admin", "admin", true, ("CurrentJobFile", "jobs/1001"));
 		}
 
@@ -43,7 +43,7 @@ namespace BranoTor.Tests
 			var shows = screen.Split("> show");
 			Assert.Contains("Button btnProject: Riverside Clinic", shows[1]);
 			Assert.Contains("Dropdown btnJob: Clinic supply ducts", shows[1]);
-			Assert.Contains("Dropdown btnCustomer: [1]: Riverside Health", shows[1]);
+			Assert.Contains("Dropdown btnCustomer: Riverside Health", shows[1]);
 			Assert.Contains("Button btnProject: Select...", shows[2]);
 			Assert.Contains("Dropdown btnJob: Select... (disabled)", shows[2]);
 			Assert.Contains("[loading] Transmitting", shows[2]);
@@ -52,6 +52,13 @@ namespace BranoTor.Tests
 			Assert.Equal((1, "Invoice the extra dampers", 1, 1, 1, 2, 2, 3, "BranoTor/admin"), (note.ID, note.Content, note.ProjectID, note.JobID, note.CustomerID,
 				note.PersonnelID, note.CategoryGroupID, note.CategoryID, note.EnteredBy));
 			Assert.Contains("<Content>Invoice the extra dampers</Content>", File.ReadAllText(Path.Combine(s.Server.State.Folder, "notes.xml")));
+
+			RemainingJobsTests.InApp(s.Device.DataHome, () =>
+			{
+				Server.TransmitNote(new Note { Content = "Second visit", ProjectID = 1, JobID = -1, CustomerID = -1, PersonnelID = -1, CategoryGroupID = -1, CategoryID = -1 }).Wait();
+				Assert.Empty(Server.OpenConnections);
+			});
+			Assert.Equal(2, s.Server.State.Notes.Notes.Count);
 		}
 
 		[Fact]
@@ -59,14 +66,15 @@ namespace BranoTor.Tests
 		{
 			using var s = new ServerRun();
 			CurrentJob(s);
-			Seed(s, ("Duct hangers short", 1, 1, 1, 1, 1), ("Gym floor protected", 2, -1, 2, 2, 3));
+			Seed(s, ("Duct hangers short", 1, 1, 1, 1, 1), ("Gym floor protected", 2, -1, 2, 2, 3), ("Dampers for the school", 1, 1, 2, 2, 3));
 
-			var screen = s.Run("tap Note Browser", "wait", "show", "tap BtnFilter", "show", "tap btnProject", "pick lstItems Northside", "show");
+			var screen = s.Run("tap Note Browser", "wait", "show", "tap BtnFilter", "show", "tap btnProject", "pick lstItems Northside", "tap btnCustomer", "pick lstItems Northside", "show");
 
 			var shows = screen.Split("> show");
 			Assert.DoesNotContain("PnlFilter", shows[1]);
 			Assert.Contains("Dropdown btnProject: [P-100]: Riverside Clinic", shows[2]);
 			Assert.Contains("Dropdown btnJob: Clinic supply ducts", shows[2]);
+			Assert.Contains("Dropdown btnCustomer: Riverside Health", shows[2]);
 			Assert.Equal(new[] { "ListView LstNotes: 1 items\n  1. Duct hangers short | BranoTor/tech | 03/04/2024 09:30:00",
 				"ListView LstNotes: 1 items\n  1. Duct hangers short | BranoTor/tech | 03/04/2024 09:30:00",
 				"ListView LstNotes: 1 items\n  1. Gym floor protected | BranoTor/tech | 03/04/2024 09:30:00" }, Lists(screen));
@@ -97,11 +105,13 @@ namespace BranoTor.Tests
 		{
 			using var s = new ServerRun();
 			s.SetUp("admin", "admin");
+			File.WriteAllText(s.Device.DataFile("timematerialpkgs.dat"), "");
 
 			var screen = s.Run("tap Add Note", "tap btnSave", "wait", "show");
 
 			Assert.Contains("Page: MainMenu", screen.Split("> show")[1]);
 			Assert.DoesNotContain("Transmitting", screen);
+			Assert.DoesNotContain("! ", screen);
 			Assert.Empty(s.Server.State.Notes.Notes);
 		}
 

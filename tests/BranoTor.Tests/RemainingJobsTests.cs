@@ -127,6 +127,13 @@ namespace BranoTor.Tests
 				Driver.Pick("lstItems", "Hex bolt");
 				Driver.Type("txtRequestedAmount", "3");
 				Driver.Tap("btnSubmit");
+				Driver.Tap("btnAddAcc");
+				Driver.Tap("btnDescription");
+				Driver.Pick("lstItems", "Hex bolt");
+				Driver.Tap("btnUnit");
+				Driver.Pick("lstItems", "Box of 50");
+				Driver.Type("txtRequestedAmount", "1");
+				Driver.Tap("btnSubmit");
 				Driver.Tap("btnAddAsset");
 				Driver.Tap("btnAsset");
 				Driver.Pick("lstItems", "Generator");
@@ -135,6 +142,12 @@ namespace BranoTor.Tests
 				Driver.Pick("lstItems", "TAPE-FOIL");
 				Driver.Answer("Adjust Quantity");
 				Driver.Answer("5");
+				Driver.Pick("lstItems", "BOLT-38 | 50");
+				Driver.Answer("Adjust Quantity");
+				Driver.Answer("100");
+				Driver.Pick("lstItems", "BOLT-38 | 100");
+				Driver.Answer("Delete Item");
+				Driver.Out.WriteLine(Driver.Describe());
 				Driver.Pick("lstItems", "BOLT-38");
 				Driver.Answer("Delete Item");
 				Driver.Tap("btnScanItem");
@@ -142,12 +155,16 @@ namespace BranoTor.Tests
 				Driver.Answer("AST001");
 				Driver.Type("txtQty", "1");
 				Driver.Tap("btnSubmit");
+				Driver.Tap("btnScanItem");
+				Driver.Answer("Manual");
+				Driver.Answer("AST001");
 				Driver.Out.WriteLine(Driver.Describe());
 			});
 
 			Assert.Contains("ListView lstItems: 1 items\n  1. TAPE-FOIL | 2 | Foil tape 2 in\n", screen);
 			Assert.Contains("[actionsheet] Barcode Entry [Camera] [Manual] [Cancel]", screen);
-			Assert.Contains("ListView lstItems: 3 items\n  1. TAPE-FOIL | 5 | Foil tape 2 in\n  2. 2 | 1 | Generator\n  3. 1 | 1 | Scissor Lift 19 ft #1\n", screen);
+			Assert.Contains("ListView lstItems: 3 items\n  1. TAPE-FOIL | 5 | Foil tape 2 in\n  2. BOLT-38 | 3 | Hex bolt 3/8 in\n  3. 2 | 1 | Generator\n", screen);
+			Assert.Contains("ListView lstItems: 3 items\n  1. TAPE-FOIL | 5 | Foil tape 2 in\n  2. 2 | 1 | Generator\n  3. 1 | 1 | Scissor Lift 19 ft #1\nButton btnAddAcc: Add Accessory\nButton btnAddAsset: Add Asset\nButton btnScanItem: Scan Item\n", screen);
 			var saved = File.ReadAllText(s.Device.DataFile("jobs/1001"));
 			Assert.Contains("partID=\"TAPE-FOIL\" quantity=\"5\"", saved);
 			Assert.DoesNotContain("BOLT-38", saved);
@@ -169,6 +186,8 @@ namespace BranoTor.Tests
 				Assert.Equal("Aisle A 1, Shipping Dock 1", Bins(Server.getBinsForAsset(1, 0).Result));
 				Assert.Equal("Truck 1 1", Bins(Server.moveAsset(1, 6).Result));
 				Assert.Equal("OK", Server.moveItems(new List<UpdateItem> { new UpdateItem { type = ItemType.Asset, dbID = 3 } }, 5).Result);
+				s.Server.Handlers["MOVE ITEMS"] = c => c.SendMessage("Database locked");
+				Assert.Equal("ERROR", Server.moveItems(new List<UpdateItem> { new UpdateItem { type = ItemType.Asset, dbID = 3 } }, 6).Result);
 				var item = Assert.Single(Server.lookupUpdateItemsThread(new List<UpdateItem> { new UpdateItem { type = ItemType.Asset, dbID = 3 } }).Result);
 				Assert.Equal(("Generator 5 kW", 5), (item.description, item.binID));
 				var line = Assert.Single(Server.lookupManifestItemsThread(new List<CreateManifestItem> { new CreateManifestItem { type = ItemType.AccessoryUnallocated, dbID = 2, quantity = 4 } }).Result);
@@ -192,7 +211,7 @@ namespace BranoTor.Tests
 			string Draft(long uid) => $"<job transmitted=\"false\"><Name>Draft {uid}</Name><ID>P-200</ID><ProjectID>2</ProjectID><uid>{uid}</uid></job>";
 			File.WriteAllText(s.Device.DataFile("jobs/2002"), Draft(2002));
 
-			InApp(s.Device.DataHome, () =>
+			var screen = InApp(s.Device.DataHome, () =>
 			{
 				Server.sendSavedJobs().Wait();
 				Assert.Contains(state.Jobs.jobs, j => j.owner == "tech" && j.job.name == "Draft 2002");
@@ -200,11 +219,14 @@ namespace BranoTor.Tests
 				File.WriteAllText(s.Device.DataFile("jobs/3003"), Draft(3003));
 				Server.syncSavedJobs(new List<long> { 2002, 3003 }).Wait();
 				Server.syncLocalDatabase().Wait();
+				s.Server.Handlers["SYNC SAVED JOBS"] = c => c.SendMessage("Database locked");
+				Server.syncSavedJobs(new List<long> { 2002, 3003 }).Wait();
 			});
 
 			Assert.Contains(state.Jobs.jobs, j => j.owner == "tech" && j.job.name == "Draft 3003");
 			Assert.Contains("<Name>Clinic supply ducts</Name>", File.ReadAllText(s.Device.DataFile("jobs/1001")));
 			Assert.True(File.Exists(s.Device.DataFile("project_list.dat")));
+			Assert.Single(screen.Split("[notification] Sync Failed | Failed to sync jobs with server").Skip(1));
 		}
 	}
 }

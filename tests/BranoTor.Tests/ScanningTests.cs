@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BranoTor.Enums;
@@ -113,6 +114,9 @@ namespace BranoTor.Tests
 			Assert.Contains("[notification] Manifest Failed | Project: 2 Error: No pick location for NEW-5", screen);
 			Assert.DoesNotContain("Manifest Generated", screen);
 			Assert.Empty(s.Server.State.Items.manifests);
+
+			s.Server.Handlers["CREATE MANIFEST"] = c => c.SendMessage("Database locked");
+			RemainingJobsTests.InApp(s.Device.DataHome, () => Assert.Equal("ERROR", Server.createManifestThread(false, 1, "", new List<CreateManifestItem>(), 6).Result));
 		}
 
 		[Fact]

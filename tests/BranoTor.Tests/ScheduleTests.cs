@@ -41,7 +41,7 @@ namespace BranoTor.Tests
 			Card(run, 3, 1, 7, 11);
 
 			var screen = run.Run("tap btnSchedule", "wait", "pick lstItems " + Day, "wait", "show", "tap btnMenu", "answer Edit", "answer Yes",
-				"tap btnEndTime", "answer 20:00", "answer Ok", "show", "tap btnMenu", "answer Add", "wait", "show");
+				"tap btnEndTime", "answer 20:00", "answer Ok", "show", "tap btnMenu", "answer Cancel Edit", "wait", "show", "tap btnMenu", "answer Add", "wait", "show");
 
 			Assert.Contains("txtCount: 1 of 1", screen);
 			Assert.Contains("btnProject: [P-100]: Riverside Clinic (disabled)", screen);
@@ -49,6 +49,7 @@ namespace BranoTor.Tests
 			Assert.Contains("[alert] Confirm Edit", screen);
 			Assert.Contains("[alert] Long Shift Warning", screen);
 			Assert.Contains("btnEndTime: 20:00", screen);
+			Assert.Contains("btnEndTime: 11:00 (disabled)", screen.Split("> show")[3]);
 			Assert.Contains("txtCount: 2 of 2", screen);
 		}
 

@@ -99,6 +99,23 @@ namespace BranoTor.Tests
 		}
 
 		[Fact]
+		public void SavedJobsThatFailToDownloadAreFetchedAtTheNextStart()
+		{
+			using var s = new ServerRun();
+			s.SetUp("tech", "tech");
+			var savedJobs = s.Server.Handlers["RETRIEVING SAVED JOBS"];
+			s.Server.Handlers["RETRIEVING SAVED JOBS"] = c => c.SendMessage("Database locked");
+			s.Run("wait");
+
+			Assert.False(File.Exists(s.Device.DataFile("jobs/1001")));
+			Assert.DoesNotContain("<pref key=\"SyncedSavedJobs\" value=\"True\" />", File.ReadAllText(s.Device.DataFile("preferences.xml")));
+			s.Server.Handlers["RETRIEVING SAVED JOBS"] = savedJobs;
+			s.Run("wait");
+
+			Assert.Contains("<Name>Clinic supply ducts</Name>", File.ReadAllText(s.Device.DataFile("jobs/1001")));
+		}
+
+		[Fact]
 		public void SettingsForceUpdateRedownloadsClearsTimeAndMaterialAndConfirmsSkipVerification()
 		{
 			using var s = new ServerRun();

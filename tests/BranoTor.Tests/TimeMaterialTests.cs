@@ -64,9 +64,27 @@ namespace BranoTor.Tests
 			run.SetUp("admin", "admin");
 			lock (run.Server.State)
 				run.Server.State.MakeManifest("yard", false, new List<CreateManifestItem> { new CreateManifestItem { type = ItemType.AccessoryUnallocated, dbID = 3, quantity = 2, pickBinID = 3 } }, 1, 3);
-			var screen = run.Run("tap Time & Material", "tap Materials", "tap btnAddItemAcc", "answer Scan Barcode", "answer Start", "scan MAN1", "answer Ok", "back", "wait", "show");
+			var screen = run.Run("tap Time & Material", "tap Materials", "tap btnAddItemAcc", "answer Find Item", "tap btnPart", "pick lstItems BOLT-38", "type txtRequestedAmount 2",
+				"tap btnSubmit", "tap btnAddItemAcc", "answer Scan Barcode", "answer Start", "scan MAN1", "answer Ok", "back", "wait", "show",
+				"pick lstItems TAPE", "answer Delete Item", "tap btnAddItemAcc", "answer Scan Barcode", "answer Start", "back", "wait", "show");
 
-			Assert.Contains("1. TAPE-FOIL | 1 | Foil tape 2 in", screen.Substring(screen.LastIndexOf("lstItems:", StringComparison.Ordinal)));
+			var shows = screen.Split("> show");
+			Assert.Contains("lstItems: 2 items\n  1. BOLT-38 | 2 | Hex bolt 3/8 in\n  2. TAPE-FOIL | 1 | Foil tape 2 in\n", shows[1]);
+			Assert.Contains("lstItems: 1 items\n  1. BOLT-38 | 2 | Hex bolt 3/8 in\n", shows[2]);
+		}
+
+		[Fact]
+		public void TheSameNoteOnTwoRunsOfOneTaskIsKeptOnBoth()
+		{
+			using var run = new ServerRun();
+			run.SetUp("admin", "admin");
+			Seed(run, "P-100", 1, new[] { 1 }, (1, 120));
+			var screen = run.Run("tap Time & Material", "tap Notes", "tap btnAddItemNotes", "answer Checked", "tap btnSwitchTask3", "pick lstItems Travel", "answer Ok",
+				"tap btnSwitchTask4", "pick lstItems Install", "answer Ok", "tap Notes", "tap btnAddItemNotes", "answer Checked", "show", "back");
+
+			Assert.DoesNotContain("! ", screen);
+			Assert.Contains("lstNotes: 2 items\n  1. Install: Checked\n  2. Install: Checked\n", screen);
+			Assert.Equal(new[] { (1, "Checked"), (1, "Checked") }, Queue(run).Single().tasks.Select(t => (t.taskID, t.notes.Single())));
 		}
 
 		[Fact]

@@ -70,7 +70,7 @@ class LocationListController : TreeListController {
         }
 
         public override object GetSelectedObject() {
-            BinEntry be = allBins.FirstOrDefault(x => x.description.Equals(inputForm.selectedString));
+            BinEntry be = showingBins.FirstOrDefault(x => x.description.Equals(inputForm.selectedString));
             if (be == null) {
                 return null;
             } else {

@@ -37,7 +37,7 @@ namespace BranoTor.FilteredListControllers {
             foreach (Job j in _jobFiles) {
                 if (j != null) {
                     if (!projectNameMap.ContainsKey(j.id)) {
-                        ProjectEntry p = _projectFiles.FirstOrDefault(x => x.projectID == j.id);
+                        ProjectEntry p = _projectFiles.FirstOrDefault(x => x.projectID == j.id || x.name == j.id);
                         if (p != null)
                             projectNameMap.TryAdd(j.id, $"[{j.id}] {p.name}");
                     }
@@ -86,7 +86,7 @@ namespace BranoTor.FilteredListControllers {
                 inputForm.selectedString = pid;
                 inputForm.TitleLabel = $"Selected: {projectNameMap[pid]}";
             } else {
-                string jid = jobNameMap.First(x => x.Value.Equals((string)inputForm.List.SelectedItem)).Key;
+                string jid = jobNameMap.First(x => x.Value.Equals((string)inputForm.List.SelectedItem) && jobProjectMap[x.Key].Equals(_currentProject)).Key;
                 inputForm.selectedString = jid;
                 await inputForm.NavigateBack();
             }

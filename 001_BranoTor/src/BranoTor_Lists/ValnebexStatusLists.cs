@@ -83,6 +83,7 @@ namespace BranoTor.Lists {
                         return statuses;
                     case ItemType.Asset:
                         return ConcatOnlyNewFromList(statuses, await Assets());
+                    case ItemType.AccessoryUnallocated:
                     case ItemType.Accessory:
                         return ConcatOnlyNewFromList(statuses, await Accessories());
                     case ItemType.Fabricated:

@@ -100,7 +100,7 @@ namespace BranoTor.Objects
 				{
 					if (fse.visible && fse.map.StartsWith("[") && !fse.map.Equals("[Quantity]") && prev.entry.ContainsKey(fse.map) && !fse.map.Contains("Conn"))
 					{
-						entry.TryAdd(fse.map, prev.entry[fse.map]);
+						entry[fse.map] = prev.entry[fse.map];
 					}
 				}
 			}

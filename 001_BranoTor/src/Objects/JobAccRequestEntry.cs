@@ -38,7 +38,7 @@ namespace BranoTor.Objects
         [XmlIgnore]
         public bool IsOneTimeItem = false;
 
-		[XmlAttribute("Inventory")]string inventoryAsString = "";
+		[XmlAttribute("Inventory")]public string inventoryAsString = "";
 
 		public JobAccRequestEntry()
 		{

@@ -68,7 +68,7 @@ namespace BranoTor.Objects
 			}
 
 			JobAccessoryEntry ja = (JobAccessoryEntry)o;
-			return masterID == ja.masterID && partID.Equals(ja.partID) && description.Equals(ja.description) && group.Equals(ja.group) && category.Equals(ja.category) && baseUnit.Equals(ja.baseUnit) && cost == ja.cost && barcode.Equals(ja.barcode) && defaultBinID == ja.defaultBinID;
+			return masterID == ja.masterID && partID == ja.partID && description == ja.description && group == ja.group && category == ja.category && baseUnit == ja.baseUnit && cost == ja.cost && barcode == ja.barcode && defaultBinID == ja.defaultBinID;
 		}
 	}
 }

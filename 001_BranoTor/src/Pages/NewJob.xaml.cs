@@ -131,7 +131,7 @@ namespace BranoTor
 
         public async Task LoadJob(Job openJob)
         {
-            ProjectEntry project = (await Globals.getProjectList()).projects.FirstOrDefault(x => x.projectID.Equals(openJob.id));
+            ProjectEntry project = (await Globals.getProjectList()).projects.FirstOrDefault(x => x.projectID.Equals(openJob.id) || x.name.Equals(openJob.id));
             _newJob = openJob;
             Title = _newJob.name;
             if (project != null)

@@ -39,7 +39,7 @@ namespace BranoTor.UIObjects
 
             one.SetBinding(Label.TextProperty, "one");
             two.SetBinding(Label.TextProperty, "two");
-            three.SetBinding(Image.SourceProperty, "three");
+            three.SetBinding(Label.TextProperty, "three");
 
             stack.BackgroundColor = Color.Silver;
 

@@ -916,7 +916,10 @@ namespace BranoTor
 				{
 					return null;
 				}
-				await SaveJob(mInstance.mCurrentJob, $"{kJobsDir}/{mInstance.mCurrentJob.uid.ToString()}", shouldOverwrite);
+				if (!await SaveJob(mInstance.mCurrentJob, $"{kJobsDir}/{mInstance.mCurrentJob.uid.ToString()}", shouldOverwrite))
+				{
+					return "The current job could not be saved.";
+				}
 				return null;
 			}
 			catch (Exception ex)

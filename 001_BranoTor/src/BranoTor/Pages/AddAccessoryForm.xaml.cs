@@ -105,7 +105,7 @@ namespace BranoTor
 
                 _bin = locations.bins.FirstOrDefault(x => { return x.id == _accessory.binID; });
                                 
-                FillUnitList(_accessory.baseUnit, _accessory.masterID);
+                await FillUnitList(_accessory.baseUnit, _accessory.masterID);
 
                 var unit = _accessory.unitID == 0 ? null : (await Globals.getAccUnitList()).getEntryWithID(_accessory.unitID);
 
@@ -218,7 +218,7 @@ namespace BranoTor
                 await LocationSet(defaultBin);
             }                        
             
-            FillUnitList(jae.baseUnit, jae.masterID);
+            await FillUnitList(jae.baseUnit, jae.masterID);
             btnUnit.SetInputText(_unitMap.First().Key, "Select...");
         }
 
@@ -353,7 +353,7 @@ namespace BranoTor
             await Navigation.PushAsync(ts);
         }
 
-        private async void FillUnitList(string baseUnit, int masterID)
+        private async Task FillUnitList(string baseUnit, int masterID)
         {
             var units = await Globals.getAccUnitList();
             

@@ -101,9 +101,11 @@ namespace BranoTor
                         btnJob.Value = job.name;
                         _jobID = job.dbID;
 
+                        await FillCustomers();
                         btnCustomer.Value = job.customer;
-                        if (_customerMap.ContainsKey(job.customer))
-                            _customerID = _customerMap[job.customer];
+                        var customerKey = _customerMap.Keys.FirstOrDefault(x => x == job.customer || x.EndsWith("]: " + job.customer));
+                        if (customerKey != null)
+                            _customerID = _customerMap[customerKey];
                     }
                 }
 

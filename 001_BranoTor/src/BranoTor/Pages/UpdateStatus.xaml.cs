@@ -193,6 +193,11 @@ namespace BranoTor
                 await Popup.ShowMessage("Missing Entry", $"Location must be set", "Ok");
                 return;
             }
+            if (mItems.Count == 0)
+            {
+                await Popup.ShowMessage("Missing Entry", $"Items must be added", "Ok");
+                return;
+            }
             Popup.ShowLoading("Sending");
             List<UpdateItem> listToSend = new List<UpdateItem>();
             foreach (KeyValuePair<string, UpdateItem> i in mItems)

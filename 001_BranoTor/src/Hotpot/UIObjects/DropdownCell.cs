@@ -104,14 +104,14 @@ namespace BranoTor.UIObjects
 		{
 			string value = (string)newValue;
 
+			if (!string.IsNullOrEmpty(value))
+				Value = value;
+
             if (OnValueSelected != null)
                 OnValueSelected(value);
 
 			if (OnValueChanged != null)
 				OnValueChanged();
-
-			if (!string.IsNullOrEmpty(value))
-				Value = value;
 		}
 
         private async void Dropdown_Clicked(object sender, EventArgs e)

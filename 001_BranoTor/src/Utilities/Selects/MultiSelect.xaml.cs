@@ -50,31 +50,38 @@ namespace BranoTor
 
         private async Task Fill(List<int> currentSelections, bool fillOnlyCurrent)
         {
-            if (_personnelMap.Count > 0)
+            try
             {
-                return;
-            }
-            var persons = (await Globals.getPersonnelList()).personnel;
-            var section = new TableSection();
-            lstItems.Root.Add(section);
-            foreach (var person in persons)
-            {
-                if (fillOnlyCurrent && !currentSelections.Contains(person.id))
+                if (_personnelMap.Count > 0)
                 {
-                    continue;
+                    return;
+                }
+                var persons = (await Globals.getPersonnelList()).personnel;
+                var section = new TableSection();
+                lstItems.Root.Add(section);
+                foreach (var person in persons)
+                {
+                    if (fillOnlyCurrent && !currentSelections.Contains(person.id))
+                    {
+                        continue;
+                    }
+
+                    var text = !_personnelMap.ContainsKey(person.name) ? person.name : $"[{person.id}]: {person.name}";
+
+                    var personnelCell = new SwitchCell { Text = text };
+                    personnelCell.Tapped += PersonnelTapped;
+                    personnelCell.On = currentSelections.Contains(person.id);
+                    _personnel.Add(personnelCell);
+                    section.Add(personnelCell);
+                    _personnelMap.TryAdd(text, person);
                 }
 
-                var text = !_personnelMap.ContainsKey(person.name) ? person.name : $"[{person.id}]: {person.name}";
-
-                var personnelCell = new SwitchCell { Text = text };
-                personnelCell.Tapped += PersonnelTapped;
-                personnelCell.On = currentSelections.Contains(person.id);
-                _personnel.Add(personnelCell);
-                section.Add(personnelCell);
-                _personnelMap.TryAdd(text, person);
+                _hasLoaded = true;
             }
-
-            _hasLoaded = true;
+            catch (Exception ex)
+            {
+                await ValnebexErrorHandling.HandleErrorAsync(ex, false);
+            }
         }
 
         private void PersonnelTapped(object sender, EventArgs e)

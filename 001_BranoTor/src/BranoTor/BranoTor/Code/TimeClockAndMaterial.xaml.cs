@@ -189,6 +189,10 @@ namespace BranoTor
 
         async void LstNotes_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
+            if (e.SelectedItem == null)
+            {
+                return;
+            }
             string action = await DisplayActionSheet("", "Cancel",
                                 "Delete Note", "Edit Note");
             action = action ?? "";
@@ -242,7 +246,7 @@ namespace BranoTor
                     _notes.Remove(_notes.First(n => n.Text.Equals(key)));
                 }
                 key = string.Format("{0}: {1}", task, newNote);
-                _notesMap.Add(key, newNote);
+                _notesMap[key] = newNote;
                 var item = new MultiLineObject();
                 item.Text = key;
                 _notes.Add(item);
@@ -377,17 +381,17 @@ namespace BranoTor
             }
         }
 
-        void _scanPage_Disappearing(object sender, EventArgs e)
+        async void _scanPage_Disappearing(object sender, EventArgs e)
         {
             if (_scanPage != null)
             {
                 _scanPage.IsTorchOn = false;
             }
-            foreach (string bar in barcodes)
+            foreach (string bar in barcodes.ToList())
             {
-                if (!_visibleList.Any(x => x.Barcode.Equals(bar))) //only lookup if the barcode did not end up in the item list already. 
+                if (!_visibleList.Any(x => bar.Equals(x.Barcode))) //only lookup if the barcode did not end up in the item list already. 
                 {
-                    LookupBarcode(bar);
+                    await LookupBarcode(bar);
                 }
             }
         }
@@ -421,6 +425,7 @@ namespace BranoTor
 
         async Task GetBarcode()
         {
+            barcodes.Clear();
             _scanPage = ValnebexHelpers.DefaultScannerPage();
             _scanPage.OnScanResult += ScanPage_OnScanResult;
             _scanPage.Disappearing += _scanPage_Disappearing;
@@ -1186,7 +1191,7 @@ namespace BranoTor
             MultiLineObject obj = new MultiLineObject();
             obj.Text = noteDisplay;
             _notes.Add(obj);
-            _notesMap.Add(noteDisplay, note);
+            _notesMap[noteDisplay] = note;
         }
 
         void UpdatePackagePersonnel()

@@ -31,7 +31,7 @@ namespace BranoTor
         private string _lastBarcode = "";
 
         /// <summary>
-        /// A record of every barcode that's been scanned (no need to check the list every time)
+        /// A record of every barcode that's been scanned or typed since the camera was last opened (no need to check the list every time)
         /// </summary>
         private List<string> barcodes = new List<string>();
 
@@ -168,6 +168,7 @@ namespace BranoTor
             else
             if (value.Equals("Camera"))
             {
+                barcodes.Clear();
                 _scanPage = ValnebexHelpers.DefaultScannerPage();
                 _scanPage.OnScanResult += ScanPage_OnScanResult;
                 _scanPage.Disappearing += _scanPage_Disappearing;
@@ -184,17 +185,17 @@ namespace BranoTor
             }
         }
 
-        private void _scanPage_Disappearing(object sender, EventArgs e)
+        private async void _scanPage_Disappearing(object sender, EventArgs e)
         {
             if (_scanPage != null)
                 _scanPage.IsTorchOn = false;
 
             // when done scanning, look up any barcodes that haven't already been added
-            foreach (var v in barcodes)
+            foreach (var v in barcodes.ToList())
             {
-                if (!visibleList.Any(x => x.Barcode.Equals(v)))
+                if (!visibleList.Any(x => v.Equals(x.Barcode)))
                 {
-                    LookupBarcode(v);
+                    await LookupBarcode(v);
                 }
             }
             SetButtonsEnabled(true);
@@ -207,7 +208,8 @@ namespace BranoTor
             value = value.Trim(true);
             if (!String.IsNullOrEmpty(value))
             {
-                AddBarcode(value, true);
+                if (!await AddBarcode(value, true))
+                    SetButtonsEnabled(true);
             }
             else
                 SetButtonsEnabled(true);
@@ -283,7 +285,7 @@ namespace BranoTor
             if (item is JobAccRequestEntry)
             {
                 JobAccRequestEntry asItem = (JobAccRequestEntry)item;
-                var entry = _job.accessories.FirstOrDefault(x => x.partID.Equals(asItem.partID) && (!x.IsOneTimeItem || x.description == asItem.description));
+                var entry = _job.accessories.FirstOrDefault(x => x.partID.Equals(asItem.partID) && x.unitID == asItem.unitID && (!x.IsOneTimeItem || x.description == asItem.description));
 
                 if (entry != null)
                 {
@@ -314,7 +316,7 @@ namespace BranoTor
                 ItemObject asItem = (ItemObject)item;
                 if (asItem.Type == ItemType.Accessory)
                 {
-                    var entry = _job.accessories.FirstOrDefault(x => x.partID.Equals(asItem.Item));
+                    var entry = _job.accessories.FirstOrDefault(x => x.partID.Equals(asItem.Item) && x.unitID.ToString() == asItem.Key && (!x.IsOneTimeItem || x.description == asItem.Description));
                     if (entry != null)
                     {
                         entry.quantity = Int32.Parse(asItem.Qty);
@@ -344,7 +346,7 @@ namespace BranoTor
         {
             if (item.Type == ItemType.Accessory)
             {
-                var entry = _job.accessories.FirstOrDefault(x => x.partID.Equals(item.Item));
+                var entry = _job.accessories.FirstOrDefault(x => x.partID.Equals(item.Item) && x.unitID.ToString() == item.Key && (!x.IsOneTimeItem || x.description == item.Description));
                 if (entry != null)
                 {
                     _job.accessories.Remove(entry);
@@ -422,6 +424,7 @@ namespace BranoTor
                 item.Type = ItemType.Accessory;
                 item.Barcode = (accItem.barcode);
                 item.Item = accItem.partID;
+                item.Key = accItem.unitID.ToString();
                 item.Qty = ((Int32)accItem.quantity).ToString();
                 item.Description = accItem.description;
                 visibleList.Add(item);

@@ -419,7 +419,7 @@ namespace BranoTor
         private async void UpdateAccessory(JobAccRequestEntry accessory)
         {
             // Check to see if its already a part of the job
-            var test = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID);
+            var test = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
             if (test == null)
             {
                 test = accessory;
@@ -459,18 +459,18 @@ namespace BranoTor
             }
         }
 
-        private void _scanPage_Disappearing(object sender, EventArgs e)
+        private async void _scanPage_Disappearing(object sender, EventArgs e)
         {
             if (_scanPage != null)
             {
                 _scanPage.IsTorchOn = false;
             }
 
-            foreach (string barcode in barcodes)
+            foreach (string barcode in barcodes.ToList())
             {
-                if (visibleAccList.Any(x => x.Barcode.Equals(barcode)) == false && visibleAssetList.Any(x => x.Barcode.Equals(barcode)) == false)
+                if (visibleAccList.Any(x => barcode.Equals(x.Barcode)) == false && visibleAssetList.Any(x => barcode.Equals(x.Barcode)) == false)
                 {
-                    LookupBarcode(barcode);
+                    await LookupBarcode(barcode);
                 }
             }
 
@@ -479,6 +479,7 @@ namespace BranoTor
 
         private async Task GetBarcode()
         {
+            barcodes.Clear();
             _scanPage = ValnebexHelpers.DefaultScannerPage();
             _scanPage.OnScanResult += ScanPage_OnScanResult;
             ((ContentPage)_scanPage).Disappearing += _scanPage_Disappearing;
@@ -499,7 +500,10 @@ namespace BranoTor
 
             if (string.IsNullOrEmpty(result) == false)
             {
-                AddBarcode(result, true);
+                if (await AddBarcode(result, true) == false)
+                {
+                    SetButtonsEnabled(true);
+                }
             }
             else
             {
@@ -603,7 +607,7 @@ namespace BranoTor
                 var parsed = (ItemObject)item;
                 if (parsed.Type == ItemType.Accessory)
                 {
-                    var listItem = _job.accessories.FirstOrDefault(x => x.partID.Equals(parsed.Item));
+                    var listItem = _job.accessories.FirstOrDefault(x => x.partID.Equals(parsed.Item) && x.unitID.ToString() == parsed.Key && (x.IsOneTimeItem == false || x.description == parsed.Description));
                     if (listItem != null)
                     {
                         listItem.quantity = int.Parse(parsed.Qty);
@@ -631,7 +635,7 @@ namespace BranoTor
             // Update the JobAccRequestEntry object
             if (item.Type == ItemType.Accessory)
             {
-                var listItem = _job.accessories.FirstOrDefault(x => x.partID.Equals(item.Item));
+                var listItem = _job.accessories.FirstOrDefault(x => x.partID.Equals(item.Item) && x.unitID.ToString() == item.Key && (x.IsOneTimeItem == false || x.description == item.Description));
                 if (listItem != null)
                 {
                     _job.accessories.Remove(listItem);
@@ -770,7 +774,7 @@ namespace BranoTor
 		public async Task LoadJobProperties()
 		{
 			// Load Project
-			ProjectEntry p = (await Globals.getProjectList()).projects.FirstOrDefault(x => x.projectID.Equals(_job.id));
+			ProjectEntry p = (await Globals.getProjectList()).projects.FirstOrDefault(x => x.projectID.Equals(_job.id) || x.name.Equals(_job.id));
 			this.Title = _job.name;
 			if (p != null)
 			{

@@ -20,6 +20,7 @@ namespace BranoTor
         Fitting _fitting;
         FittingSetup _setup;
         ScheduleItem _si;
+        ScheduleItem _loaded;
         List<String> _names = new List<String>();
         Dictionary<String, int> _jobMap = new Dictionary<string, int>();
         Dictionary<String, ProjectEntry> _projectMap = new Dictionary<string, ProjectEntry>();
@@ -211,6 +212,13 @@ namespace BranoTor
                     break;
                 case "Cancel Edit":
                     _si.dirty = false;
+                    _si.start = _loaded.start;
+                    _si.end = _loaded.end;
+                    _si.jobID = _loaded.jobID;
+                    _si.SubJobID = _loaded.SubJobID;
+                    _si.taskID = _loaded.taskID;
+                    _si.note = _loaded.note;
+                    _si.completed = _loaded.completed;
                     await Init(_si);
                     break;
                 case "Copy To":
@@ -449,6 +457,7 @@ namespace BranoTor
         public async Task Init(ScheduleItem si)
         {
             _si = si;
+            _loaded = si.clone();
             try
             {
                 _loading = true;

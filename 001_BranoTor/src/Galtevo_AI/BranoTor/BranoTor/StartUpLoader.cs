@@ -100,7 +100,6 @@ namespace BranoTor.Utilities
 				try
 				{
 					Popup.ShowLoading("Downloading Saved Jobs");
-					Storage.Set<bool>("SyncedSavedJobs", true);
 					Server.retrieveSavedJobs();
 				}
 				catch(Exception e)

@@ -1280,7 +1280,7 @@ namespace BranoTor
                 var id = await session.ReceiveObjectAsXML<int>();
                 if (id != 0)
                 {
-                    (await Globals.getCurrentJob()).dbID = id;
+                    job.dbID = id;
                 }
                 await session.SendObjectAsXML("OK");
 
@@ -1348,6 +1348,10 @@ namespace BranoTor
                 catch (Exception ex)
                 {
                     NotificationManager.SendLocalNotification("Transmission Failed", $"Note Transmission Error: {ex.Message}");
+                }
+                finally
+                {
+                    session.Disconnect();
                 }
             }
             catch (Exception ex)
@@ -2077,6 +2081,7 @@ namespace BranoTor
                         var confirmation = await session.ReceiveMessage();
                         if (confirmation.Equals("DONE"))
                             await session.SendObjectAsXML("OK");
+                        Storage.Set<bool>("SyncedSavedJobs", true);
                     }
                     catch (Exception)
                     {
@@ -2177,6 +2182,7 @@ namespace BranoTor
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }
@@ -2249,6 +2255,7 @@ namespace BranoTor
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }
@@ -2612,6 +2619,7 @@ namespace BranoTor
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }
@@ -3057,6 +3065,7 @@ namespace BranoTor
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }

@@ -32,7 +32,7 @@ public partial class AddAssetForm : Xamarin.Forms.ContentPage
         string labelText = (string)newValue;
         if (!string.IsNullOrEmpty(labelText))
         {
-            Objects.AssetTypeEntry selectedType = _assets[_assetLabels.IndexOf(labelText)];
+            Objects.AssetTypeEntry selectedType = _assets.Find(x => x.description == labelText);
             _asset = new Objects.AssetRequestEntry(selectedType.id, 0, selectedType.description, 0, selectedType.barcode);
             btnAsset.SetInputText(_asset.description, "Select...");
         }

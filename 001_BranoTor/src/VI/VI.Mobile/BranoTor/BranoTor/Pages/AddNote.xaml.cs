@@ -64,49 +64,58 @@ public partial class AddNote : Xamarin.Forms.ContentPage
     /// </summary>
     private async void FillFromHistory()
     {
-        List<TimeMaterialPackage> pkgs = await Cache.GetTimeAndMaterialPackages();
-
-        await FillProjectList();
-
-        if (pkgs.Count > 0)
+        try
         {
-            TimeMaterialPackage package = pkgs.Last();
-            ProjectSet(_projectMap.FirstOrDefault(x => x.Value.projectID.Equals(package.projectID)).Value);
+            List<TimeMaterialPackage> pkgs = await Cache.GetTimeAndMaterialPackages();
 
-            if (package.JobID > 0)
+            await FillProjectList();
+
+            if (pkgs.Count > 0)
             {
-                await FillJobs();
+                TimeMaterialPackage package = pkgs.Last();
+                ProjectSet(_projectMap.FirstOrDefault(x => x.Value.projectID.Equals(package.projectID)).Value);
 
-                string mappedJob = _jobMap.FirstOrDefault((x) => x.Value == package.JobID).Key;
+                if (package.JobID > 0)
+                {
+                    await FillJobs();
 
-                btnJob.Value = mappedJob;
-                _jobID = package.JobID;
+                    string mappedJob = _jobMap.FirstOrDefault((x) => x.Value == package.JobID).Key;
+
+                    btnJob.Value = mappedJob;
+                    _jobID = package.JobID;
+                }
+            }
+            else
+            {
+                Job job = await Globals.getCurrentJob();
+
+                if (job != null)
+                {
+                    if (_projectMap.Any(x => x.Value.projectID.Equals(job.id) || x.Value.name.Equals(job.id)))
+                    {
+                        ProjectSet(_projectMap.FirstOrDefault(x => x.Value.projectID.Equals(job.id) || x.Value.name.Equals(job.id)).Value);
+                    }
+
+                    await FillJobs();
+
+                    btnJob.Value = job.name;
+                    _jobID       = job.dbID;
+
+                    await FillCustomers();
+
+                    btnCustomer.Value = job.customer;
+                    string customerKey = _customerMap.Keys.FirstOrDefault(x => x == job.customer || x.EndsWith("]: " + job.customer));
+                    if (customerKey != null)
+                    {
+                        _customerID = _customerMap[customerKey];
+                    }
+                }
             }
         }
-        else
+        catch (Exception ex)
         {
-            Job job = await Globals.getCurrentJob();
-
-            if (job != null)
-            {
-                if (_projectMap.Any(x => x.Value.projectID.Equals(job.id)))
-                {
-                    ProjectSet(_projectMap.FirstOrDefault(x => x.Value.projectID.Equals(job.id)).Value);
-                }
-
-                await FillJobs();
-
-                btnJob.Value = job.name;
-                _jobID       = job.dbID;
-
-                await FillCustomers();
-
-                btnCustomer.Value = job.customer;
-                if (_customerMap.ContainsKey(job.customer))
-                {
-                    _customerID = _customerMap[job.customer];
-                }
-            }
+            Popup.HideLoading();
+            await ValnebexErrorHandling.HandleErrorAsync(ex, false);
         }
     }
 

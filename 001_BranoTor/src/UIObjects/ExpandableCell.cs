@@ -48,7 +48,7 @@ namespace BranoTor.UIObjects
 		public ExpandableCell(List<TripleRowCell> children)
 		{
 			StackLayout layout = new StackLayout();
-			StackLayout header = new StackLayout();
+			StackLayout headerLayout = new StackLayout();
 			StackLayout horizontalLayout = new StackLayout();
 			_subView = new ListView();
 			this.header = new Label();
@@ -56,7 +56,7 @@ namespace BranoTor.UIObjects
 
 			this.header.SetBinding(Label.TextProperty, "header");
 
-			header.BackgroundColor = Hue.LightTan;
+			headerLayout.BackgroundColor = Hue.LightTan;
 
 			horizontalLayout.Orientation = StackOrientation.Horizontal;
 			horizontalLayout.VerticalOptions = LayoutOptions.CenterAndExpand;
@@ -69,10 +69,10 @@ namespace BranoTor.UIObjects
 
 			horizontalLayout.Children.Add(this.header);
 
-			header.Children.Add(horizontalLayout);
+			headerLayout.Children.Add(horizontalLayout);
 
-			header.VerticalOptions = LayoutOptions.StartAndExpand;
-			header.HeightRequest = 40;
+			headerLayout.VerticalOptions = LayoutOptions.StartAndExpand;
+			headerLayout.HeightRequest = 40;
 
 			foreach(TripleRowCell child in children)
 			{
@@ -94,7 +94,7 @@ namespace BranoTor.UIObjects
 			_subView.HasUnevenRows = true;
 
 			layout.VerticalOptions = LayoutOptions.StartAndExpand;
-			layout.Children.Add(header);
+			layout.Children.Add(headerLayout);
 			layout.Children.Add(_subView);
 
 		    View = layout;

@@ -17,8 +17,7 @@ class LocationListController : TreeListController {
         }
 
         public override async Task Fill() {
-            LocationList locationList = await Globals.getLocationList();
-            allBins = locationList.bins;
+            allBins = (await Globals.getLocationList()).bins;
             SetInternalList();
 
             Update();

@@ -14,8 +14,7 @@ class PressureClassFilteredListController : FilteredListController {
         }
 
         public override async Task Fill() {
-            FittingsSetup list = await Globals.getPresets();
-            items = list.pressureClasses;
+            items = (await Globals.getPresets()).pressureClasses;
             SetInternalList();
         }
 

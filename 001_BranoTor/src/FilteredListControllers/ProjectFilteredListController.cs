@@ -13,8 +13,7 @@ namespace BranoTor.FilteredListControllers {
         }
 
         public override async Task Fill() {
-            ProjectList projectList = await Globals.getProjectList();
-            items = projectList.projects;
+            items = (await Globals.getProjectList()).projects;
             SetInternalList();
             if(Server.hasConnection)
                 _ = Update();

@@ -23,8 +23,7 @@ namespace BranoTor.FilteredListControllers {
         }
 
         public override async Task Fill() {
-            ProjectList list = await Globals.getProjectList();
-            _projectFiles = list.projects;
+            _projectFiles = (await Globals.getProjectList()).projects;
             _jobFiles.Clear();
             IList<string> files = Storage.GetAllFilesInDir(Globals.kJobsDir);
             foreach (var f in files) {

@@ -5,7 +5,6 @@ using BranoTor.Lists;
 using BranoTor.Objects;
 using BranoTor.Utilities;
 using BranoTor.Enums;
-using Bar = Xamarin.Forms.Application;
 using Xamarin.Forms;
 
 namespace BranoTor

@@ -24,7 +24,7 @@ public partial class AddAssetForm : Xamarin.Forms.ContentPage
 
     private Objects.AssetRequestEntry _asset = null;
     private Action<Objects.AssetRequestEntry, int> _callAfter;
-    private List<Objects.AssetTypeEntry> _assets = null;
+    private List<Objects.AssetTypeEntry> _assetTypes = null;
     private List<string> _assetLabels = null;
 
     private async Task SetValue(object newValue)
@@ -32,7 +32,7 @@ public partial class AddAssetForm : Xamarin.Forms.ContentPage
         string labelText = (string)newValue;
         if (!string.IsNullOrEmpty(labelText))
         {
-            Objects.AssetTypeEntry selectedType = _assets.Find(x => x.description == labelText);
+            Objects.AssetTypeEntry selectedType = _assetTypes.Find(x => x.description == labelText);
             _asset = new Objects.AssetRequestEntry(selectedType.id, 0, selectedType.description, 0, selectedType.barcode);
             btnAsset.SetInputText(_asset.description, "Select...");
         }
@@ -44,13 +44,13 @@ public partial class AddAssetForm : Xamarin.Forms.ContentPage
 
         if (list != null)
         {
-            _assets = list.assetTypes;
+            _assetTypes = list.assetTypes;
             _assetLabels = new List<string>();
-            foreach (Objects.AssetTypeEntry val in _assets)
+            foreach (Objects.AssetTypeEntry assetType in _assetTypes)
             {
-                if (!_assetLabels.Contains(val.description))
+                if (!_assetLabels.Contains(assetType.description))
                 {
-                    _assetLabels.Add(val.description);
+                    _assetLabels.Add(assetType.description);
                 }
             }
         }

@@ -88,24 +88,24 @@ namespace BranoTor
             {
 
                 var listview = new ListView();
-                var ci = new ObservableCollection<TripleObject>();
+                var rows = new ObservableCollection<TripleObject>();
 
-                TripleObject tempText;
+                TripleObject row;
 
                 var cell = new DataTemplate(typeof(TripleRowCell));
                 cell.SetBinding(TripleRowCell.OneProperty, "One");
                 cell.SetBinding(TripleRowCell.TwoProperty, "Two");
                 cell.SetBinding(TripleRowCell.ThreeProperty, "Three");
                 listview.ItemTemplate = cell;
-                listview.ItemsSource = ci;
+                listview.ItemsSource = rows;
                 
                 foreach (UpdateItem upItem in _items[btn.Text])
                 {
-                    tempText = new TripleObject();
-                    tempText.One = string.Format("{0} ({1})", upItem.description, upItem.barcode);
-                    tempText.Two = string.Format("Status: {0}, Location: {1}", upItem.status, GetBinName(upItem.binID));
-                    tempText.Three = string.Format("[{0}]: {1} ({2})", upItem.projectID, upItem.project, upItem.job);
-                    ci.Add(tempText);
+                    row = new TripleObject();
+                    row.One = string.Format("{0} ({1})", upItem.description, upItem.barcode);
+                    row.Two = string.Format("Status: {0}, Location: {1}", upItem.status, GetBinName(upItem.binID));
+                    row.Three = string.Format("[{0}]: {1} ({2})", upItem.projectID, upItem.project, upItem.job);
+                    rows.Add(row);
                 }
 
                 listview.HasUnevenRows = true;

@@ -40,7 +40,7 @@ namespace BranoTor.Objects
 
         public ScheduleItem()
         {
-            start = this.StripTime(DateTime.Now);
+            start = this.StripSeconds(DateTime.Now);
             end = start;
         }
 
@@ -72,7 +72,7 @@ namespace BranoTor.Objects
             }
             else
             {
-                DateTime inTime = after != null ? after.end : StripTime(DateTime.Now);
+                DateTime inTime = after != null ? after.end : StripSeconds(DateTime.Now);
                 if (CompareTimes(inTime, person.endTime) < 0)
                 {
                     this.start = inTime;
@@ -120,7 +120,7 @@ namespace BranoTor.Objects
             return new DateTime(d2.Year, d2.Month, d2.Day, d1.Hour, d1.Minute, 0).CompareTo(d2);
         }
 
-        private DateTime StripTime(DateTime time)
+        private DateTime StripSeconds(DateTime time)
         {
             return new DateTime(time.Year, time.Month, time.Day, time.Hour, time.Minute, 0);
         }

@@ -66,21 +66,21 @@ namespace BranoTor.Pages.Time {
             if (schedule == null || schedule.items.Count < 1) {
                 return;
             }
-            foreach (var a in schedule.items) {
-                if (!_scheduleSummary.ContainsKey (a.start.Date)) {
-                    _scheduleSummary.Add (a.start.Date, new List<ScheduleItem> { a });
+            foreach (var item in schedule.items) {
+                if (!_scheduleSummary.ContainsKey (item.start.Date)) {
+                    _scheduleSummary.Add (item.start.Date, new List<ScheduleItem> { item });
                 } else {
-                    _scheduleSummary[a.start.Date].Add (a);
+                    _scheduleSummary[item.start.Date].Add (item);
                 }
             }
-            foreach (var a in _scheduleSummary.OrderBy (x => x.Key).ToArray ()) {
+            foreach (var day in _scheduleSummary.OrderBy (x => x.Key).ToArray ()) {
                 TimeSpan time = new TimeSpan ();
-                foreach (var entry in a.Value) {
+                foreach (var entry in day.Value) {
                     if (!entry.IsBlank)
                         time = time.Add (entry.end - entry.start);
                 }
                 if (time.TotalSeconds != 0) {
-                    _summaryEntries.Add (new ScheduleSummaryObject (a.Key.ToString ("dd MMMM, ddd"), time.ToString (@"h\:mm"), a.Key));
+                    _summaryEntries.Add (new ScheduleSummaryObject (day.Key.ToString ("dd MMMM, ddd"), time.ToString (@"h\:mm"), day.Key));
                 }
             }
         }

@@ -129,17 +129,17 @@ namespace BranoTor.Objects
 		public async Task setSetup(FittingSetup fs)
 		{
             var presets = await Globals.getPresets();
-			var fs2 = presets.fittings;
-			for (int i = 0; i < fs2.Count; i++)
+			var setups = presets.fittings;
+			for (int i = 0; i < setups.Count; i++)
 			{
-				var ifs = fs2[i];
-				if (fs.Equals(ifs))
+				var setup = setups[i];
+				if (fs.Equals(setup))
 				{
 					setupIndex = i;
-					program = ifs.program;
-					name = ifs.name;
+					program = setup.program;
+					name = setup.name;
 					var presets2 = await Globals.getPresets();
-					library = presets2.getLibraryName(ifs.library);
+					library = presets2.getLibraryName(setup.library);
 					return;
 				}
 			}

@@ -56,7 +56,7 @@ namespace BranoTor.Objects
 		{
             if(withDefaultPressureClass)
 			{
-				_ = Globals.getPresets().ContinueWith(pClass => SetPressureClass(pClass.Result.defaultPressure));
+				_ = Globals.getPresets().ContinueWith(presetsTask => SetPressureClass(presetsTask.Result.defaultPressure));
 			}
 			if(shouldSetUnique) {
 				setUnique();

@@ -14,8 +14,7 @@ namespace BranoTor
 
 			lblVersion.Text = string.Format("Version: {0}.{1}", DependencyService.Get<IApp>().GetBuildNumber(), DependencyService.Get<IApp>().GetVersionNumber());
 
-            string year = DateTime.Now.Year.ToString();
-            lblCopyright.Text = string.Format("Copyright © 2011-{0}", year);
+            lblCopyright.Text = string.Format("Copyright © 2011-{0}", DateTime.Now.Year.ToString());
         }
 	}
 }

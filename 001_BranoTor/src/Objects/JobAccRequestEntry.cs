@@ -55,8 +55,7 @@ namespace BranoTor.Objects
             group = g;
 			category = cat;
 			binID = bID;
-			var s = convertInvToString(inv);
-			inventory = convertStringToInv(s);
+			inventory = convertStringToInv(convertInvToString(inv));
 			barcode = bc;
 		}
 
@@ -71,8 +70,7 @@ namespace BranoTor.Objects
             group = a.group;
 			category = a.category;
 			binID = a.binID;
-			var s = convertInvToString(a.inventory);
-			inventory = convertStringToInv(s);
+			inventory = convertStringToInv(convertInvToString(a.inventory));
 			barcode = a.barcode;
 		}
 

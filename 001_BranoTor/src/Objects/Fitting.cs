@@ -138,8 +138,7 @@ namespace BranoTor.Objects
 					setupIndex = i;
 					program = setup.program;
 					name = setup.name;
-					var presets2 = await Globals.getPresets();
-					library = presets2.getLibraryName(setup.library);
+					library = (await Globals.getPresets()).getLibraryName(setup.library);
 					return;
 				}
 			}

@@ -50,8 +50,7 @@ namespace BranoTor
                 }
             }
 
-            var loc_list = await Globals.getLocationList();
-            _bins = loc_list.bins;
+            _bins = (await Globals.getLocationList()).bins;
             await LoadHeaders();
         }
 

@@ -59,9 +59,9 @@ namespace BranoTor.Objects
                    && jobID == i.jobID && quantity == i.quantity && shortDescription.Equals(i.shortDescription)
                    && description.Equals(i.description) && project.Equals(i.project)
                    && job.Equals(i.job) && barcode.Equals(i.barcode) && status.Equals(i.status)
-                   && binID == i.binID && ((object)this.asset == (object)i.asset || (this.asset != null && this.asset.Equals(i.asset)))
-                   && ((object)this.accessory == (object)i.accessory || (this.accessory != null && this.accessory.Equals(i.accessory)))
-                   && ((object)this.fitting == (object)i.fitting || (this.fitting != null && this.fitting.Equals(i.fitting)));
+                   && binID == i.binID && (this.asset == i.asset || (this.asset != null && this.asset.Equals(i.asset)))
+                   && (this.accessory == i.accessory || (this.accessory != null && this.accessory.Equals(i.accessory)))
+                   && (this.fitting == i.fitting || (this.fitting != null && this.fitting.Equals(i.fitting)));
         }
 
         public override int GetHashCode()

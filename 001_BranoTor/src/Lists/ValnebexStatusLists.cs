@@ -62,10 +62,10 @@ namespace BranoTor.Lists {
             return list;
         }
 
-        private static List<string> ConcatOnlyNewFromList(List<string> list, List<string> array) {
-            for (var i = 0; i < array.Count; i++) {
-                if (!list.Contains(array[i])) {
-                    list.Add(array[i]);
+        private static List<string> ConcatOnlyNewFromList(List<string> list, List<string> source) {
+            for (var i = 0; i < source.Count; i++) {
+                if (!list.Contains(source[i])) {
+                    list.Add(source[i]);
                 }
             }
 

@@ -63,8 +63,7 @@ namespace BranoTor
             {
                 if (e.Value == true)
                 {
-                    var viSync = await Popup.ShowMessage("Notice", "Turning this off will require the shop to fix any calculation errors, but will increase job transmission speed. Are your sure you want to do this?", "Yes", "No");
-                    chkFittingVerification.IsToggled = viSync;
+                    chkFittingVerification.IsToggled = await Popup.ShowMessage("Notice", "Turning this off will require the shop to fix any calculation errors, but will increase job transmission speed. Are your sure you want to do this?", "Yes", "No");
                 }
                 Globals.GetPreferences().skipFittingVerification = chkFittingVerification.IsToggled;
             }

@@ -482,9 +482,9 @@ namespace BranoTor
             barcodes.Clear();
             _scanPage = ValnebexHelpers.DefaultScannerPage();
             _scanPage.OnScanResult += ScanPage_OnScanResult;
-            ((ContentPage)_scanPage).Disappearing += _scanPage_Disappearing;
+            _scanPage.Disappearing += _scanPage_Disappearing;
 
-            ((ContentPage)_scanPage).Title = "Scan Item";
+            _scanPage.Title = "Scan Item";
             await Navigation.PushAsync(_scanPage);
             _scanPage.IsScanning = false;
 

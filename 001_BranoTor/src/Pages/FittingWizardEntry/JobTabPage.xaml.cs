@@ -241,9 +241,9 @@ namespace BranoTor
                     {
                         try
                         {
-                            var authPage = new LinearFittingEntryWithPicture();
-                            authPage.Init(await fitting.getSetup(), _job, fitting, false);
-                            await Navigation.PushAsync(authPage);
+                            var entryPage = new LinearFittingEntryWithPicture();
+                            entryPage.Init(await fitting.getSetup(), _job, fitting, false);
+                            await Navigation.PushAsync(entryPage);
                         }
                         catch (Exception ex)
                         {
@@ -254,9 +254,9 @@ namespace BranoTor
                     {
                         try
                         {
-                            var authPage = new LinearFittingEntry();
-                            authPage.Init(await fitting.getSetup(), _job, fitting, false);
-                            await Navigation.PushAsync(authPage);
+                            var entryPage = new LinearFittingEntry();
+                            entryPage.Init(await fitting.getSetup(), _job, fitting, false);
+                            await Navigation.PushAsync(entryPage);
                         }
                         catch (Exception ex)
                         {
@@ -403,50 +403,50 @@ namespace BranoTor
         private async void AddAccessory(JobAccRequestEntry accessory)
         {
             // Check to see if its already a part of the job
-            var test = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
-            if (test == null)
+            var entry = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
+            if (entry == null)
             {
-                test = accessory;
+                entry = accessory;
             }
             else
             {
-                test.quantity += accessory.quantity;
+                entry.quantity += accessory.quantity;
             }
 
-            await AddOrUpdateItem(test);
+            await AddOrUpdateItem(entry);
         }
 
         private async void UpdateAccessory(JobAccRequestEntry accessory)
         {
             // Check to see if its already a part of the job
-            var test = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
-            if (test == null)
+            var entry = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
+            if (entry == null)
             {
-                test = accessory;
+                entry = accessory;
             }
             else
             {
-                test.quantity = accessory.quantity;
+                entry.quantity = accessory.quantity;
             }
 
-            await AddOrUpdateItem(test);
+            await AddOrUpdateItem(entry);
         }
 
         private async void AddAsset(AssetRequestEntry asset, int qty)
         {
             // Check to see if its already a part of the job
-            var test = _job.assets.FirstOrDefault(x => x.typeID == asset.typeID);
-            if (test == null)
+            var entry = _job.assets.FirstOrDefault(x => x.typeID == asset.typeID);
+            if (entry == null)
             {
-                test = asset;
-                test.quantity = qty;
+                entry = asset;
+                entry.quantity = qty;
             }
             else
             {
-                test.quantity += qty;
+                entry.quantity += qty;
             }
 
-            await AddOrUpdateItem(test);
+            await AddOrUpdateItem(entry);
         }
 
         private async Task GetQuantity(ItemObject io)

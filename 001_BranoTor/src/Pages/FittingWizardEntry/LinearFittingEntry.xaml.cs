@@ -129,9 +129,9 @@ namespace BranoTor
                     try
                     {
                         await Save();
-                        var prev = _job.fittings;
+                        var jobFittings = _job.fittings;
                         var copy = await _fitting.Clone();
-                        prev.Add(copy);
+                        jobFittings.Add(copy);
                         await Globals.saveCurrentJob();
                         JobTabPage.Instance.UpdateVisibleList();
                         Popup.ShowToast("Copied!");

@@ -13,9 +13,9 @@ namespace BranoTor
             InitializeComponent();
         }
 
-        public async Task Init(Fitting f, string title, string x = "")
+        public async Task Init(Fitting f, string title, string titleSuffix = "")
         {
-            Title = title + x;
+            Title = title + titleSuffix;
             Popup.ShowLoading("Generating View");
             await Server.Get3DView(f, imgTop, imgSide, imgEnd, imgIso);
             Popup.HideLoading();

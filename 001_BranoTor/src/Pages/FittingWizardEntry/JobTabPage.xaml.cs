@@ -840,8 +840,7 @@ namespace BranoTor
 
 		private async void BtnRequestDate_Clicked(object sender, EventArgs e)
 		{
-			DateTime newDate = await ValnebexDatePicker.Show("Request Date");
-			_requestDate = newDate;
+			_requestDate = await ValnebexDatePicker.Show("Request Date");
 			UpdateDates();
 		}
 
@@ -863,8 +862,7 @@ namespace BranoTor
 
 		private async void BtnStartDate_Clicked(object sender, EventArgs e)
 		{
-			DateTime newDate = await ValnebexDatePicker.Show("Start Date");
-			_startDate = newDate;
+			_startDate = await ValnebexDatePicker.Show("Start Date");
 			UpdateDates();
 		}
 

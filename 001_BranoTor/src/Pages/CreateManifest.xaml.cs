@@ -562,8 +562,7 @@ namespace BranoTor
 			{
 				if (pe.id == id)
 				{
-					string str = AddProjectToMap(pe);
-					SetProject(str);
+					SetProject(AddProjectToMap(pe));
 					break;
 				}
 			}

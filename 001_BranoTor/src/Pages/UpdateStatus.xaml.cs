@@ -357,8 +357,7 @@ namespace BranoTor
                         e.handled = true;
                         break;
                     case ScannedObjectType.JOB_FILE:
-                        List<UpdateItem> job2 = (List<UpdateItem>)e.scannedItem;
-                        addItems(job2, e);
+                        addItems((List<UpdateItem>)e.scannedItem, e);
                         e.handled = true;
                         break;
                     case ScannedObjectType.ASSET:
@@ -370,13 +369,11 @@ namespace BranoTor
                     case ScannedObjectType.FABRICATED:
                         if (e.scannedItem is UpdateItem)
                         {
-                            UpdateItem item = (UpdateItem)e.scannedItem;
-                            addItems(item, e);
+                            addItems((UpdateItem)e.scannedItem, e);
                         }
                         else
                         {
-                            List<UpdateItem> item = (List<UpdateItem>)e.scannedItem;
-                            addItems(item, e);
+                            addItems((List<UpdateItem>)e.scannedItem, e);
                         }
                         e.handled = true;
                         break;

@@ -386,8 +386,7 @@ namespace BranoTor
         {
             try
             {
-                var type = e.type;
-                switch (type)
+                switch (e.type)
                 {
                     case ScannedObjectType.ASSET_TYPE:
                         {

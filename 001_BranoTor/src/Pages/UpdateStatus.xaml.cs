@@ -97,43 +97,43 @@ namespace BranoTor
                     type = ItemType.Fabricated;
 
             }
-            var str = new FilteredInput(StatusSet, btnStatus.GetInputText(), false, typeof(FilteredListControllers.StatusListController), new object[] { type });
-            await Navigation.PushAsync(str);
+            var page = new FilteredInput(StatusSet, btnStatus.GetInputText(), false, typeof(FilteredListControllers.StatusListController), new object[] { type });
+            await Navigation.PushAsync(page);
         }
 
         async void BtnLocation_Clicked(object sender, EventArgs e)
         {
-            var str = new TreeSelect(LocationSet, false, typeof(FilteredListControllers.LocationListController));
-            await Navigation.PushAsync(str);
+            var page = new TreeSelect(LocationSet, false, typeof(FilteredListControllers.LocationListController));
+            await Navigation.PushAsync(page);
         }
 
         private async void LstItems_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             if (e.SelectedItem == null)
                 return;
-            string ch;
+            string choice;
             if (((ItemObject)e.SelectedItem).Type == ItemType.Fabricated)
             {
-                ch = await DisplayActionSheet(((ItemObject)e.SelectedItem).Item, "Cancel", "Delete Item", "Set Quantity");
+                choice = await DisplayActionSheet(((ItemObject)e.SelectedItem).Item, "Cancel", "Delete Item", "Set Quantity");
             }
             else
             {
-                ch = await DisplayActionSheet(((ItemObject)e.SelectedItem).Item, "Cancel", "Delete Item");
+                choice = await DisplayActionSheet(((ItemObject)e.SelectedItem).Item, "Cancel", "Delete Item");
             }
-            if (ch.Equals("Delete Item"))
+            if (choice.Equals("Delete Item"))
                 RemoveItem((ItemObject)e.SelectedItem);
-            else if (ch.Equals("Set Quantity"))
+            else if (choice.Equals("Set Quantity"))
             {
-                int q;
-                var st = await Popup.GetSingleInput("Enter new quantity", ((ItemObject)e.SelectedItem).Item, "Submit", "Cancel");
-                if (!String.IsNullOrEmpty(st))
+                int qty;
+                var input = await Popup.GetSingleInput("Enter new quantity", ((ItemObject)e.SelectedItem).Item, "Submit", "Cancel");
+                if (!String.IsNullOrEmpty(input))
                 {
-                    if (int.TryParse(st, out q))
+                    if (int.TryParse(input, out qty))
                     {
-                        if (q > 0)
+                        if (qty > 0)
                         {
                             ItemObject obj = (ItemObject)e.SelectedItem;
-                            mItems[obj.Key].quantity = q;
+                            mItems[obj.Key].quantity = qty;
                             UpdateVisibleList();
                         }
                     }
@@ -221,8 +221,8 @@ namespace BranoTor
 
         private async void BtnAddItem_Clicked(object sender, EventArgs e)
         {
-            var ch = await Popup.DisplayChoice("Entry Type", "", "Find Items", "Scan Barcode", "Manual Barcode");
-            switch (ch)
+            var choice = await Popup.DisplayChoice("Entry Type", "", "Find Items", "Scan Barcode", "Manual Barcode");
+            switch (choice)
             {
                 case "Manual Barcode":
                     await ManualEntry();
@@ -238,12 +238,12 @@ namespace BranoTor
             }
         }
 
-        void ResultsFound(List<UpdateItem> obj)
+        void ResultsFound(List<UpdateItem> foundItems)
         {
-            if (obj == null)
+            if (foundItems == null)
                 return;
             lstItems.BeginRefresh();
-            addItems(obj, null);
+            addItems(foundItems, null);
         }
 
         private async Task ManualEntry()
@@ -378,15 +378,15 @@ namespace BranoTor
                         e.handled = true;
                         break;
                     case ScannedObjectType.UNKNOWN:
-                        UpdateItem i = new UpdateItem();
-                        i.type = ItemType.Undefined;
-                        i.shortDescription = e.scannedBarcode;
-                        i.description = "Need to Check Server";
-                        i.quantity = 1;
-                        i.dbID = 0;
-                        i.projectID = 0;
-                        i.barcode = e.barcode;
-                        addItems(i, e);
+                        UpdateItem item = new UpdateItem();
+                        item.type = ItemType.Undefined;
+                        item.shortDescription = e.scannedBarcode;
+                        item.description = "Need to Check Server";
+                        item.quantity = 1;
+                        item.dbID = 0;
+                        item.projectID = 0;
+                        item.barcode = e.barcode;
+                        addItems(item, e);
                         e.handled = true;
                         break;
                     case ScannedObjectType.ASTATUS:

@@ -307,14 +307,14 @@ namespace BranoTor
             btnSubmit.IsEnabled = value;
         }
 
-        private void ResultsFound(List<UpdateItem> obj)
+        private void ResultsFound(List<UpdateItem> foundItems)
 		{
-			if (obj == null)
+			if (foundItems == null)
 			{
 				return;
 			}
             List<CreateManifestItem> newList = new List<CreateManifestItem>();
-			foreach (UpdateItem item in obj)
+			foreach (UpdateItem item in foundItems)
 			{
 				if ((_isFieldManifest && !item.status.Equals("Loaded for Delivery")) || (!_isFieldManifest && !item.status.Equals("Staged")))
 				{

@@ -191,11 +191,11 @@ namespace BranoTor
                 _scanPage.IsTorchOn = false;
 
             // when done scanning, look up any barcodes that haven't already been added
-            foreach (var v in barcodes.ToList())
+            foreach (var barcode in barcodes.ToList())
             {
-                if (!visibleList.Any(x => v.Equals(x.Barcode)))
+                if (!visibleList.Any(x => barcode.Equals(x.Barcode)))
                 {
-                    await LookupBarcode(v);
+                    await LookupBarcode(barcode);
                 }
             }
             SetButtonsEnabled(true);

@@ -241,9 +241,9 @@ namespace BranoTor
                     {
                         try
                         {
-                            var authPage = new LinearFittingEntryWithPicture();
-                            authPage.Init(await fitting.getSetup(), _job, fitting, false);
-                            await Navigation.PushAsync(authPage);
+                            var entryPage = new LinearFittingEntryWithPicture();
+                            entryPage.Init(await fitting.getSetup(), _job, fitting, false);
+                            await Navigation.PushAsync(entryPage);
                         }
                         catch (Exception ex)
                         {
@@ -254,9 +254,9 @@ namespace BranoTor
                     {
                         try
                         {
-                            var authPage = new LinearFittingEntry();
-                            authPage.Init(await fitting.getSetup(), _job, fitting, false);
-                            await Navigation.PushAsync(authPage);
+                            var entryPage = new LinearFittingEntry();
+                            entryPage.Init(await fitting.getSetup(), _job, fitting, false);
+                            await Navigation.PushAsync(entryPage);
                         }
                         catch (Exception ex)
                         {
@@ -403,50 +403,50 @@ namespace BranoTor
         private async void AddAccessory(JobAccRequestEntry accessory)
         {
             // Check to see if its already a part of the job
-            var test = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
-            if (test == null)
+            var entry = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
+            if (entry == null)
             {
-                test = accessory;
+                entry = accessory;
             }
             else
             {
-                test.quantity += accessory.quantity;
+                entry.quantity += accessory.quantity;
             }
 
-            await AddOrUpdateItem(test);
+            await AddOrUpdateItem(entry);
         }
 
         private async void UpdateAccessory(JobAccRequestEntry accessory)
         {
             // Check to see if its already a part of the job
-            var test = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
-            if (test == null)
+            var entry = _job.accessories.FirstOrDefault(x => x.partID == accessory.partID && x.unitID == accessory.unitID && (x.IsOneTimeItem == false || x.description == accessory.description));
+            if (entry == null)
             {
-                test = accessory;
+                entry = accessory;
             }
             else
             {
-                test.quantity = accessory.quantity;
+                entry.quantity = accessory.quantity;
             }
 
-            await AddOrUpdateItem(test);
+            await AddOrUpdateItem(entry);
         }
 
         private async void AddAsset(AssetRequestEntry asset, int qty)
         {
             // Check to see if its already a part of the job
-            var test = _job.assets.FirstOrDefault(x => x.typeID == asset.typeID);
-            if (test == null)
+            var entry = _job.assets.FirstOrDefault(x => x.typeID == asset.typeID);
+            if (entry == null)
             {
-                test = asset;
-                test.quantity = qty;
+                entry = asset;
+                entry.quantity = qty;
             }
             else
             {
-                test.quantity += qty;
+                entry.quantity += qty;
             }
 
-            await AddOrUpdateItem(test);
+            await AddOrUpdateItem(entry);
         }
 
         private async Task GetQuantity(ItemObject io)
@@ -482,9 +482,9 @@ namespace BranoTor
             barcodes.Clear();
             _scanPage = ValnebexHelpers.DefaultScannerPage();
             _scanPage.OnScanResult += ScanPage_OnScanResult;
-            ((ContentPage)_scanPage).Disappearing += _scanPage_Disappearing;
+            _scanPage.Disappearing += _scanPage_Disappearing;
 
-            ((ContentPage)_scanPage).Title = "Scan Item";
+            _scanPage.Title = "Scan Item";
             await Navigation.PushAsync(_scanPage);
             _scanPage.IsScanning = false;
 
@@ -840,8 +840,7 @@ namespace BranoTor
 
 		private async void BtnRequestDate_Clicked(object sender, EventArgs e)
 		{
-			DateTime newDate = await ValnebexDatePicker.Show("Request Date");
-			_requestDate = newDate;
+			_requestDate = await ValnebexDatePicker.Show("Request Date");
 			UpdateDates();
 		}
 
@@ -863,8 +862,7 @@ namespace BranoTor
 
 		private async void BtnStartDate_Clicked(object sender, EventArgs e)
 		{
-			DateTime newDate = await ValnebexDatePicker.Show("Start Date");
-			_startDate = newDate;
+			_startDate = await ValnebexDatePicker.Show("Start Date");
 			UpdateDates();
 		}
 

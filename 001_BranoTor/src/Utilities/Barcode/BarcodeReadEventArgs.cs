@@ -9,26 +9,26 @@ namespace BranoTor.Utilities.Barcode
     public class BarcodeReadEventArgs
     {
         // commands commands
-        public const int kBarcodeCommandsCommand1 = (int) 1;
-        public const int kBarcodeCommandsCommand2 = (int) 2;
-        public const int kBarcodeCommandsCommand3 = (int) 3;
-        public const int kBarcodeCommandsCommand4 = (int) 4;
-        public const int kBarcodeCommandsCommand5 = (int) 5;
-        public const int kBarcodeCommandsCommand6 = (int) 6;
-        public const int kBarcodeCommandsCommand7 = (int) 7;
-        public const int kBarcodeCommandsCommand8 = (int) 8;
-        public const int kBarcodeCommandsCommand9 = (int) 9;
-        public const int kBarcodeCommandsCommand0	= (int) 10;
-        public const int kBarcodeCommandsOK = (int) 11;
-        public const int kBarcodeCommandsCancel = (int) 12;
-        public const int kBarcodeCommandsCommandA = (int) 13;
-        public const int kBarcodeCommandsCommandB = (int) 14;
-        public const int kBarcodeCommandsCommandC = (int) 15;
-        public const int kBarcodeCommandsCommandD = (int) 16;
-        public const int kBarcodeCommandsCommandE = (int) 17;
-        public const int kBarcodeCommandsCommandF = (int) 18;
-        public const int kBarcodeCommandsCommandG = (int) 19;
-        public const int kBarcodeCommandsCommandH = (int) 20;
+        public const int kBarcodeCommandsCommand1 = 1;
+        public const int kBarcodeCommandsCommand2 = 2;
+        public const int kBarcodeCommandsCommand3 = 3;
+        public const int kBarcodeCommandsCommand4 = 4;
+        public const int kBarcodeCommandsCommand5 = 5;
+        public const int kBarcodeCommandsCommand6 = 6;
+        public const int kBarcodeCommandsCommand7 = 7;
+        public const int kBarcodeCommandsCommand8 = 8;
+        public const int kBarcodeCommandsCommand9 = 9;
+        public const int kBarcodeCommandsCommand0	= 10;
+        public const int kBarcodeCommandsOK = 11;
+        public const int kBarcodeCommandsCancel = 12;
+        public const int kBarcodeCommandsCommandA = 13;
+        public const int kBarcodeCommandsCommandB = 14;
+        public const int kBarcodeCommandsCommandC = 15;
+        public const int kBarcodeCommandsCommandD = 16;
+        public const int kBarcodeCommandsCommandE = 17;
+        public const int kBarcodeCommandsCommandF = 18;
+        public const int kBarcodeCommandsCommandG = 19;
+        public const int kBarcodeCommandsCommandH = 20;
 
         public string scanner;
         public string barcode;
@@ -64,68 +64,68 @@ namespace BranoTor.Utilities.Barcode
             if (Globals.getProjectBarcodeMap().ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.PROJECT;
-                this.scannedItem = (object)Globals.getProjectBarcodeMap()[barcode];
+                this.scannedItem = Globals.getProjectBarcodeMap()[barcode];
 
                 return true;
             }
             else if (Globals.getJobAccBarcodeMap().ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.JOB_ACC;
-                this.scannedItem = (object)Globals.getJobAccBarcodeMap()[barcode];
+                this.scannedItem = Globals.getJobAccBarcodeMap()[barcode];
                 return true;
             }
             else if (Globals.getAccUnitBarcodeMap().ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.UNIT;
-                this.scannedItem = (object)Globals.getAccUnitBarcodeMap()[barcode];
+                this.scannedItem = Globals.getAccUnitBarcodeMap()[barcode];
                 return true;
             }
             else if (Globals.getAssetTypeBarcodeMap().ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.ASSET_TYPE;
-                this.scannedItem = (object)(await Globals.getAssetList()).assetTypes[Globals.getAssetTypeBarcodeMap()[barcode]];
+                this.scannedItem = (await Globals.getAssetList()).assetTypes[Globals.getAssetTypeBarcodeMap()[barcode]];
                 return true;
             }
             else if (Globals.getAssetBarcodeMap().ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.ASSET;
-                this.scannedItem = (object)(await Globals.getAssetList()).assets[Globals.getAssetBarcodeMap()[barcode]];
+                this.scannedItem = (await Globals.getAssetList()).assets[Globals.getAssetBarcodeMap()[barcode]];
                 return true;
             }
             else if (Globals.getBinBarcodeMap().ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.BIN;
-                this.scannedItem = (object)Globals.getBinBarcodeMap()[barcode];
+                this.scannedItem = Globals.getBinBarcodeMap()[barcode];
                 return true;
             }
             else if (this.mCommandMap.ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.COMMAND;
-                this.scannedItem = (object)this.mCommandMap[barcode];
+                this.scannedItem = this.mCommandMap[barcode];
                 return true;
             }
             else if (this.mAssetStatusMap.ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.ASTATUS;
-                this.scannedItem = (object)this.mAssetStatusMap[barcode];
+                this.scannedItem = this.mAssetStatusMap[barcode];
                 return true;
             }
             else if (this.mAccessoryStatusMap.ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.INVSTATUS;
-                this.scannedItem = (object)this.mAccessoryStatusMap[barcode];
+                this.scannedItem = this.mAccessoryStatusMap[barcode];
                 return true;
             }
             else if (this.mFittingStatusMap.ContainsKey(barcode))
             {
                 this.type = ScannedObjectType.FABSTATUS;
-                this.scannedItem = (object)this.mFittingStatusMap[barcode];
+                this.scannedItem = this.mFittingStatusMap[barcode];
                 return true;
             }
             else
             {
                 this.type = ScannedObjectType.UNKNOWN;
-                this.scannedItem = (object)null;
+                this.scannedItem = null;
                 return false;
             }
         }

@@ -251,83 +251,83 @@ namespace BranoTor.Utilities.Barcode
     {
       {
         "CMD00111",
-        1
+        kBarcodeCommandsCommand1
       },
       {
         "CMD00222",
-        2
+        kBarcodeCommandsCommand2
       },
       {
         "CMD00333",
-        3
+        kBarcodeCommandsCommand3
       },
       {
         "CMD00444",
-        4
+        kBarcodeCommandsCommand4
       },
       {
         "CMD00555",
-        5
+        kBarcodeCommandsCommand5
       },
       {
         "CMD00666",
-        6
+        kBarcodeCommandsCommand6
       },
       {
         "CMD00777",
-        7
+        kBarcodeCommandsCommand7
       },
       {
         "CMD00888",
-        8
+        kBarcodeCommandsCommand8
       },
       {
         "CMD00999",
-        9
+        kBarcodeCommandsCommand9
       },
       {
         "CMD00ZERO",
-        10
+        kBarcodeCommandsCommand0
       },
       {
         "CMDOKOKOK",
-        11
+        kBarcodeCommandsOK
       },
       {
         "CMDCANCEL",
-        12
+        kBarcodeCommandsCancel
       },
       {
         "CMD00AAA",
-        13
+        kBarcodeCommandsCommandA
       },
       {
         "CMD00BBB",
-        14
+        kBarcodeCommandsCommandB
       },
       {
         "CMD00CCC",
-        15
+        kBarcodeCommandsCommandC
       },
       {
         "CMD00DDD",
-        16
+        kBarcodeCommandsCommandD
       },
       {
         "CMD00EEE",
-        17
+        kBarcodeCommandsCommandE
       },
       {
         "CMD00FFF",
-        18
+        kBarcodeCommandsCommandF
       },
       {
         "CMD00GGG",
-        19
+        kBarcodeCommandsCommandG
       },
       {
         "CMD00HHH",
-        20
+        kBarcodeCommandsCommandH
       }
     };
         private Dictionary<string, int> mAssetStatusMap = new Dictionary<string, int>()

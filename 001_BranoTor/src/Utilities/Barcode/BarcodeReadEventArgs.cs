@@ -158,15 +158,15 @@ namespace BranoTor.Utilities.Barcode
               receivedScannedItem = Globals.getProjectBarcodeMap()[this.barcode];
               break;
             case ScannedObjectType.BIN:
-              LocationList list = await Globals.getLocationList();
-              if (list != null)
+              LocationList locationList = await Globals.getLocationList();
+              if (locationList != null)
               {
                 BinEntry binEntry = (BinEntry) receivedScannedItem;
-                list.bins.Add(binEntry);
-                list.bins.Sort();
+                locationList.bins.Add(binEntry);
+                locationList.bins.Sort();
                 try
                 {
-                  await Globals.setLocationList(list);
+                  await Globals.setLocationList(locationList);
                 }
                 catch (Exception)
                 {

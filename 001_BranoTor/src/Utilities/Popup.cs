@@ -13,8 +13,8 @@ namespace BranoTor.Utilities
 
             if (Application.Current.MainPage.Navigation.NavigationStack.Count > 0)
             {
-                int pagesInStack = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
-                mainPage = Application.Current.MainPage.Navigation.NavigationStack[pagesInStack];
+                int topPageIndex = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
+                mainPage = Application.Current.MainPage.Navigation.NavigationStack[topPageIndex];
             }
 
 			HideLoading();
@@ -28,8 +28,8 @@ namespace BranoTor.Utilities
 
             if (Application.Current.MainPage.Navigation.NavigationStack.Count > 0)
             {
-                int pagesInStack = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
-                mainPage = Application.Current.MainPage.Navigation.NavigationStack[pagesInStack];
+                int topPageIndex = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
+                mainPage = Application.Current.MainPage.Navigation.NavigationStack[topPageIndex];
             }
 
 			HideLoading();
@@ -43,8 +43,8 @@ namespace BranoTor.Utilities
 
             if (Application.Current.MainPage.Navigation.NavigationStack.Count > 0)
             {
-                int pagesInStack = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
-                mainPage = Application.Current.MainPage.Navigation.NavigationStack[pagesInStack];
+                int topPageIndex = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
+                mainPage = Application.Current.MainPage.Navigation.NavigationStack[topPageIndex];
             }
 
 			HideLoading();
@@ -58,8 +58,8 @@ namespace BranoTor.Utilities
 
 			if (Application.Current.MainPage.Navigation.NavigationStack.Count > 0)
 			{
-				int pagesInStack = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
-				mainPage = Application.Current.MainPage.Navigation.NavigationStack[pagesInStack];
+				int topPageIndex = Application.Current.MainPage.Navigation.NavigationStack.Count - 1;
+				mainPage = Application.Current.MainPage.Navigation.NavigationStack[topPageIndex];
 			}
 
 			HideLoading();

@@ -76,8 +76,7 @@ namespace BranoTor.Utilities
 		{
 			HideLoading();
             await Task.Delay(100);
-			var promptResult = await UserDialogs.Instance.PromptAsync(message, title, okText, cancelText, "", InputType.Default);
-			return promptResult.Value;
+			return (await UserDialogs.Instance.PromptAsync(message, title, okText, cancelText, "", InputType.Default)).Value;
 		}
 
 		public static void ShowLoading(string message = null)

@@ -11,11 +11,9 @@ namespace BranoTor.Utilities{
 		public sdEntry[] AsArray{
 			get{
 				int i=0;
-				sdEntry entry;
 				sdEntry[] arr=new sdEntry[mEntry.Count];
 				foreach (KeyValuePair<string,string> kvp in mEntry){
-					entry=new sdEntry(kvp.Key,kvp.Value);
-					arr[i]=entry;
+					arr[i]=new sdEntry(kvp.Key,kvp.Value);
 					i++;
 				}
 				return arr;

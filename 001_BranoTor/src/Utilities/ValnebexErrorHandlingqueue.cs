@@ -11,8 +11,7 @@ namespace BranoTor.Utilities {
 		private static bool _isShowingError;
 
 		public static void HandleError(Exception ex, bool forceShow = false) {
-			var task = ValnebexErrorHandling.HandleErrorAsync(ex, forceShow);
-			task.GetAwaiter().GetResult();
+			ValnebexErrorHandling.HandleErrorAsync(ex, forceShow).GetAwaiter().GetResult();
 		}
 
 		public static async Task<bool> HandleErrorAsync(Exception ex, bool forceShow = false) {

@@ -25,7 +25,7 @@ namespace BranoTor
 
         private Dictionary<string, PersonnelEntry> _personnelMap = new Dictionary<string, PersonnelEntry>();
         private List<SwitchCell> _personnel = new List<SwitchCell>();
-        private List<PersonnelEntry> _selectedIDs = new List<PersonnelEntry>();
+        private List<PersonnelEntry> _selectedPersonnel = new List<PersonnelEntry>();
 
         internal bool canEnter;
         ObservableCollection<String> visible = new ObservableCollection<String>();
@@ -101,16 +101,16 @@ namespace BranoTor
             try
             {
                 Popup.ShowLoading();
-                _selectedIDs.Clear();
+                _selectedPersonnel.Clear();
                 foreach (SwitchCell cell in _personnel)
                 {
                     if (cell.On)
                     {
-                        _selectedIDs.Add(_personnelMap[cell.Text]);
+                        _selectedPersonnel.Add(_personnelMap[cell.Text]);
                     }
                 }
 
-                await callback(_selectedIDs);
+                await callback(_selectedPersonnel);
             }
             finally
             {

@@ -77,8 +77,7 @@ namespace BranoTor
                 {
                     return null;
                 }
-                var entry = _taskMap.FirstOrDefault(x => x.Value.id == CurrentTask.taskID);
-                return entry.Value;
+                return _taskMap.FirstOrDefault(x => x.Value.id == CurrentTask.taskID).Value;
             }
         }
         TimeMaterialPackage _package;
@@ -978,8 +977,7 @@ namespace BranoTor
             btnJob.IsEnabled = true;
             if (_package.JobID > 0)
             {
-                string find = _jobMap.FirstOrDefault(x => x.Value == _package.JobID).Key;
-                btnJob.Value = find;
+                btnJob.Value = _jobMap.FirstOrDefault(x => x.Value == _package.JobID).Key;
             }
             if (showUI)
             {
@@ -1150,8 +1148,7 @@ namespace BranoTor
                 _taskReviewList.Add(string.Format("{0} started at: {1}", GetTaskName(tmt.taskID), tmt.taskStart.ToString("t")));
                 foreach (string n in tmt.notes)
                 {
-                    string task = GetTaskName(tmt.taskID);
-                    AddNoteToList(task, n);
+                    AddNoteToList(GetTaskName(tmt.taskID), n);
                 }
             }
         }

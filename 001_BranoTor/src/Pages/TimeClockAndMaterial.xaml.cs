@@ -750,8 +750,8 @@ namespace BranoTor
 
         async Task StartTimeMaterial()
         {
-            var success = await Server.startTimeMaterial();
-            if (!success.Equals("OK"))
+            var result = await Server.startTimeMaterial();
+            if (!result.Equals("OK"))
             {
                 await Popup.ShowDisconnectedError("Time and material queued for later.");
             }

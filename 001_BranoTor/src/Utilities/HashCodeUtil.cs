@@ -39,7 +39,7 @@ namespace BranoTor.Utilities
 		 */
 		public static int hash(int aSeed, char aChar)
 		{
-			return FirstTerm(aSeed) + (int) aChar;
+			return FirstTerm(aSeed) + aChar;
 		}
 
 		/**

@@ -901,20 +901,16 @@ namespace BranoTor
                         throw new Exception(message);
 
                     await session.SendObjectAsXML("SEND PICTURES");
-                    var bitArray1 = await session.ReceiveBytes();
-                    top.Source = ValnebexHelpers.DecodeBitmap(bitArray1);
+                    top.Source = ValnebexHelpers.DecodeBitmap(await session.ReceiveBytes());
 
                     await session.SendObjectAsXML("OK");
-                    var bitArray2 = await session.ReceiveBytes();
-                    side.Source = ValnebexHelpers.DecodeBitmap(bitArray2);
+                    side.Source = ValnebexHelpers.DecodeBitmap(await session.ReceiveBytes());
 
                     await session.SendObjectAsXML("OK");
-                    var bitArray3 = await session.ReceiveBytes();
-                    end.Source = ValnebexHelpers.DecodeBitmap(bitArray3);
+                    end.Source = ValnebexHelpers.DecodeBitmap(await session.ReceiveBytes());
 
                     await session.SendObjectAsXML("OK");
-                    var bitArray4 = await session.ReceiveBytes();
-                    iso.Source = ValnebexHelpers.DecodeBitmap(bitArray4);
+                    iso.Source = ValnebexHelpers.DecodeBitmap(await session.ReceiveBytes());
 
                     await session.SendObjectAsXML("OK");
                     await session.ReceiveMessage();
@@ -1212,9 +1208,7 @@ namespace BranoTor
                         await session.SendObjectAsXML("CONTINUE");
                     else
                     {
-                        bool ret = await Popup.ShowMessage("Fitting Error", dialogMessage, "Yes", "No");
-
-                        if (ret)
+                        if (await Popup.ShowMessage("Fitting Error", dialogMessage, "Yes", "No"))
                             await session.SendObjectAsXML("CONTINUE");
                         else
                             await session.SendObjectAsXML("STOP");
@@ -1397,8 +1391,7 @@ namespace BranoTor
 
                         currentServerInteractionMessage = "Sending schedule changes\\u2026";
 
-                        var schedule = await Globals.getSchedule();
-                        var evalSchedule = schedule.items;
+                        var evalSchedule = (await Globals.getSchedule()).items;
                         
                         for (var group = 0; group < evalSchedule.Count; group++)
                         {
@@ -1570,8 +1563,7 @@ namespace BranoTor
                         await session.SendObjectAsXML(current);
                     }
 
-                    reply = await session.ReceiveMessage();
-                    message = reply;
+                    message = await session.ReceiveMessage();
                 }
                 catch (Exception ex)
                 {
@@ -1647,8 +1639,7 @@ namespace BranoTor
                         throw new Exception(reply);
 
                     await session.SendObjectAsXML("START");
-                    reply = await session.ReceiveMessage();
-                    message = reply;
+                    message = await session.ReceiveMessage();
                 }
                 catch (Exception ex)
                 {
@@ -2053,8 +2044,7 @@ namespace BranoTor
                     try
                     {
                         await session.SendObjectAsXML("RETRIEVING SAVED JOBS");
-                        var recvJobCount = await session.ReceiveObjectAsXML<int>();
-                        var receiveCount = recvJobCount;
+                        var receiveCount = await session.ReceiveObjectAsXML<int>();
                         await session.SendObjectAsXML("OK");
 
                         for (var i = 1; i <= receiveCount; i++)
@@ -2365,8 +2355,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving request\\u2026";
 
-                                    var request = await session.ReceiveObjectAsXML<Job>();
-                                    specificObject = request;
+                                    specificObject = await session.ReceiveObjectAsXML<Job>();
                                 }
                                 break;
                             case ScannedObjectType.TICKET:
@@ -2375,8 +2364,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving ticket\\u2026";
 
-                                    var retrieve = await session.ReceiveObjectAsXML<Job>();
-                                    specificObject = retrieve;
+                                    specificObject = await session.ReceiveObjectAsXML<Job>();
                                 }
                                 break;
                             case ScannedObjectType.PROJECT:
@@ -2385,8 +2373,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving project entry\\u2026";
 
-                                    var projectEntry = await session.ReceiveObjectAsXML<ProjectEntry>();
-                                    specificObject = projectEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<ProjectEntry>();
                                 }
                                 break;
                             case ScannedObjectType.BIN:
@@ -2395,8 +2382,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving location entry\\u2026";
 
-                                    var binEntry = await session.ReceiveObjectAsXML<BinEntry>();
-                                    specificObject = binEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<BinEntry>();
                                 }
                                 break;
                             case ScannedObjectType.ASSET:
@@ -2405,8 +2391,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving asset entry\\u2026";
 
-                                    var assetEntry = await session.ReceiveObjectAsXML<AssetEntry>();
-                                    specificObject = assetEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<AssetEntry>();
                                 }
                                 break;
                             case ScannedObjectType.ITEM:
@@ -2415,8 +2400,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving accessory entry\\u2026";
 
-                                    var itemEntry = await session.ReceiveObjectAsXML<JobAccessoryEntry>();
-                                    specificObject = itemEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<JobAccessoryEntry>();
                                 }
                                 break;
                             case ScannedObjectType.UNIT:
@@ -2425,8 +2409,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving accessory unit entry\\u2026";
 
-                                    var itemUnitEntry = await session.ReceiveObjectAsXML<AccUnitEntry>();
-                                    specificObject = itemUnitEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<AccUnitEntry>();
                                 }
                                 break;
                             case ScannedObjectType.JOBINV:
@@ -2435,8 +2418,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving accessory\\u2026";
 
-                                    var updateItem = await session.ReceiveObjectAsXML<UpdateItem>();
-                                    specificObject = updateItem;
+                                    specificObject = await session.ReceiveObjectAsXML<UpdateItem>();
                                 }
                                 break;
                             case ScannedObjectType.FABRICATED:
@@ -2447,13 +2429,11 @@ namespace BranoTor
 
                                     if (await ServerVersion() < fullDetailLimit)
                                     {
-                                        var updateItems = await session.ReceiveObjectAsXML<UpdateItem>();
-                                        specificObject = updateItems;
+                                        specificObject = await session.ReceiveObjectAsXML<UpdateItem>();
                                     }
                                     else
                                     {
-                                        var updateItems = await session.ReceiveObjectAsXML<List<UpdateItem>>();
-                                        specificObject = updateItems;
+                                        specificObject = await session.ReceiveObjectAsXML<List<UpdateItem>>();
                                     }
                                 }
                                 break;
@@ -2463,8 +2443,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving fabricated ticket\\u2026";
 
-                                    var updateItems = await session.ReceiveObjectAsXML<List<UpdateItem>>();
-                                    specificObject = updateItems;
+                                    specificObject = await session.ReceiveObjectAsXML<List<UpdateItem>>();
                                 }
                                 break;
                             case ScannedObjectType.UNKNOWN:
@@ -2480,8 +2459,7 @@ namespace BranoTor
 
                         await session.SendObjectAsXML("OK");
 
-                        var message1 = await session.ReceiveMessage();
-                        currentServerInteractionMessage = message1;
+                        currentServerInteractionMessage = await session.ReceiveMessage();
                     }
                     catch (Exception)
                     {

@@ -1086,15 +1086,15 @@ namespace BranoTor
             await refreshVoiceTranslationsThread();
         }
         
-        static string join(List<string> servers, string delimiter)
+        static string join(List<string> values, string delimiter)
         {
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < servers.Count; i++)
+            for (int i = 0; i < values.Count; i++)
             {
                 if (i > 0)
                     sb.Append(delimiter);
 
-                sb.Append(servers[i]);
+                sb.Append(values[i]);
             }
 
             return sb.ToString();
@@ -1498,14 +1498,14 @@ namespace BranoTor
             var msg = "OK";
 
             var currentCount = 0;
-            foreach (var tmt in sendingPkgs)
+            foreach (var pkg in sendingPkgs)
             {
                 currentCount++;
                 Popup.ShowLoading($"Sending {currentCount} out of {sendingPkgs.Count} time packages.");
-                msg = await sendTimeMaterialPackage(tmt);
+                msg = await sendTimeMaterialPackage(pkg);
                 if (msg.Equals("OK"))
                 {
-                    pkgs.Remove(tmt);
+                    pkgs.Remove(pkg);
                 }
             }
 
@@ -1656,18 +1656,18 @@ namespace BranoTor
             string sendPkgResponse = "OK";
             sendPkgResponse = await SendTimeMaterialPackages(pkgs);
 
-            string endPackgaeResponse = await ValnebexExtensions.ExecuteNow(endTimeMaterialPackageThread());
+            string endPackageResponse = await ValnebexExtensions.ExecuteNow(endTimeMaterialPackageThread());
 
             if (sendPkgResponse.Equals("OK"))
             {
-                return endPackgaeResponse;
+                return endPackageResponse;
             }
             else
             {
-                if (endPackgaeResponse.Equals("OK"))
+                if (endPackageResponse.Equals("OK"))
                     return sendPkgResponse;
                 else
-                    return sendPkgResponse + "\n" + endPackgaeResponse;
+                    return sendPkgResponse + "\n" + endPackageResponse;
             }
         }
 
@@ -1980,7 +1980,7 @@ namespace BranoTor
 
                         IList<string> files = Storage.GetAllFilesInDir(Globals.kJobsDir);
 
-                        foreach (var job in files)
+                        foreach (var jobFile in files)
                         {
                             currentServerInteractionMessage = string.Format("Sending job %d of %d", c++, files.Count);
 
@@ -1993,7 +1993,7 @@ namespace BranoTor
                             message = await session.ReceiveMessage();
                             if (!"SEND JOB".Equals(message))
                                 throw new Exception(message);
-                            await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(job));
+                            await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(jobFile));
                         }
                         var followingMessage = await session.ReceiveMessage();
                         if (!"SEND DONE".Equals(followingMessage))
@@ -2115,9 +2115,9 @@ namespace BranoTor
 
                         var files = Storage.GetAllFilesInDir(Globals.kJobsDir);
 
-                        foreach (var job in files)
+                        foreach (var jobFile in files)
                         {
-                            if (toSend.Contains(ulong.Parse(Path.GetFileName(job))))
+                            if (toSend.Contains(ulong.Parse(Path.GetFileName(jobFile))))
                             {
                                 currentServerInteractionMessage = string.Format("Sending job {0} of {1}", c++, toSend.Count);
 
@@ -2130,7 +2130,7 @@ namespace BranoTor
                                 message = await session.ReceiveMessage();
                                 if (!"SEND JOB".Equals(message))
                                     throw new Exception(message);
-                                await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(job));
+                                await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(jobFile));
                             }
                         }
 
@@ -2265,11 +2265,11 @@ namespace BranoTor
             try
             {
                 session.HandleException = false;
-                var m = await session.ReceiveMessage();
-                if (!"MANIFEST CREATED".Equals(m))
+                var message = await session.ReceiveMessage();
+                if (!"MANIFEST CREATED".Equals(message))
                 {
                     NotificationManager.SendLocalNotification("Manifest Failed", $"Project: {projectId} " +
-                                                                                 $"Error: {m}");
+                                                                                 $"Error: {message}");
                     return;
                 }
 

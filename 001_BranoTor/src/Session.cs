@@ -186,9 +186,7 @@ namespace BranoTor
 
 		public async Task<T> ReceiveObjectAsXML<T>()
 		{
-			byte[] bytes = await this.ReceiveBytes();
-
-			return DeSerialize<T>(bytes);
+			return DeSerialize<T>(await this.ReceiveBytes());
 		}
 
 		private async Task WriteAllBytes(byte[] bytes, CancellationToken token = default(CancellationToken))
@@ -298,9 +296,7 @@ namespace BranoTor
 
 		public async Task<string> ReceiveMessage()
 		{
-			byte[] bytes = await this.ReceiveBytes();
-
-			return Decode(bytes);
+			return Decode(await this.ReceiveBytes());
 		}
 
 		/// <summary>

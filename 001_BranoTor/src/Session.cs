@@ -148,11 +148,11 @@ namespace BranoTor
 			this._valnebexSocket.Send(new byte[] {0}); // This is for backwards compatibility
 
 			// Send 1 byte of user length, then user.
-			WriteInt((byte) userBytes.Length);
+			WriteByte((byte) userBytes.Length);
 			await WriteAllBytes(userBytes, token);
 
 			// Send 1 byte of password length, then password.
-			WriteInt((byte) passBytes.Length);
+			WriteByte((byte) passBytes.Length);
 			await WriteAllBytes(passBytes, token);
 
 			// Send the xml payload.
@@ -238,39 +238,39 @@ namespace BranoTor
 					throw new Exception("Remote connection was unexpectedly closed.");
 				}
 
-				var s = this.ReadStream;
+				var stream = this.ReadStream;
 
 				cancelSource.CancelAfter(TimeSpan.FromSeconds(this._timeout * 2));
 
 				// Start by reading bytes from server that represent the length of the incoming data.
-				byte[] handshake = new byte[4];
+				byte[] buffer = new byte[4];
 				int bytesToReceive = 4;
 				int readResult;
 
 				while (bytesToReceive > 0)
 				{
-					if ((readResult = await s.ReadAsync(handshake, 4 - bytesToReceive, bytesToReceive, cancelSource.Token)) <= 0)
+					if ((readResult = await stream.ReadAsync(buffer, 4 - bytesToReceive, bytesToReceive, cancelSource.Token)) <= 0)
 						throw new Exception("Remote connection was unexpectedly closed.");
 					
 					bytesToReceive -= readResult;
 				}
 
-				int lenPrefix = BitConverter.ToInt32(handshake, 0);
+				int lenPrefix = BitConverter.ToInt32(buffer, 0);
 				
 				byte[] temp = new byte[1];
-				await s.ReadAsync(temp, 0, 1);
+				await stream.ReadAsync(temp, 0, 1);
 
 				int zero = Convert.ToInt32(temp[0]);
 		
 				lenPrefix -= 1;
 
-				handshake = new byte[lenPrefix];
+				buffer = new byte[lenPrefix];
 
 				bytesToReceive = lenPrefix;
 
 				while (bytesToReceive > 0)
 				{
-					if ((readResult = await s.ReadAsync(handshake, lenPrefix - bytesToReceive, bytesToReceive, cancelSource.Token)) <= 0)
+					if ((readResult = await stream.ReadAsync(buffer, lenPrefix - bytesToReceive, bytesToReceive, cancelSource.Token)) <= 0)
 						throw new Exception("Remote connection was unexpectedly closed.");
 					
 					bytesToReceive -= readResult;
@@ -281,7 +281,7 @@ namespace BranoTor
 					Popup.ShowMessage("Timed out", "", "Ok");
 				}
 
-				return handshake;
+				return buffer;
 			}
 			catch (Exception e)
 			{
@@ -365,7 +365,7 @@ namespace BranoTor
 			}
 		}
 
-		private void WriteInt(byte value)
+		private void WriteByte(byte value)
 		{
 			this._valnebexSocket.Send(new byte[] {value});
 		}

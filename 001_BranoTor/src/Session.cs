@@ -159,7 +159,7 @@ namespace BranoTor
 			await WriteAllBytes(xmlBytes, token);
 		}
 
-		private float _timeout = 15;
+		private float _timeout = DefaultTimeout;
 
 		public float Timeout
 		{

@@ -119,7 +119,7 @@ namespace BranoTor
             {
                 try
                 {
-                    await session.Connect(15);
+                    await session.Connect(Session.DefaultTimeout);
                     session.Timeout = 3;
                     await session.SendObjectAsXML("SETTINGS LIST");
 
@@ -1145,7 +1145,7 @@ namespace BranoTor
                 var session = new Session(false);
                 try
                 {
-                    await session.Connect(15);
+                    await session.Connect(Session.DefaultTimeout);
                     session.Timeout = (float) TimeSpan.FromMinutes(15).TotalSeconds;
                     await session.SendObjectAsXML("JOB");
 
@@ -1325,7 +1325,7 @@ namespace BranoTor
                 var session = new Session(false);
                 try
                 {
-                    await session.Connect(15);
+                    await session.Connect(Session.DefaultTimeout);
                     session.Timeout = (float) TimeSpan.FromMinutes(15).TotalSeconds;
                     await session.SendObjectAsXML("TRANSMIT NOTE");
 

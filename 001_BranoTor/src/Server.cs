@@ -119,7 +119,7 @@ namespace BranoTor
             {
                 try
                 {
-                    await session.Connect(15);
+                    await session.Connect(Session.DefaultTimeout);
                     session.Timeout = 3;
                     await session.SendObjectAsXML("SETTINGS LIST");
 
@@ -901,20 +901,16 @@ namespace BranoTor
                         throw new Exception(message);
 
                     await session.SendObjectAsXML("SEND PICTURES");
-                    var bitArray1 = await session.ReceiveBytes();
-                    top.Source = ValnebexHelpers.DecodeBitmap(bitArray1);
+                    top.Source = ValnebexHelpers.DecodeBitmap(await session.ReceiveBytes());
 
                     await session.SendObjectAsXML("OK");
-                    var bitArray2 = await session.ReceiveBytes();
-                    side.Source = ValnebexHelpers.DecodeBitmap(bitArray2);
+                    side.Source = ValnebexHelpers.DecodeBitmap(await session.ReceiveBytes());
 
                     await session.SendObjectAsXML("OK");
-                    var bitArray3 = await session.ReceiveBytes();
-                    end.Source = ValnebexHelpers.DecodeBitmap(bitArray3);
+                    end.Source = ValnebexHelpers.DecodeBitmap(await session.ReceiveBytes());
 
                     await session.SendObjectAsXML("OK");
-                    var bitArray4 = await session.ReceiveBytes();
-                    iso.Source = ValnebexHelpers.DecodeBitmap(bitArray4);
+                    iso.Source = ValnebexHelpers.DecodeBitmap(await session.ReceiveBytes());
 
                     await session.SendObjectAsXML("OK");
                     await session.ReceiveMessage();
@@ -1090,15 +1086,15 @@ namespace BranoTor
             await refreshVoiceTranslationsThread();
         }
         
-        static string join(List<string> servers, string delimiter)
+        static string join(List<string> values, string delimiter)
         {
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < servers.Count; i++)
+            for (int i = 0; i < values.Count; i++)
             {
                 if (i > 0)
                     sb.Append(delimiter);
 
-                sb.Append(servers[i]);
+                sb.Append(values[i]);
             }
 
             return sb.ToString();
@@ -1149,7 +1145,7 @@ namespace BranoTor
                 var session = new Session(false);
                 try
                 {
-                    await session.Connect(15);
+                    await session.Connect(Session.DefaultTimeout);
                     session.Timeout = (float) TimeSpan.FromMinutes(15).TotalSeconds;
                     await session.SendObjectAsXML("JOB");
 
@@ -1212,9 +1208,7 @@ namespace BranoTor
                         await session.SendObjectAsXML("CONTINUE");
                     else
                     {
-                        bool ret = await Popup.ShowMessage("Fitting Error", dialogMessage, "Yes", "No");
-
-                        if (ret)
+                        if (await Popup.ShowMessage("Fitting Error", dialogMessage, "Yes", "No"))
                             await session.SendObjectAsXML("CONTINUE");
                         else
                             await session.SendObjectAsXML("STOP");
@@ -1331,7 +1325,7 @@ namespace BranoTor
                 var session = new Session(false);
                 try
                 {
-                    await session.Connect(15);
+                    await session.Connect(Session.DefaultTimeout);
                     session.Timeout = (float) TimeSpan.FromMinutes(15).TotalSeconds;
                     await session.SendObjectAsXML("TRANSMIT NOTE");
 
@@ -1397,8 +1391,7 @@ namespace BranoTor
 
                         currentServerInteractionMessage = "Sending schedule changes\\u2026";
 
-                        var schedule = await Globals.getSchedule();
-                        var evalSchedule = schedule.items;
+                        var evalSchedule = (await Globals.getSchedule()).items;
                         
                         for (var group = 0; group < evalSchedule.Count; group++)
                         {
@@ -1505,14 +1498,14 @@ namespace BranoTor
             var msg = "OK";
 
             var currentCount = 0;
-            foreach (var tmt in sendingPkgs)
+            foreach (var pkg in sendingPkgs)
             {
                 currentCount++;
                 Popup.ShowLoading($"Sending {currentCount} out of {sendingPkgs.Count} time packages.");
-                msg = await sendTimeMaterialPackage(tmt);
+                msg = await sendTimeMaterialPackage(pkg);
                 if (msg.Equals("OK"))
                 {
-                    pkgs.Remove(tmt);
+                    pkgs.Remove(pkg);
                 }
             }
 
@@ -1570,8 +1563,7 @@ namespace BranoTor
                         await session.SendObjectAsXML(current);
                     }
 
-                    reply = await session.ReceiveMessage();
-                    message = reply;
+                    message = await session.ReceiveMessage();
                 }
                 catch (Exception ex)
                 {
@@ -1647,8 +1639,7 @@ namespace BranoTor
                         throw new Exception(reply);
 
                     await session.SendObjectAsXML("START");
-                    reply = await session.ReceiveMessage();
-                    message = reply;
+                    message = await session.ReceiveMessage();
                 }
                 catch (Exception ex)
                 {
@@ -1665,18 +1656,18 @@ namespace BranoTor
             string sendPkgResponse = "OK";
             sendPkgResponse = await SendTimeMaterialPackages(pkgs);
 
-            string endPackgaeResponse = await ValnebexExtensions.ExecuteNow(endTimeMaterialPackageThread());
+            string endPackageResponse = await ValnebexExtensions.ExecuteNow(endTimeMaterialPackageThread());
 
             if (sendPkgResponse.Equals("OK"))
             {
-                return endPackgaeResponse;
+                return endPackageResponse;
             }
             else
             {
-                if (endPackgaeResponse.Equals("OK"))
+                if (endPackageResponse.Equals("OK"))
                     return sendPkgResponse;
                 else
-                    return sendPkgResponse + "\n" + endPackgaeResponse;
+                    return sendPkgResponse + "\n" + endPackageResponse;
             }
         }
 
@@ -1989,7 +1980,7 @@ namespace BranoTor
 
                         IList<string> files = Storage.GetAllFilesInDir(Globals.kJobsDir);
 
-                        foreach (var job in files)
+                        foreach (var jobFile in files)
                         {
                             currentServerInteractionMessage = string.Format("Sending job %d of %d", c++, files.Count);
 
@@ -2002,7 +1993,7 @@ namespace BranoTor
                             message = await session.ReceiveMessage();
                             if (!"SEND JOB".Equals(message))
                                 throw new Exception(message);
-                            await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(job));
+                            await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(jobFile));
                         }
                         var followingMessage = await session.ReceiveMessage();
                         if (!"SEND DONE".Equals(followingMessage))
@@ -2053,8 +2044,7 @@ namespace BranoTor
                     try
                     {
                         await session.SendObjectAsXML("RETRIEVING SAVED JOBS");
-                        var recvJobCount = await session.ReceiveObjectAsXML<int>();
-                        var receiveCount = recvJobCount;
+                        var receiveCount = await session.ReceiveObjectAsXML<int>();
                         await session.SendObjectAsXML("OK");
 
                         for (var i = 1; i <= receiveCount; i++)
@@ -2125,9 +2115,9 @@ namespace BranoTor
 
                         var files = Storage.GetAllFilesInDir(Globals.kJobsDir);
 
-                        foreach (var job in files)
+                        foreach (var jobFile in files)
                         {
-                            if (toSend.Contains(ulong.Parse(Path.GetFileName(job))))
+                            if (toSend.Contains(ulong.Parse(Path.GetFileName(jobFile))))
                             {
                                 currentServerInteractionMessage = string.Format("Sending job {0} of {1}", c++, toSend.Count);
 
@@ -2140,7 +2130,7 @@ namespace BranoTor
                                 message = await session.ReceiveMessage();
                                 if (!"SEND JOB".Equals(message))
                                     throw new Exception(message);
-                                await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(job));
+                                await session.SendObjectAsXML(await Storage.DeSerializeFile<Job>(jobFile));
                             }
                         }
 
@@ -2275,11 +2265,11 @@ namespace BranoTor
             try
             {
                 session.HandleException = false;
-                var m = await session.ReceiveMessage();
-                if (!"MANIFEST CREATED".Equals(m))
+                var message = await session.ReceiveMessage();
+                if (!"MANIFEST CREATED".Equals(message))
                 {
                     NotificationManager.SendLocalNotification("Manifest Failed", $"Project: {projectId} " +
-                                                                                 $"Error: {m}");
+                                                                                 $"Error: {message}");
                     return;
                 }
 
@@ -2365,8 +2355,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving request\\u2026";
 
-                                    var request = await session.ReceiveObjectAsXML<Job>();
-                                    specificObject = request;
+                                    specificObject = await session.ReceiveObjectAsXML<Job>();
                                 }
                                 break;
                             case ScannedObjectType.TICKET:
@@ -2375,8 +2364,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving ticket\\u2026";
 
-                                    var retrieve = await session.ReceiveObjectAsXML<Job>();
-                                    specificObject = retrieve;
+                                    specificObject = await session.ReceiveObjectAsXML<Job>();
                                 }
                                 break;
                             case ScannedObjectType.PROJECT:
@@ -2385,8 +2373,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving project entry\\u2026";
 
-                                    var projectEntry = await session.ReceiveObjectAsXML<ProjectEntry>();
-                                    specificObject = projectEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<ProjectEntry>();
                                 }
                                 break;
                             case ScannedObjectType.BIN:
@@ -2395,8 +2382,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving location entry\\u2026";
 
-                                    var binEntry = await session.ReceiveObjectAsXML<BinEntry>();
-                                    specificObject = binEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<BinEntry>();
                                 }
                                 break;
                             case ScannedObjectType.ASSET:
@@ -2405,8 +2391,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving asset entry\\u2026";
 
-                                    var assetEntry = await session.ReceiveObjectAsXML<AssetEntry>();
-                                    specificObject = assetEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<AssetEntry>();
                                 }
                                 break;
                             case ScannedObjectType.ITEM:
@@ -2415,8 +2400,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving accessory entry\\u2026";
 
-                                    var itemEntry = await session.ReceiveObjectAsXML<JobAccessoryEntry>();
-                                    specificObject = itemEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<JobAccessoryEntry>();
                                 }
                                 break;
                             case ScannedObjectType.UNIT:
@@ -2425,8 +2409,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving accessory unit entry\\u2026";
 
-                                    var itemUnitEntry = await session.ReceiveObjectAsXML<AccUnitEntry>();
-                                    specificObject = itemUnitEntry;
+                                    specificObject = await session.ReceiveObjectAsXML<AccUnitEntry>();
                                 }
                                 break;
                             case ScannedObjectType.JOBINV:
@@ -2435,8 +2418,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving accessory\\u2026";
 
-                                    var updateItem = await session.ReceiveObjectAsXML<UpdateItem>();
-                                    specificObject = updateItem;
+                                    specificObject = await session.ReceiveObjectAsXML<UpdateItem>();
                                 }
                                 break;
                             case ScannedObjectType.FABRICATED:
@@ -2447,13 +2429,11 @@ namespace BranoTor
 
                                     if (await ServerVersion() < fullDetailLimit)
                                     {
-                                        var updateItems = await session.ReceiveObjectAsXML<UpdateItem>();
-                                        specificObject = updateItems;
+                                        specificObject = await session.ReceiveObjectAsXML<UpdateItem>();
                                     }
                                     else
                                     {
-                                        var updateItems = await session.ReceiveObjectAsXML<List<UpdateItem>>();
-                                        specificObject = updateItems;
+                                        specificObject = await session.ReceiveObjectAsXML<List<UpdateItem>>();
                                     }
                                 }
                                 break;
@@ -2463,8 +2443,7 @@ namespace BranoTor
 
                                     currentServerInteractionMessage = "Retrieving fabricated ticket\\u2026";
 
-                                    var updateItems = await session.ReceiveObjectAsXML<List<UpdateItem>>();
-                                    specificObject = updateItems;
+                                    specificObject = await session.ReceiveObjectAsXML<List<UpdateItem>>();
                                 }
                                 break;
                             case ScannedObjectType.UNKNOWN:
@@ -2480,8 +2459,7 @@ namespace BranoTor
 
                         await session.SendObjectAsXML("OK");
 
-                        var message1 = await session.ReceiveMessage();
-                        currentServerInteractionMessage = message1;
+                        currentServerInteractionMessage = await session.ReceiveMessage();
                     }
                     catch (Exception)
                     {

@@ -139,21 +139,21 @@ namespace BranoTor
             if (newValue == null)
             { return; }
 
-            string where = (string)newValue;
+            string group = (string)newValue;
 
-            btnGroup.SetInputText(where, "-ALL-");
+            btnGroup.SetInputText(group, "-ALL-");
 
             ValidateSelection();
         }
 
         private async void BtnGroup_Clicked(object sender, EventArgs e)
         {
-            var temp = Globals.getJobAccGroupList();
+            var groups = Globals.getJobAccGroupList();
             List<string> treeVals = new List<string>();
             treeVals.Add("-ALL-");
-            foreach (var thing in temp)
+            foreach (var group in groups)
             {
-                treeVals.Add(thing);
+                treeVals.Add(group);
             }
 
             TreeSelect ts = new TreeSelect(SetGroup, false, treeVals);
@@ -165,9 +165,9 @@ namespace BranoTor
             if (newValue == null)
             { return; }
 
-            string where = (string)newValue;
+            string category = (string)newValue;
 
-            btnCategory.SetInputText(where, "-ALL-");
+            btnCategory.SetInputText(category, "-ALL-");
 
             ValidateSelection();
         }
@@ -478,9 +478,9 @@ namespace BranoTor
                 //Adjust quantity for unit selection (lbs instead of 2000qty for example)
                 _accessory.unitID = GetUnitSelection().Value;
                 int unitID = _accessory.unitID;
-                double pounds = unitID == 0 ? 1 : (await Globals.getAccUnitList()).getEntryWithID(unitID).quantity;
+                double unitQuantity = unitID == 0 ? 1 : (await Globals.getAccUnitList()).getEntryWithID(unitID).quantity;
                 
-                qty = _accessory.quantity = qty * pounds;
+                qty = _accessory.quantity = qty * unitQuantity;
             }
             else if (createAcc)
             {
@@ -498,9 +498,9 @@ namespace BranoTor
                 //Adjust quantity for unit selection (lbs instead of 2000qty for example)
                 _accessory.unitID = GetUnitSelection().Value;
                 int unitID = _accessory.unitID;
-                double pounds = unitID == 0 ? 1 : (await Globals.getAccUnitList()).getEntryWithID(unitID).quantity;
+                double unitQuantity = unitID == 0 ? 1 : (await Globals.getAccUnitList()).getEntryWithID(unitID).quantity;
 
-                qty = _accessory.quantity = qty * pounds;
+                qty = _accessory.quantity = qty * unitQuantity;
             }
 
             _accessory.quantity = qty;

@@ -106,14 +106,14 @@ namespace BranoTor
         {
             if (showProgress)
                 Popup.ShowLoading("Pulling Jobs");
-            var result = await Server.getJobsForProject(_si.jobID);
+            var jobs = await Server.getJobsForProject(_si.jobID);
             List<String> list = new List<string>();
             _jobMap.Clear();
-            foreach (var r in result)
+            foreach (var job in jobs)
             {
-                string s = $"[{r.Value}]: {r.Key}";
+                string s = $"[{job.Value}]: {job.Key}";
                 list.Add(s);
-                _jobMap.TryAdd(s, (int)r.Value, false);
+                _jobMap.TryAdd(s, (int)job.Value, false);
             }
             btnJob.List = list;
             btnJob.IsEnabled = true;
@@ -236,9 +236,9 @@ namespace BranoTor
             }
         }
 
-        private async Task CopyEntryTo(List<PersonnelEntry> arg)
+        private async Task CopyEntryTo(List<PersonnelEntry> employees)
         {
-            foreach (var pe in arg)
+            foreach (var pe in employees)
             {
                 if (CheckConflictWithExisting(pe))
                     continue;
@@ -319,15 +319,15 @@ namespace BranoTor
 
         private async void BtnProject_Clicked(object sender, EventArgs e)
         {
-            var taskList = await Globals.getProjectList();
-            var projects = taskList.projects;
+            var projectList = await Globals.getProjectList();
+            var projects = projectList.projects;
             List<String> list = new List<string>();
             _projectMap.Clear();
-            foreach (var task in projects)
+            foreach (var project in projects)
             {
-                string s = $"[{task.projectID}]: {task.name}";
+                string s = $"[{project.projectID}]: {project.name}";
                 list.Add(s);
-                _projectMap.TryAdd(s, task, false);
+                _projectMap.TryAdd(s, project, false);
             }
             TreeSelect ts = new TreeSelect(SetProject, false, list);
             await Navigation.PushAsync(ts);
@@ -462,10 +462,10 @@ namespace BranoTor
             {
                 _loading = true;
                 await FillJobs(false);
-                var pl = await Globals.getProjectList();
-                var pe = pl.projects.FirstOrDefault(x => x.id == _si.jobID);
+                var projectList = await Globals.getProjectList();
+                var project = projectList.projects.FirstOrDefault(x => x.id == _si.jobID);
                 var taskList = await Globals.getTaskList();
-                TaskEntry t = taskList.tasks.FirstOrDefault(x => x.id == _si.taskID);
+                TaskEntry task = taskList.tasks.FirstOrDefault(x => x.id == _si.taskID);
                 var job = _jobMap.FirstOrDefault(x => x.Value == _si.SubJobID);
 
                 tglCompleted.IsToggled = _si.completed;
@@ -475,16 +475,16 @@ namespace BranoTor
                 btnStartTime.SetInputText(_si.start.ToString("t"), "Select...");
                 btnEndTime.SetInputText(_si.end.ToString("t"), "Select...");
 
-                if (pe != null)
+                if (project != null)
                 {
-                    btnProject.SetInputText($"[{pe.projectID}]: {pe.name}", "Select...");
-                    lblAddress.Text = pe.address;
+                    btnProject.SetInputText($"[{project.projectID}]: {project.name}", "Select...");
+                    lblAddress.Text = project.address;
                 }
                 else
                     btnProject.SetInputText("", "Select...");
-                if (t != null)
+                if (task != null)
                 {
-                    btnTask.SetInputText($"{t.name}", "Select...");
+                    btnTask.SetInputText($"{task.name}", "Select...");
                 }
                 else
                     btnTask.SetInputText("", "Select...");

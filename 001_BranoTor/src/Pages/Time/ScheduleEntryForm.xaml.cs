@@ -283,10 +283,9 @@ namespace BranoTor
         private async void BtnTask_Clicked(object sender, EventArgs e)
         {
             var taskList = await Globals.getTaskList();
-            var tasks = taskList.tasks;
             List<String> list = new List<string>();
             _taskMap.Clear();
-            foreach (var task in tasks)
+            foreach (var task in taskList.tasks)
             {
                 if (task.deleted)
                     continue;
@@ -320,10 +319,9 @@ namespace BranoTor
         private async void BtnProject_Clicked(object sender, EventArgs e)
         {
             var projectList = await Globals.getProjectList();
-            var projects = projectList.projects;
             List<String> list = new List<string>();
             _projectMap.Clear();
-            foreach (var project in projects)
+            foreach (var project in projectList.projects)
             {
                 string s = $"[{project.projectID}]: {project.name}";
                 list.Add(s);
@@ -358,8 +356,7 @@ namespace BranoTor
                 return;
             }
             DateTime t = _si.end;
-            TimeSpan ts = await ValnebexDatePicker.ShowTimePicker("End Time", new TimeSpan(t.Hour, t.Minute, t.Second));
-            SetEndTime(ts);
+            SetEndTime(await ValnebexDatePicker.ShowTimePicker("End Time", new TimeSpan(t.Hour, t.Minute, t.Second)));
         }
 
         private async void BtnStartTime_Clicked(object sender, EventArgs e)
@@ -371,8 +368,7 @@ namespace BranoTor
                 return;
             }
             DateTime t = _si.start;
-            TimeSpan ts = await ValnebexDatePicker.ShowTimePicker("Start Time", new TimeSpan(t.Hour, t.Minute, t.Second));
-            SetStartTime(ts);
+            SetStartTime(await ValnebexDatePicker.ShowTimePicker("Start Time", new TimeSpan(t.Hour, t.Minute, t.Second)));
         }
 
         private async void BtnStartDate_Clicked(object sender, EventArgs e)
@@ -383,9 +379,7 @@ namespace BranoTor
                 await Popup.ShowMessage("Permissions To Low", "Only a foreman can change time after it has been submitted. Check the settings in CyleNia if you are supposed to be a foreman.", "Ok");
                 return;
             }
-            DateTime t = _si.start;
-            DateTime x = await ValnebexDatePicker.Show("Start Date", t);
-            SetStartDate(x);
+            SetStartDate(await ValnebexDatePicker.Show("Start Date", _si.start));
         }
 
         private async void BtnEndDate_Clicked(object sender, EventArgs e)
@@ -396,9 +390,7 @@ namespace BranoTor
                 await Popup.ShowMessage("Permissions To Low", "Only a foreman can change time after it has been submitted. Check the settings in CyleNia if you are supposed to be a foreman.", "Ok");
                 return;
             }
-            DateTime t = _si.start;
-            DateTime x = await ValnebexDatePicker.Show("End Date", t);
-            SetEndDate(x);
+            SetEndDate(await ValnebexDatePicker.Show("End Date", _si.start));
         }
 
         private void SetStartDate(DateTime date)

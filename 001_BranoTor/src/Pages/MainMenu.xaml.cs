@@ -333,7 +333,7 @@ namespace BranoTor
         private float _appUpdateFrequency = 1f;
 		private async void CheckUpdate()
 		{
-			if (!hasDoneInit || (DateTime.Now - _lastUpdate).TotalMinutes < 5 || !Server.hasConnection) { return; }
+			if (!hasDoneInit || (DateTime.Now - _lastUpdate).TotalMinutes < _updateFrequency || !Server.hasConnection) { return; }
 			
 			_lastUpdate = DateTime.Now;
 			await Server.updatePresets();

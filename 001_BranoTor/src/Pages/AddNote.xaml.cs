@@ -384,7 +384,7 @@ public partial class AddNote : Xamarin.Forms.ContentPage
         {
             string text = $"[{entry.simpleName}]: {entry.id}";
             names.Add(text);
-            _personnelMap.TryAdd(text, (int)entry.id, false);
+            _personnelMap.TryAdd(text, entry.id, false);
         }
 
         btnEmployee.List     = names;

@@ -61,12 +61,12 @@ namespace BranoTor
         {
             try
             {
-                var pkg = await Cache.GetTimeAndMaterialPackages();
-                if (pkg.Count > 0)
+                var packages = await Cache.GetTimeAndMaterialPackages();
+                if (packages.Count > 0)
                 {
-                    var t = pkg.Last();
+                    var package = packages.Last();
                     int tempProjectID;
-                    if (int.TryParse(t.projectID, out tempProjectID))
+                    if (int.TryParse(package.projectID, out tempProjectID))
                     {
                         if (tempProjectID > 0)
                         {
@@ -76,12 +76,12 @@ namespace BranoTor
                         }
                     }
 
-                    if (t.JobID > 0)
+                    if (package.JobID > 0)
                     {
                         await FillJobs();
-                        var mappedJob = _jobMap.FirstOrDefault(x => x.Value == t.JobID);
+                        var mappedJob = _jobMap.FirstOrDefault(x => x.Value == package.JobID);
                         btnJob.Value = mappedJob.Key;
-                        _jobID = t.JobID;
+                        _jobID = package.JobID;
                     }
 
                 }
@@ -229,18 +229,18 @@ namespace BranoTor
             if (showProgress)
                 Popup.ShowLoading("Pulling Category Groups");
 
-            var t = await Server.GetCategoryGroupList();
+            var categoryGroups = await Server.GetCategoryGroupList();
 
-            var jobNameList = new List<string>();
+            var categoryGroupNames = new List<string>();
             _categoryGroupMap.Clear();
-            foreach (var p in t)
+            foreach (var p in categoryGroups)
             {
                 string k = $"[{p.Value}]: {p.Key}";
-                jobNameList.Add(k);
+                categoryGroupNames.Add(k);
                 _categoryGroupMap.TryAdd(k, (int)p.Value);
             }
 
-            btnCategoryGroup.List = jobNameList;
+            btnCategoryGroup.List = categoryGroupNames;
             btnCategoryGroup.IsEnabled = true;
             if (showProgress)
                 Popup.HideLoading();
@@ -283,18 +283,18 @@ namespace BranoTor
             if (showProgress)
                 Popup.ShowLoading("Pulling Categories");
 
-            var t = await Server.GetCategoriesList(_categoryGroupID);
+            var categories = await Server.GetCategoriesList(_categoryGroupID);
 
-            var jobNameList = new List<string>();
+            var categoryNames = new List<string>();
             _categoriesMap.Clear();
-            foreach (var p in t)
+            foreach (var p in categories)
             {
                 string k = $"[{p.Value}]: {p.Key}";
-                jobNameList.Add(k);
+                categoryNames.Add(k);
                 _categoriesMap.TryAdd(k, (int)p.Value);
             }
 
-            btnCategory.List = jobNameList;
+            btnCategory.List = categoryNames;
             btnCategory.IsEnabled = true;
             if (showProgress)
                 Popup.HideLoading();
@@ -344,11 +344,11 @@ namespace BranoTor
             if (showProgress)
                 Popup.ShowLoading("Pulling Jobs");
 
-            var t = await Server.getJobsForProject(_projectID);
+            var jobs = await Server.getJobsForProject(_projectID);
 
             var jobNameList = new List<string>();
             _jobMap.Clear();
-            foreach (var p in t)
+            foreach (var p in jobs)
             {
                 string k = $"[{p.Value}]: {p.Key}";
                 jobNameList.Add(k);
@@ -377,18 +377,18 @@ namespace BranoTor
             if (showProgress)
                 Popup.ShowLoading("Pulling Customers");
 
-            var t = await Server.getCustomerList();
+            var customers = await Server.getCustomerList();
 
-            var jobNameList = new List<string>();
+            var customerNames = new List<string>();
             _customerMap.Clear();
-            foreach (var p in t)
+            foreach (var p in customers)
             {
                 string k = $"[{p.Value}]: {p.Key}";
-                jobNameList.Add(k);
+                customerNames.Add(k);
                 _customerMap.TryAdd(k, (int)p.Value);
             }
 
-            btnCustomer.List = jobNameList;
+            btnCustomer.List = customerNames;
             btnCustomer.IsEnabled = true;
             if (showProgress)
                 Popup.HideLoading();

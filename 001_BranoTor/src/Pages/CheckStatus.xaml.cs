@@ -185,17 +185,17 @@ namespace BranoTor
         private async Task InitProjects()
         {
             var projectList = await Globals.getProjectList();
-            var mylist = new List<string>();
+            var projectNames = new List<string>();
             _projectMap.Clear();
 
             foreach (var project in projectList.projects)
             {
                 var val = string.Format("[{0}]: {1}", project.projectID, project.name);
-                mylist.Add(val);
+                projectNames.Add(val);
                 _projectMap.TryAdd(val, project);
             }
 
-            btnProject.Init(mylist, "Select Project");
+            btnProject.Init(projectNames, "Select Project");
             btnProject.OnValueSelected += OnProjectSelected;
         }
 
@@ -222,19 +222,19 @@ namespace BranoTor
         private async Task<bool> FillJobs()
         {
             Popup.ShowLoading("Pulling Jobs");
-            List<Pair> tempList = await Server.getJobsForProject(GetSelectedProject().id);
+            List<Pair> jobs = await Server.getJobsForProject(GetSelectedProject().id);
 
-            List<string> tempStrList = new List<string>();
+            List<string> jobNames = new List<string>();
             _jobIDMap.Clear();
 
-            foreach (var item in tempList)
+            foreach (var item in jobs)
             {
                 var val = string.Format("[{0}]: {1}", item.Value, item.Key);
-                tempStrList.Add(val);
+                jobNames.Add(val);
                 _jobIDMap.TryAdd(val, (int)item.Value);
             }
 
-            btnJob.List = tempStrList;
+            btnJob.List = jobNames;
             btnJob.IsEnabled = true;
 
             Popup.HideLoading();
@@ -266,7 +266,7 @@ namespace BranoTor
 
         private void InitType()
         {
-            var temp = new List<string>()
+            var types = new List<string>()
             {
                 "",
                 ItemType.Asset.ToString(),
@@ -274,9 +274,9 @@ namespace BranoTor
                 ItemType.Fabricated.ToString()
             };
 
-           _types = temp;
+           _types = types;
 
-            btnType.Init(temp, "Select Type");
+            btnType.Init(types, "Select Type");
             btnType.OnValueSelected += TypeSelected;
         }
 
@@ -344,8 +344,8 @@ namespace BranoTor
 
         private async Task<bool> GetLocation()
         {
-            var temp = new TreeSelect(LocationSet, false, typeof(LocationListController));
-            await Navigation.PushAsync(temp);
+            var page = new TreeSelect(LocationSet, false, typeof(LocationListController));
+            await Navigation.PushAsync(page);
             return true;
         }
 

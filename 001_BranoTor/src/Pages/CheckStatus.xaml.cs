@@ -87,9 +87,7 @@ namespace BranoTor
 
         async void BtnFind_Clicked(object sender, EventArgs e)
         {
-            var success = await FindItems();
-
-            if (success)
+            if (await FindItems())
             {
                 if (_callAfter != null)
                 {

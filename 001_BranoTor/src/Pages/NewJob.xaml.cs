@@ -308,8 +308,7 @@ namespace BranoTor
 
         private async void BtnRequestDate_Clicked(object sender, EventArgs e)
         {
-            DateTime selectedDate = await ValnebexDatePicker.Show("Request Date", default(DateTime));
-            _requestDate = selectedDate;
+            _requestDate = await ValnebexDatePicker.Show("Request Date", default(DateTime));
             UpdateDates();
         }
 
@@ -331,8 +330,7 @@ namespace BranoTor
 
         private async void BtnStartDate_Clicked(object sender, EventArgs e)
         {
-            DateTime selectedDate = await ValnebexDatePicker.Show("Start Date", default(DateTime));
-            _startDate = selectedDate;
+            _startDate = await ValnebexDatePicker.Show("Start Date", default(DateTime));
             UpdateDates();
         }
     }

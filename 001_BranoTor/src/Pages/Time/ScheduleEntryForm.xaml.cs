@@ -106,14 +106,14 @@ namespace BranoTor
         {
             if (showProgress)
                 Popup.ShowLoading("Pulling Jobs");
-            var result = await Server.getJobsForProject(_si.jobID);
+            var jobs = await Server.getJobsForProject(_si.jobID);
             List<String> list = new List<string>();
             _jobMap.Clear();
-            foreach (var r in result)
+            foreach (var job in jobs)
             {
-                string s = $"[{r.Value}]: {r.Key}";
+                string s = $"[{job.Value}]: {job.Key}";
                 list.Add(s);
-                _jobMap.TryAdd(s, (int)r.Value, false);
+                _jobMap.TryAdd(s, (int)job.Value, false);
             }
             btnJob.List = list;
             btnJob.IsEnabled = true;
@@ -236,9 +236,9 @@ namespace BranoTor
             }
         }
 
-        private async Task CopyEntryTo(List<PersonnelEntry> arg)
+        private async Task CopyEntryTo(List<PersonnelEntry> employees)
         {
-            foreach (var pe in arg)
+            foreach (var pe in employees)
             {
                 if (CheckConflictWithExisting(pe))
                     continue;
@@ -283,10 +283,9 @@ namespace BranoTor
         private async void BtnTask_Clicked(object sender, EventArgs e)
         {
             var taskList = await Globals.getTaskList();
-            var tasks = taskList.tasks;
             List<String> list = new List<string>();
             _taskMap.Clear();
-            foreach (var task in tasks)
+            foreach (var task in taskList.tasks)
             {
                 if (task.deleted)
                     continue;
@@ -319,15 +318,14 @@ namespace BranoTor
 
         private async void BtnProject_Clicked(object sender, EventArgs e)
         {
-            var taskList = await Globals.getProjectList();
-            var projects = taskList.projects;
+            var projectList = await Globals.getProjectList();
             List<String> list = new List<string>();
             _projectMap.Clear();
-            foreach (var task in projects)
+            foreach (var project in projectList.projects)
             {
-                string s = $"[{task.projectID}]: {task.name}";
+                string s = $"[{project.projectID}]: {project.name}";
                 list.Add(s);
-                _projectMap.TryAdd(s, task, false);
+                _projectMap.TryAdd(s, project, false);
             }
             TreeSelect ts = new TreeSelect(SetProject, false, list);
             await Navigation.PushAsync(ts);
@@ -358,8 +356,7 @@ namespace BranoTor
                 return;
             }
             DateTime t = _si.end;
-            TimeSpan ts = await ValnebexDatePicker.ShowTimePicker("End Time", new TimeSpan(t.Hour, t.Minute, t.Second));
-            SetEndTime(ts);
+            SetEndTime(await ValnebexDatePicker.ShowTimePicker("End Time", new TimeSpan(t.Hour, t.Minute, t.Second)));
         }
 
         private async void BtnStartTime_Clicked(object sender, EventArgs e)
@@ -371,8 +368,7 @@ namespace BranoTor
                 return;
             }
             DateTime t = _si.start;
-            TimeSpan ts = await ValnebexDatePicker.ShowTimePicker("Start Time", new TimeSpan(t.Hour, t.Minute, t.Second));
-            SetStartTime(ts);
+            SetStartTime(await ValnebexDatePicker.ShowTimePicker("Start Time", new TimeSpan(t.Hour, t.Minute, t.Second)));
         }
 
         private async void BtnStartDate_Clicked(object sender, EventArgs e)
@@ -383,9 +379,7 @@ namespace BranoTor
                 await Popup.ShowMessage("Permissions To Low", "Only a foreman can change time after it has been submitted. Check the settings in CyleNia if you are supposed to be a foreman.", "Ok");
                 return;
             }
-            DateTime t = _si.start;
-            DateTime x = await ValnebexDatePicker.Show("Start Date", t);
-            SetStartDate(x);
+            SetStartDate(await ValnebexDatePicker.Show("Start Date", _si.start));
         }
 
         private async void BtnEndDate_Clicked(object sender, EventArgs e)
@@ -396,9 +390,7 @@ namespace BranoTor
                 await Popup.ShowMessage("Permissions To Low", "Only a foreman can change time after it has been submitted. Check the settings in CyleNia if you are supposed to be a foreman.", "Ok");
                 return;
             }
-            DateTime t = _si.start;
-            DateTime x = await ValnebexDatePicker.Show("End Date", t);
-            SetEndDate(x);
+            SetEndDate(await ValnebexDatePicker.Show("End Date", _si.start));
         }
 
         private void SetStartDate(DateTime date)
@@ -462,10 +454,10 @@ namespace BranoTor
             {
                 _loading = true;
                 await FillJobs(false);
-                var pl = await Globals.getProjectList();
-                var pe = pl.projects.FirstOrDefault(x => x.id == _si.jobID);
+                var projectList = await Globals.getProjectList();
+                var project = projectList.projects.FirstOrDefault(x => x.id == _si.jobID);
                 var taskList = await Globals.getTaskList();
-                TaskEntry t = taskList.tasks.FirstOrDefault(x => x.id == _si.taskID);
+                TaskEntry task = taskList.tasks.FirstOrDefault(x => x.id == _si.taskID);
                 var job = _jobMap.FirstOrDefault(x => x.Value == _si.SubJobID);
 
                 tglCompleted.IsToggled = _si.completed;
@@ -475,16 +467,16 @@ namespace BranoTor
                 btnStartTime.SetInputText(_si.start.ToString("t"), "Select...");
                 btnEndTime.SetInputText(_si.end.ToString("t"), "Select...");
 
-                if (pe != null)
+                if (project != null)
                 {
-                    btnProject.SetInputText($"[{pe.projectID}]: {pe.name}", "Select...");
-                    lblAddress.Text = pe.address;
+                    btnProject.SetInputText($"[{project.projectID}]: {project.name}", "Select...");
+                    lblAddress.Text = project.address;
                 }
                 else
                     btnProject.SetInputText("", "Select...");
-                if (t != null)
+                if (task != null)
                 {
-                    btnTask.SetInputText($"{t.name}", "Select...");
+                    btnTask.SetInputText($"{task.name}", "Select...");
                 }
                 else
                     btnTask.SetInputText("", "Select...");

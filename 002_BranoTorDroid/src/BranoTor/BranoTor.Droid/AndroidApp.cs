@@ -19,8 +19,7 @@ namespace BranoTor.Droid
 
         public bool CompareVersions()
         {
-            var latest = PlayStore.LatestVersion(Application.Context.PackageName);
-            return Version.TryParse(latest, out var published) && published > Version.Parse(GetVersionNumber());
+            return Version.TryParse(PlayStore.LatestVersion(Application.Context.PackageName), out var published) && published > Version.Parse(GetVersionNumber());
         }
     }
 }

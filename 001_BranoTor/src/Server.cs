@@ -702,7 +702,7 @@ namespace BranoTor
             }
             catch (Exception ex)
             {
-                currentServerInteractionMessage = string.Format("Error transmitting to \\\"%s\\\"\n%s", Globals.GetPreferences().serverAddress, ex.Message);
+                currentServerInteractionMessage = string.Format("Error transmitting to \"{0}\"\n{1}", Globals.GetPreferences().serverAddress, ex.Message);
             }
 
             return ret;
@@ -1181,6 +1181,7 @@ namespace BranoTor
                 }
                 catch (Exception ex)
                 {
+                    session.Disconnect();
                     //it will show up later in the notification
                     NotificationManager.SendLocalNotification("Transmission Failed", $"Job: {job.name} " +
                              $"Error: {ex.Message}");
@@ -1283,7 +1284,10 @@ namespace BranoTor
                 job.transmitted = message.Equals("Job processed.");
 
                 await Globals.SaveJobInFolder(job, true);
-                NotificationManager.SendLocalNotification("Transmission Succeeded", $"Job: {job.name} " + "Transmitted successfully.");
+                if (job.transmitted)
+                    NotificationManager.SendLocalNotification("Transmission Succeeded", $"Job: {job.name} " + "Transmitted successfully.");
+                else
+                    NotificationManager.SendLocalNotification("Transmission Failed", $"Job: {job.name} " + $"Error: {message}");
                 currentServerInteractionMessage = message;
             }
             catch (Exception ex)
@@ -1502,10 +1506,14 @@ namespace BranoTor
             {
                 currentCount++;
                 Popup.ShowLoading($"Sending {currentCount} out of {sendingPkgs.Count} time packages.");
-                msg = await sendTimeMaterialPackage(pkg);
-                if (msg.Equals("OK"))
+                var sent = await sendTimeMaterialPackage(pkg);
+                if (sent.Equals("OK"))
                 {
                     pkgs.Remove(pkg);
+                }
+                else
+                {
+                    msg = sent;
                 }
             }
 
@@ -1982,7 +1990,7 @@ namespace BranoTor
 
                         foreach (var jobFile in files)
                         {
-                            currentServerInteractionMessage = string.Format("Sending job %d of %d", c++, files.Count);
+                            currentServerInteractionMessage = string.Format("Sending job {0} of {1}", c++, files.Count);
 
                             var message = await session.ReceiveMessage();
                             if (!"SEND DONE".Equals(message))
@@ -2909,7 +2917,7 @@ namespace BranoTor
             }
 
             var ret = new List<Pair>() { new Pair("Server Update Required", -1) };
-            return new List<Pair>();
+            return ret;
         }
 
         static async Task<List<UpdateItem>> findItemsThread(int pID, int jobID, ItemType type, int assetTypeID, int assetID,

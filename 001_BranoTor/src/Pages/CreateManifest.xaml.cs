@@ -71,7 +71,7 @@ namespace BranoTor
 			LocationList list = await Globals.getLocationList();
 			_allBins = list.bins;
 			_bin = _allBins.FirstOrDefault(x => x.id == binID);
-			btnLocation.SetInputText(_bin.description);
+			btnLocation.SetInputText(_bin?.description);
 
 		}
 
@@ -229,7 +229,7 @@ namespace BranoTor
             {
                 foreach (var kp in barcodes.ToList())
                 {
-                    if (!visibleList.Any(x => x.Barcode.Equals(kp)))
+                    if (!visibleList.Any(x => kp.Key.Equals(x.Barcode)))
                     {
                         if (kp.Value == null || !kp.Value.handled)
                             await LookupBarcode(kp.Key);
@@ -290,15 +290,21 @@ namespace BranoTor
         {
             SetButtonsEnabled(false);
             lstItems.BeginRefresh();
-            BarcodeReadEventArgs bar = new BarcodeReadEventArgs();
-            await bar.InitAsync("camera", barcode, true);
-            if (barcodes.ContainsKey(barcode))
+            try
             {
-                barcodes[barcode] = bar;
+                BarcodeReadEventArgs bar = new BarcodeReadEventArgs();
+                await bar.InitAsync("camera", barcode, true);
+                if (barcodes.ContainsKey(barcode))
+                {
+                    barcodes[barcode] = bar;
+                }
+                await ProcessBarcode(bar);
             }
-            await ProcessBarcode(bar);
-            lstItems.EndRefresh();
-            SetButtonsEnabled(true);
+            finally
+            {
+                lstItems.EndRefresh();
+                SetButtonsEnabled(true);
+            }
         }
 
         private void SetButtonsEnabled(bool value)
@@ -353,16 +359,16 @@ namespace BranoTor
 		private async Task LocationSet(object newValue)
 		{
 			_bin = (BinEntry)newValue;
-			btnLocation.SetInputText(_bin.description);
+			btnLocation.SetInputText(_bin?.description);
 
 			// save this location as the default bin (for actual shop location). 
 			if (_isFieldManifest)
 			{
-				Globals.GetPreferences().materialReceiptBinID = _bin.id;
+				Globals.GetPreferences().materialReceiptBinID = _bin?.id ?? 0;
 			}
 			else
 			{
-				Globals.GetPreferences().manifestBinID = _bin.id;
+				Globals.GetPreferences().manifestBinID = _bin?.id ?? 0;
 			}
 			Globals.GetPreferences().Save();
 		}
@@ -483,7 +489,7 @@ namespace BranoTor
                         cmi.pickBinID = _isFieldManifest ? Globals.GetPreferences().materialReceiptPickLocation : Globals.GetPreferences().manifestPickLocation;
 						await addItems(cmi);
                         e.handled = true;
-						await SetQuantity(cmi, 1);
+						await SetQuantity(cmi, _items[cmi.ToString()].quantity);
 						break;
                     case ScannedObjectType.UNIT:
                         AccUnitList unitList = await Globals.getAccUnitList();
@@ -496,7 +502,7 @@ namespace BranoTor
 						item.pickBinID = _isFieldManifest ? Globals.GetPreferences().materialReceiptPickLocation : Globals.GetPreferences().manifestPickLocation;
 						await addItems(item);
                         e.handled = true;
-						await SetQuantity(item, unitEntry.quantity);
+						await SetQuantity(item, _items[item.ToString()].quantity);
 						break;
 
 

@@ -311,12 +311,18 @@ namespace BranoTor
         {
             SetButtonsEnabled(false);
             lstItems.BeginRefresh();
-            BarcodeReadEventArgs bar = new BarcodeReadEventArgs();
-            await bar.InitAsync("camera", barcode, true);
-            barcodes[barcode] = bar;
-            await ProcessBarcode(bar);
-            lstItems.EndRefresh();
-            SetButtonsEnabled(true);
+            try
+            {
+                BarcodeReadEventArgs bar = new BarcodeReadEventArgs();
+                await bar.InitAsync("camera", barcode, true);
+                barcodes[barcode] = bar;
+                await ProcessBarcode(bar);
+            }
+            finally
+            {
+                lstItems.EndRefresh();
+                SetButtonsEnabled(true);
+            }
         }
 
         public async Task ProcessBarcode(BarcodeReadEventArgs e)

@@ -223,7 +223,7 @@ namespace BranoTor
             try
             {
                 string note = _notesMap[key];
-                string task = key.Split(':')[0];
+                string task = key.Substring(0, key.Length - note.Length - 2);
                 TaskEntry te = _taskMap[task];
                 string newNote = await Popup.GetSingleInput("What should the note say?", "",
                                         "Submit", "Cancel");
@@ -233,7 +233,7 @@ namespace BranoTor
                 }
                 foreach (TimeMaterialTask tmt in _package.tasks)
                 {
-                    if (tmt.taskID == te.id)
+                    if (tmt.taskID == te.id && tmt.notes.Contains(note))
                     {
                         tmt.notes[tmt.notes.IndexOf(note)] = newNote;
                         break;
@@ -252,7 +252,7 @@ namespace BranoTor
             }
             catch (Exception e)
             {
-
+                await e.HandleErrorAsync();
             }
         }
 
@@ -261,11 +261,11 @@ namespace BranoTor
             try
             {
                 string note = _notesMap[key];
-                string task = key.Split(':')[0];
+                string task = key.Substring(0, key.Length - note.Length - 2);
                 TaskEntry te = _taskMap[task];
                 foreach (TimeMaterialTask tmt in _package.tasks)
                 {
-                    if (tmt.taskID == te.id)
+                    if (tmt.taskID == te.id && tmt.notes.Contains(note))
                     {
                         tmt.notes.Remove(note);
                         break;
@@ -279,7 +279,7 @@ namespace BranoTor
             }
             catch (Exception e)
             {
-
+                e.HandleErrorAsync();
             }
         }
 
@@ -738,6 +738,7 @@ namespace BranoTor
 
         void SetReviewMode()
         {
+            _hasActiveTask = false;
             btnSwitchTask3.IsVisible = btnSwitchTask4.IsVisible
                 = btnSwitchTask2.IsVisible = btnSwitchTask1.IsVisible = btnSwitchTask.IsVisible = false;
             btnStart3.IsVisible = btnStart4.IsVisible

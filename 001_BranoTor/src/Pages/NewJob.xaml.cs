@@ -67,7 +67,10 @@ namespace BranoTor
         private async void SetDefaultPressure()
         {
             FittingsSetup presets = await Globals.getPresets();
-            PressureClassSet(presets.defaultPressure);
+            if (string.IsNullOrEmpty(_pressureClass))
+            {
+                PressureClassSet(presets.defaultPressure);
+            }
         }
 
         private void InitCustomers()
@@ -308,7 +311,7 @@ namespace BranoTor
 
         private async void BtnRequestDate_Clicked(object sender, EventArgs e)
         {
-            _requestDate = await ValnebexDatePicker.Show("Request Date", default(DateTime));
+            _requestDate = await ValnebexDatePicker.Show("Request Date", _requestDate);
             UpdateDates();
         }
 
@@ -330,7 +333,7 @@ namespace BranoTor
 
         private async void BtnStartDate_Clicked(object sender, EventArgs e)
         {
-            _startDate = await ValnebexDatePicker.Show("Start Date", default(DateTime));
+            _startDate = await ValnebexDatePicker.Show("Start Date", _startDate);
             UpdateDates();
         }
     }

@@ -840,7 +840,7 @@ namespace BranoTor
 
 		private async void BtnRequestDate_Clicked(object sender, EventArgs e)
 		{
-			_requestDate = await ValnebexDatePicker.Show("Request Date");
+			_requestDate = await ValnebexDatePicker.Show("Request Date", _requestDate);
 			UpdateDates();
 		}
 
@@ -862,7 +862,7 @@ namespace BranoTor
 
 		private async void BtnStartDate_Clicked(object sender, EventArgs e)
 		{
-			_startDate = await ValnebexDatePicker.Show("Start Date");
+			_startDate = await ValnebexDatePicker.Show("Start Date", _startDate);
 			UpdateDates();
 		}
 

@@ -36,7 +36,7 @@ class PressureClassFilteredListController : FilteredListController {
             if (index == -1) {
                 return null;
             } else {
-                return items[index];
+                return labels[index];
             }
         }
 

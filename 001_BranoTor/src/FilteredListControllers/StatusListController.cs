@@ -46,7 +46,7 @@ class StatusListController : FilteredListController {
             if (index == -1) {
                 return null;
             } else {
-                return items[index];
+                return labels[index];
             }
         }
 

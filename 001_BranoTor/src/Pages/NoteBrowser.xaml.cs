@@ -113,7 +113,7 @@ namespace BranoTor
             }
             catch (Exception ex)
             {
-                
+                await ValnebexErrorHandling.HandleErrorAsync(ex);
             }
         }
 
@@ -175,7 +175,9 @@ namespace BranoTor
                 }
             }
             catch (Exception ex)
-            { }
+            {
+                await ValnebexErrorHandling.HandleErrorAsync(ex);
+            }
             Popup.HideLoading();
         }
 

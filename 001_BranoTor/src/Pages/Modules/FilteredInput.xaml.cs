@@ -63,7 +63,14 @@ namespace BranoTor
 
         private async Task Fill()
         {
-            await _controller.Fill();
+            try
+            {
+                await _controller.Fill();
+            }
+            catch(Exception ex)
+            {
+                await Utilities.ValnebexErrorHandling.HandleErrorAsync(ex);
+            }
         }
 
         private async void LstItems_ItemSelected(object sender, SelectedItemChangedEventArgs e)

@@ -44,7 +44,7 @@ namespace BranoTor
             }
             catch (Exception ex)
             {
-                ValnebexErrorHandling.HandleErrorAsync(ex, false).Start();
+                ValnebexErrorHandling.HandleErrorAsync(ex, false);
             }
         }
 

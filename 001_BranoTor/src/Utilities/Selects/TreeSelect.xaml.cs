@@ -115,7 +115,7 @@ namespace BranoTor
                 }
                 catch (Exception ex)
                 {
-                    ValnebexErrorHandling.HandleError(ex, false);
+                    await ValnebexErrorHandling.HandleErrorAsync(ex, false);
                 }
             });
         }

@@ -250,7 +250,7 @@ namespace BranoTor.Objects
                 {
 					entry.Add(fs.entries[i].map, fs.entries[i].defaultValue != null ? fs.entries[i].defaultValue : "");
                 }
-                if(!fs.entries[i].map.Equals("") && entry[fs.entries[i].map].Trim(true).Equals("?") && fs.entries[i].defaultValue.Equals("?"))
+                if(!fs.entries[i].map.Equals("") && entry[fs.entries[i].map].Trim(true).Equals("?") && "?".Equals(fs.entries[i].defaultValue))
 				{
 					return false;
 				}

@@ -112,6 +112,7 @@ namespace BranoTor.Objects
             i.conflictMsg = this.conflictMsg;
             i.conflictStart = this.conflictStart != new DateTime() ? this.conflictStart : new DateTime();
             i.conflictEnd = this.conflictEnd != new DateTime() ? this.conflictEnd : new DateTime();
+            i.deleted = this.deleted;
             return i;
         }
 

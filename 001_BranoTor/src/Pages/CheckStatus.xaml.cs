@@ -298,6 +298,7 @@ namespace BranoTor
             grpAsset.IsVisible = val.Equals(AssetType.Asset.ToString());
             grpAccessory.IsVisible = val.Equals(AssetType.Accessory.ToString());
             SetAsset();
+            SetAccessory();
         }
 
         private void InitStatus()

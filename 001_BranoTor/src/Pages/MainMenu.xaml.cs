@@ -201,9 +201,9 @@ namespace BranoTor
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
+                if (_isIniting) { return; }
                 try
                 {
-                    if (_isIniting) { return; }
                     _isIniting = true;
                     if (!await CheckConnection() || hasDoneInit)
                     {

@@ -35,13 +35,13 @@ namespace BranoTor.UIObjects
 
 		public static readonly BindableProperty ImageProperty =
 									BindableProperty.Create(propertyName: "Thumb",
-									                        returnType: typeof(string),
+									                        returnType: typeof(ImageSource),
 									                        declaringType: typeof(FittingCell),
-									                        defaultValue: "");
+									                        defaultValue: null);
 
 		public ImageSource Thumb
 		{
-			get{ return (string)GetValue (ImageProperty); }
+			get{ return (ImageSource)GetValue (ImageProperty); }
 			set{ SetValue (ImageProperty, value); }
 		}
 

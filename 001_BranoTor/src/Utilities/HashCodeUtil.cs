@@ -99,11 +99,11 @@ namespace BranoTor.Utilities
 			}
 			else
 			{
-				Object[] objectArray = (Object[]) aObject;
+				Array objectArray = (Array) aObject;
 				int length = objectArray.Length;
 				for (int idx = 0; idx < length; ++idx)
 				{
-					Object item = objectArray[idx];
+					Object item = objectArray.GetValue(idx);
 					if (item != aObject)
 					{
 						result = hash(result, item); // recursive call!
@@ -132,7 +132,7 @@ namespace BranoTor.Utilities
 		/// <param name="aObject">A object.</param>
 		private static Boolean isArray(Object aObject)
 		{
-			return aObject is Object[];
+			return aObject is Array;
 		}
 	}
 }
